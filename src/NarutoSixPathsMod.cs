@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using NarutoSixPathsMod.Modules;
 
 #pragma warning disable
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
 namespace NarutoSixPathsMod
 {
     /// <summary>

@@ -146,6 +146,21 @@ namespace NarutoSixPathsMod.Modules
             }
             VoiceBox.Get(body).Say(lines[UnityEngine.Random.Range(0, lines.Length)], important);
         }
+
+        // The lines of one key are said in turn rather than at random, so none comes back before
+        // the others have been heard
+        public static void SayInTurn(UnityEngine.GameObject body, string[] lines, string key, bool important = false)
+        {
+            if (body == null || lines == null || lines.Length == 0 || enabled == null || !enabled.Value || !Load())
+            {
+                return;
+            }
+            turns.TryGetValue(key, out int turn);
+            turns[key] = turn + 1;
+            VoiceBox.Get(body).Say(lines[turn % lines.Length], important);
+        }
+        static readonly System.Collections.Generic.Dictionary<string, int> turns =
+            new System.Collections.Generic.Dictionary<string, int>();
     }
 
     // A child object for the hero's voice: its own Wwise emitter, so only one line

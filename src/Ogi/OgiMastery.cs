@@ -89,6 +89,13 @@ namespace NarutoSixPathsMod.Ogi
             if (mastery) mastery.Gain(Mathf.Min(report.damageDealt, report.victim.fullCombinedHealth) * damageShare);
         }
 
+        // A reward: whole levels at once, experience toward the next one kept.
+        public static void AddLevels(CharacterBody body, int levels)
+        {
+            OgiMastery mastery = Of(body);
+            if (mastery) mastery.level = Mathf.Clamp(mastery.level + levels, 0, maxLevel);
+        }
+
         void Gain(float amount)
         {
             // At max level, experience stops accumulating.
@@ -120,12 +127,12 @@ namespace NarutoSixPathsMod.Ogi
             return level <= 0 ? "" : "  Lv" + level.ToString();
         }
 
-        public static string Tooltip(CharacterBody body, OgiDefinition definition)
+        public static string Tooltip(CharacterBody body, OgiDefinition definition, string descriptionToken = null)
         {
             int level = Level(body);
             // Any language name starting with "es" gets Spanish; everything else gets English.
             bool spanish = RoR2.Language.currentLanguageName != null && RoR2.Language.currentLanguageName.StartsWith("es");
-            string description = RoR2.Language.GetString(definition.descriptionToken);
+            string description = RoR2.Language.GetString(descriptionToken ?? definition.descriptionToken);
             // Example: level 8 shows +32% damage and 10% faster fill.
             int damage = Mathf.RoundToInt(100f * (DamageScale(body) - 1f));
             int gain = Mathf.RoundToInt(100f * (GainScale(body) - 1f));

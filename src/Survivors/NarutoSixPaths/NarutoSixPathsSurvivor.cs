@@ -332,6 +332,8 @@ public override ItemDisplaysBase itemDisplays => null;
             characterModelObject.AddComponent<ModelTilt>();
             characterModelObject.AddComponent<OrbsVisual>();
             characterModelObject.AddComponent<ChakraCloak>();
+            characterModelObject.AddComponent<ChakraShell>();
+            if (displayPrefab) displayPrefab.AddComponent<ChakraShell>();
             characterModelObject.AddComponent<KuramaLook>();
             characterModelObject.AddComponent<KuramaTailStream>();
 
@@ -460,7 +462,7 @@ public override ItemDisplaysBase itemDisplays => null;
                 NARUTO_PREFIX + "PRIMARY_TAIJUTSU_NAME",
                 NARUTO_PREFIX + "PRIMARY_TAIJUTSU_DESCRIPTION",
                 assetBundle.LoadAsset<Sprite>("texNarutoSixPathsPrimaryIcon"),
-                new SerializableEntityStateType(typeof(NarutoPrimary)), "Weapon"));
+                new SerializableEntityStateType(typeof(NarutoPrimary)), "Weapon", true));
             // The primary cycles through five steps.
             taijutsu.stepCount = 5;
             taijutsu.stepGraceDuration = 0.6f;
@@ -536,7 +538,26 @@ public override ItemDisplaysBase itemDisplays => null;
                 forceSprintDuringState = false
             });
 
-            Skills.AddUtilitySkills(bodyPrefab, grip);
+            // Golden Flash, the other utility: a dash that moves the body, so it runs on the Body
+            // machine.
+            SkillDef dash = Skills.CreateSkillDef(new SkillDefInfo
+            {
+                skillName = "NarutoSixPathsGoldenFlash",
+                skillNameToken = NARUTO_PREFIX + "UTILITY_DASH_NAME",
+                skillDescriptionToken = NARUTO_PREFIX + "UTILITY_DASH_DESCRIPTION",
+                skillIcon = assetBundle.LoadAsset<Sprite>("texNarutoSixPathsDashIcon"),
+
+                activationState = new SerializableEntityStateType(typeof(GoldenFlash)),
+                activationStateMachineName = "Body",
+                interruptPriority = InterruptPriority.Skill,
+
+                baseRechargeInterval = NarutoStaticValues.dashCooldown,
+                baseMaxStock = NarutoStaticValues.dashCharges,
+                mustKeyPress = true,
+                cancelSprintingOnActivation = false
+            });
+
+            Skills.AddUtilitySkills(bodyPrefab, grip, dash);
         }
 
         private void AddSpecialSkills()

@@ -17,7 +17,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
             Content.AddEntityState(typeof(NarutoIntro));
             // Keyed by the body name, which must match the fighter's body. The factory builds a
             // new NarutoEntrance on each call.
-            KizunaMod.KizunaEntrance.Register("NarutoSixPathsBody", typeof(NarutoIntro),
+            KizunaMod.KizunaEntrance.Register("QuaneniaNarutoSixPathsBody", typeof(NarutoIntro),
                 () => new NarutoEntrance());
             Content.AddEntityState(typeof(NarutoPrimary));
             Content.AddEntityState(typeof(StaffBlow));

@@ -8,7 +8,6 @@ using UnityEngine;
 using NarutoSixPathsMod.Modules;
 using NarutoSixPathsMod.Ogi;
 using NarutoSixPathsMod.Survivors.NarutoSixPaths.Components;
-using NarutoSixPathsMod.Survivors.NarutoSixPaths.Orbs;
 
 namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
 {
@@ -43,30 +42,31 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
         {
             // A body counts as charged while it has the Ashura buff or its form is shown. The buff
             // is null-checked before HasBuff is called.
-            Kizuna.RegisterCharacter("NarutoSixPathsBody", body =>
+            Kizuna.RegisterCharacter("QuaneniaNarutoSixPathsBody", body =>
                 (NarutoBuffs.ashuraBuff && body.HasBuff(NarutoBuffs.ashuraBuff))
                 || Forms.FormController.Shown(body), CreateChargeEffect());
 
-            KizunaRivals.RegisterMastery("NarutoSixPathsBody", true, OgiMastery.AddLevels);
+            KizunaRivals.RegisterMastery("QuaneniaNarutoSixPathsBody", true, OgiMastery.AddLevels);
 
-            Kizuna.RegisterPart<IndraAshuraNaruto>("IndraAshura", "NarutoSixPathsBody");
-            Kizuna.RegisterPart<NineBeastsNaruto>("NineBeasts", "NarutoSixPathsBody");
-            Kizuna.RegisterPart<KuramaKumiteNaruto>("KuramaKumite", "NarutoSixPathsBody");
-            Kizuna.RegisterPart<WindAndFireNaruto>("WindAndFire", "NarutoSixPathsBody");
-            Kizuna.RegisterPart<EclipseNaruto>("Eclipse", "NarutoSixPathsBody");
-            Kizuna.RegisterPart<YinYangNaruto>("YinYang", "NarutoSixPathsBody");
+            Kizuna.RegisterPart<IndraAshuraNaruto>("IndraAshura", "QuaneniaNarutoSixPathsBody");
+            Kizuna.RegisterPart<NineBeastsNaruto>("NineBeasts", "QuaneniaNarutoSixPathsBody");
+            Kizuna.RegisterPart<KuramaKumiteNaruto>("KuramaKumite", "QuaneniaNarutoSixPathsBody");
+            Kizuna.RegisterPart<WindAndFireNaruto>("WindAndFire", "QuaneniaNarutoSixPathsBody");
+            Kizuna.RegisterPart<EclipseNaruto>("Eclipse", "QuaneniaNarutoSixPathsBody");
+            Kizuna.RegisterPart<YinYangNaruto>("YinYang", "QuaneniaNarutoSixPathsBody");
             Content.AddEntityState(typeof(IndraAshuraNaruto));
             Content.AddEntityState(typeof(NineBeastsNaruto));
             Content.AddEntityState(typeof(KuramaKumiteNaruto));
             Content.AddEntityState(typeof(WindAndFireNaruto));
             Content.AddEntityState(typeof(EclipseNaruto));
             Content.AddEntityState(typeof(YinYangNaruto));
-            Kizuna.RegisterPart<TruthReflectedNaruto>("TruthReflected", "NarutoSixPathsBody");
+            Kizuna.RegisterPart<TruthReflectedNaruto>("TruthReflected", "QuaneniaNarutoSixPathsBody");
             Content.AddEntityState(typeof(TruthReflectedNaruto));
-            Kizuna.RegisterPart<TruthCleaverNaruto>("TruthCleaver", "NarutoSixPathsBody");
+            Kizuna.RegisterPart<TruthCleaverNaruto>("TruthCleaver", "QuaneniaNarutoSixPathsBody");
             Content.AddEntityState(typeof(TruthCleaverNaruto));
 
             Kizuna.On("SasukeRinnegan.Ogi", OnRinneganOgi);
+            Kizuna.On("SasukeRinnegan.SusanooBlow", OnSusanooBlow);
             Kizuna.On("NarutoShippuden.CloneGone", OnCloneGone);
             Kizuna.On("NarutoSage.KumiteHit", OnKumiteHit);
             Kizuna.On("SasukeShippuden.FinisherHit", signal => CalledVolley(signal, finisherVolleyInterval));
@@ -79,7 +79,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
             {
                 // Returns an empty list while no hero/Haku pair exists or the hero is gone, so no
                 // mirror orb is placed.
-                if (!Kizuna.AnyPair("NarutoSixPathsBody", "HakuBody") || !naruto) return new List<Vector3>();
+                if (!Kizuna.AnyPair("QuaneniaNarutoSixPathsBody", "HakuBody") || !naruto) return new List<Vector3>();
                 return new List<Vector3> { OrbsVisual.Place(naruto.gameObject, mirrorOrb, naruto.corePosition + Vector3.up) };
             });
         }
@@ -115,7 +115,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
             return effect;
         }
 
-        private static List<CharacterBody> Narutos(CharacterBody partner) => Kizuna.Partners(partner, "NarutoSixPathsBody");
+        private static List<CharacterBody> Narutos(CharacterBody partner) => Kizuna.Partners(partner, "QuaneniaNarutoSixPathsBody");
 
         private static void OnRinneganOgi(Kizuna.Signal signal)
         {
@@ -135,6 +135,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
             // Falls back to the origin when the hero is missing. Cloak already returns early in
             // that case.
             Kizuna.Raise("NarutoSixPaths.Ogi", naruto, naruto ? naruto.corePosition : Vector3.zero);
+        }
+
+        private static void OnSusanooBlow(Kizuna.Signal signal)
+        {
+            foreach (CharacterBody naruto in Narutos(signal.source))
+                Gudodama.Grant(naruto, 1);
         }
 
         private static void OnCloneGone(Kizuna.Signal signal)

@@ -22,7 +22,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds {
     // the standing set - the body itself without its ModelTilt, perched with the menu display's
     // idle clip when there is one
     protected override GameObject MakeModel() {
-      var body = Kizuna.OwnBodyPrefab("NarutoSixPathsBody");
+      var body = Kizuna.OwnBodyPrefab("QuaneniaNarutoSixPathsBody");
       var survivor = SurvivorCatalog.FindSurvivorDefFromBody(body);
       var display = survivor && survivor.displayPrefab ? survivor.displayPrefab.GetComponentInChildren<Animator>(true) : null;
       if (display && display.runtimeAnimatorController) {

@@ -1,4 +1,5 @@
 using NarutoSixPathsMod.Modules;
+using EntityStates;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;

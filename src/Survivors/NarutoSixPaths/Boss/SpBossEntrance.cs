@@ -1,6 +1,7 @@
 using System;
 using KizunaMod;
 using NarutoSixPathsMod.Survivors.NarutoSixPaths.Components;
+using EntityStates;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;

@@ -208,10 +208,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         }
 
         // A short camera shake around a point.
-        internal static void Shake(Vector3 at, float amplitude, float duration, float reach)
+        internal static void Shake(Vector3 at, float intensity, float duration, float range)
         {
-            ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = amplitude, frequency = 22f, cycleOffset = 0f },
-                duration, reach, true);
+            ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = intensity, frequency = 22f, cycleOffset = 0f },
+                duration, range, true);
         }
 
         // A hard, even pull toward a point, clamped to the ground plane so it is a drag rather than a throw.

@@ -75,6 +75,15 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 			gudodama.Sync();
 		}
 
+		/// <summary>Charge lent by a partner: it counts toward the next volley, which his next hit fires.</summary>
+		public static void Lend(CharacterBody body, int orbs)
+		{
+			if (!NetworkServer.active || !body || orbs <= 0) return;
+			var gudodama = Of(body);
+			gudodama.hits += orbs;
+			gudodama.Sync();
+		}
+
 		/// <summary>A volley launched at once, the victim put first in line so it's the first one hit.</summary>
 		public static void Burst(CharacterBody body, HealthComponent victim)
 		{

@@ -11,7 +11,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 		private CharacterBody target;
 		private float duration, arc, age;
 
-		public static void Begin(GameObject thing, CharacterBody target, Vector3 to, float duration, float arc)
+		public static void Begin(GameObject thing, CharacterBody target, Vector3 to, float duration, float arc = 0f)
 		{
 			if (!thing) return;
 			var flight = thing.AddComponent<HomingFlight>();

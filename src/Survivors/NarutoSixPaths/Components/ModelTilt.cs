@@ -57,7 +57,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
         /// <summary>Swings the model's up axis toward <paramref name="direction"/> by
         /// <paramref name="share"/> of the way — 1 aims it along the direction, 0 leaves the rest
         /// attitude.</summary>
-        public static void Along(GameObject bodyObject, Vector3 direction, float share)
+        public static void Along(GameObject bodyObject, Vector3 direction, float share = 1f)
         {
             var locator = bodyObject ? bodyObject.GetComponent<RoR2.ModelLocator>() : null;
             var tilt = locator && locator.modelTransform

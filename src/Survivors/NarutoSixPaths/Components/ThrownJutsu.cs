@@ -20,7 +20,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 
         public enum Kind
         {
-            RasenShuriken
+            RasenShuriken,
+            KuramaShuriken
         }
 
         public Kind kind;

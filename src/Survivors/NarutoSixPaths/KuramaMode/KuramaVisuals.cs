@@ -36,7 +36,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
 
     public static class KuramaFx
     {
-        public static void Burst(CharacterBody body, float scale, bool rising)
+        public static void Burst(CharacterBody body, float scale, bool rising = false)
         {
             if (!body) return;
             ModelLocator locator = body.modelLocator;

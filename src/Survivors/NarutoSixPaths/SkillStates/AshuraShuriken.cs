@@ -34,6 +34,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 // Spending and the buff are server-side, so the gauge and buff change once, not
                 // once per peer.
                 OgiGauge.SpendAll(characterBody);
+                Bonds.NarutoKizuna.OgiCast(characterBody);
                 characterBody.AddTimedBuff(NarutoBuffs.ashuraBuff, 2.9f);
             }
             AshuraAvatar.Begin(gameObject, 1.2f, isAuthority);
