@@ -76,24 +76,16 @@ namespace NarutoSixPathsMod.Tests
         [Fact]
         public void GoldenFlashPickedInTheLoadoutDashesAlongTheAimHittingWhatItPasses()
         {
-            try
-            {
-                CharacterBody naruto = Game.Naruto("NarutoSixPathsGoldenFlash");
-                Host.SpawnMonster("LemurianBody", new Vector3(0f, 0f, 10f));
+            CharacterBody naruto = Game.Naruto("NarutoSixPathsGoldenFlash");
+            Host.SpawnMonster("LemurianBody", new Vector3(0f, 0f, 10f));
 
-                Host.Hold(Host.Button("utility"), 0f);
-                Engine.Run(0.35f);
+            Host.Hold(Host.Button("utility"), 0f);
+            Engine.Run(0.35f);
 
-                Assert.Equal(new[] { "GoldenFlash", "NarutoSixPathsMain" }, Game.States(Game.Body, "Body"));
-                Assert.InRange(naruto.footPosition.z, 17.5f, 19f);
-                Assert.InRange(naruto.footPosition.x, -0.1f, 0.1f);
-                Assert.Equal(new[] { 1.5f * 12f }, Game.Hits("LemurianBody"));
-            }
-            finally
-            {
-                // The profile keeps its loadout from run to run: Chakra Grip back for the other tests.
-                Host.user.userProfile.loadout.bodyLoadoutManager.SetSkillVariant(BodyCatalog.FindBodyIndex(Game.Body), 2, 0);
-            }
+            Assert.Equal(new[] { "GoldenFlash", "NarutoSixPathsMain" }, Game.States(Game.Body, "Body"));
+            Assert.InRange(naruto.footPosition.z, 17.5f, 19f);
+            Assert.InRange(naruto.footPosition.x, -0.1f, 0.1f);
+            Assert.Equal(new[] { 1.5f * 12f }, Game.Hits("LemurianBody"));
         }
 
         [Fact]

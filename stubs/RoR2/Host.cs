@@ -57,12 +57,14 @@ namespace StandIn
         }
 
         // The local player's survivor standing at the point, the body of the SurvivorDef, with the named skill variants picked in
-        // the profile's loadout as the lobby does (a locked one falls back when the body spawns).
+        // the profile's loadout as the lobby does, the default elsewhere (a locked one falls back when the body spawns).
         public static CharacterBody SpawnPlayer(string bodyName, Vector3 at, params string[] variants)
         {
             SurvivorDef survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.bodyPrefab && s.bodyPrefab.name == bodyName);
             BodyIndex bodyIndex = BodyCatalog.FindBodyIndex(bodyName);
             GenericSkill[] slots = survivor.bodyPrefab.GetComponents<GenericSkill>();
+            for (int slot = 0; slot < slots.Length; slot++)
+                user.userProfile.loadout.bodyLoadoutManager.SetSkillVariant(bodyIndex, slot, slots[slot].skillFamily.defaultVariantIndex);
             foreach (string variant in variants)
                 for (int slot = 0; slot < slots.Length; slot++)
                 {
