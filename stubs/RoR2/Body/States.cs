@@ -363,6 +363,19 @@ namespace EntityStates
     {
         public class DeathState : GenericCharacterDeath
         {
+            // The body falls as a ragdoll, pushed up and along its last motion, instead of playing a death animation.
+            public override void OnEnter()
+            {
+                base.OnEnter();
+                Vector3 force = Vector3.up * 3f + (characterMotor ? characterMotor.velocity : Vector3.zero);
+                Transform model = GetModelTransform();
+                RagdollController ragdoll = model ? model.GetComponent<RagdollController>() : null;
+                if (ragdoll) ragdoll.BeginRagdoll(force);
+            }
+
+            public override void PlayDeathAnimation(float crossfadeDuration = 0.1f)
+            {
+            }
         }
 
         namespace CommandoWeapon

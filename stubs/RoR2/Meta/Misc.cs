@@ -89,6 +89,27 @@ namespace RoR2
     {
         public Transform[] bones = new Transform[0];
         public MonoBehaviour[] componentsToDisableOnRagdoll = new MonoBehaviour[0];
+        public Animator animator;
+
+        // The bones on the ragdoll layer leave the rig and fall as free bodies, pushed by the force.
+        public void BeginRagdoll(Vector3 force)
+        {
+            if (!animator) animator = GetComponent<Animator>();
+            if (animator) animator.enabled = false;
+            foreach (Transform bone in bones)
+            {
+                if (!bone || bone.gameObject.layer != LayerIndex.ragdoll.intVal) continue;
+                bone.SetParent(transform, true);
+                Rigidbody rigidbody = bone.GetComponent<Rigidbody>();
+                Collider collider = bone.GetComponent<Collider>();
+                if (collider) collider.enabled = true;
+                if (!rigidbody) continue;
+                rigidbody.isKinematic = false;
+                rigidbody.AddForce(force, ForceMode.VelocityChange);
+            }
+            foreach (MonoBehaviour component in componentsToDisableOnRagdoll)
+                if (component) component.enabled = false;
+        }
     }
 }
 
