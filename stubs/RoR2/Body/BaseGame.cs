@@ -22,15 +22,17 @@ namespace RoR2
             public static readonly BuffDef HiddenInvincibility = Make("bdHiddenInvincibility", false, false);
             public static readonly BuffDef Immune = Make("bdImmune", false, false);
             public static readonly BuffDef Entangle = Make("bdEntangle", false, true);
+            public static readonly BuffDef AffixRed = Make("bdEliteFire", false, false, ScriptableObject.CreateInstance<EliteDef>());
 
-            internal static BuffDef[] all => new[] { HiddenInvincibility, Immune, Entangle, DLC2Content.Buffs.DisableAllSkills };
+            internal static BuffDef[] all => new[] { HiddenInvincibility, Immune, Entangle, AffixRed, DLC2Content.Buffs.DisableAllSkills };
 
-            internal static BuffDef Make(string name, bool canStack, bool isDebuff)
+            internal static BuffDef Make(string name, bool canStack, bool isDebuff, EliteDef eliteDef = null)
             {
                 BuffDef buffDef = ScriptableObject.CreateInstance<BuffDef>();
                 buffDef.name = name;
                 buffDef.canStack = canStack;
                 buffDef.isDebuff = isDebuff;
+                buffDef.eliteDef = eliteDef;
                 return buffDef;
             }
         }
