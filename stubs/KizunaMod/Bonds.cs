@@ -44,7 +44,7 @@ namespace KizunaMod.Bonds
                 "giantSide 6 giantBack 6 giantScale 1.6 shurikenRadius 7 shurikenDamage 6 grindDamage 1.5"));
             Add(new KizunaCombo("NineBeasts", 5.6f, 12f, 18f,
                 "clones 0.5 nine 1.4 leap 2 diveStep 0.25 dive 0.5 impact 4.5 hoverHeight 8 fan 7 standSide 4 standDistance 9 " +
-                "strikeRing 6 strikeRadius 4 shurikenDamage 2.5"));
+                "strikeRing 3 strikeRadius 4 shurikenDamage 2.5"));
             Add(new KizunaCombo("KuramaKumite", 5.8f, 12f, 20f,
                 "gather 0.3 arms 0.9 blow1 1.7 blow2 2.3 blow3 2.9 landDelay 0.25 hammer 3.6 slam 4.6 hover 1.5 sixSide 5 sixBack 8 " +
                 "sageSide -5 sageStand 8 raise 6 handSize 2.2 handGap 2 handRadius 5 handDamage 5"));

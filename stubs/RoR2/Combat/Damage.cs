@@ -31,6 +31,7 @@ namespace RoR2
         Default, Bleed, Heal, WeakPoint, Poison, Nearby, CritHeal, Item, Fragile, Void
     }
 
+    [Serializable]
     public struct DamageTypeCombo : IEquatable<DamageTypeCombo>
     {
         public DamageType damageType;
