@@ -207,7 +207,7 @@ namespace RoR2
         // down from the capsule's top so a body sunk into the ground still finds it.
         private bool GroundGap(Vector3 position, float probe, out float gap)
         {
-            float castRadius = capsuleRadius * 0.95f;
+            float castRadius = Mathf.Min(capsuleRadius, capsuleHeight * 0.5f) * 0.95f;
             float lift = capsuleHeight - 2f * castRadius;
             Vector3 start = Center(position) + Vector3.up * (capsuleHeight * 0.5f - castRadius);
             gap = 0f;
