@@ -65,6 +65,9 @@ namespace StandIn
             GenericSkill[] slots = survivor.bodyPrefab.GetComponents<GenericSkill>();
             for (int slot = 0; slot < slots.Length; slot++)
                 user.userProfile.loadout.bodyLoadoutManager.SetSkillVariant(bodyIndex, slot, slots[slot].skillFamily.defaultVariantIndex);
+            // A variant may name one of the body's skins.
+            SkinDef[] skins = BodyCatalog.GetBodySkins(bodyIndex);
+            user.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(bodyIndex, (uint)Math.Max(0, Array.FindLastIndex(skins, s => s && variants.Contains(s.name))));
             foreach (string variant in variants)
                 for (int slot = 0; slot < slots.Length; slot++)
                 {

@@ -1,6 +1,7 @@
 // Stand-in for the Wwise sound engine's Unity API (AkSoundEngine and friends; the real one can't be had
-// here): no sound plays; posted events add "sound" Report entries, and an event's end-of-event callback
-// comes in the frame after it was posted, as for a sound of no length. Rewired is only named.
+// here): no sound plays; posted events add "sound" Report entries ("at" the emitter's bus volume when one is set other
+// than 1), and an event's end-of-event callback comes in the frame after it was posted, as for a sound of no length.
+// Rewired is only named.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -46,7 +47,7 @@ public static class AkSoundEngine
     static uint Post(string name, uint eventId, GameObject go, uint flags, AkCallbackManager.EventCallback callback, object cookie)
     {
         if (string.IsNullOrEmpty(name) || eventId == 0) return AK_INVALID_PLAYING_ID;
-        StandIn.Report.Add("sound", name);
+        StandIn.Report.Add("sound", busVolumes.TryGetValue(GetAkGameObjectID(go), out float volume) && volume != 1f ? $"{name} at {volume:0.##}" : name);
         uint playing = ++nextPlaying;
         if (callback != null && (flags & (uint)AkCallbackType.AK_EndOfEvent) != 0)
             pending.Add((callback, cookie, new AkEventCallbackInfo { playingID = playing, eventID = eventId, gameObjID = GetAkGameObjectID(go) }, Time.frameCount));
@@ -62,7 +63,12 @@ public static class AkSoundEngine
     }
 
     public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration, AkCurveInterpolation in_eFadeCurve) { }
-    public static AKRESULT SetGameObjectOutputBusVolume(ulong in_emitterID, ulong in_listenerID, float in_fControlValue) => AKRESULT.AK_Success;
+    static readonly Dictionary<ulong, float> busVolumes = new Dictionary<ulong, float>();
+    public static AKRESULT SetGameObjectOutputBusVolume(ulong in_emitterID, ulong in_listenerID, float in_fControlValue)
+    {
+        busVolumes[in_emitterID] = in_fControlValue;
+        return AKRESULT.AK_Success;
+    }
 
     // Any bytes load; the same bytes again report the bank as already loaded.
     public static AKRESULT LoadBankMemoryCopy(IntPtr in_pInMemoryBankPtr, uint in_uInMemoryBankSize, out uint out_bankID)

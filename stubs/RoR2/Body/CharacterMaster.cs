@@ -1,6 +1,6 @@
 // Stand-in for Risk of Rain 2's CharacterMaster, PlayerCharacterMasterController, Inventory and
 // Loadout (the game can't be had here): the master spawns and owns its body, holds money,
-// inventory, team and the loadout its body's skills take their variants from; the player
+// inventory, team and the loadout its body's skills take their variants from (and its skin); the player
 // controller feeds the body's input bank from what the host says the player presses.
 using System;
 using System.Collections.Generic;
@@ -118,6 +118,7 @@ namespace RoR2
                 profile.loadout.Copy(loadout);
                 loadout.EnforceUnlockables(profile);
             }
+            body.skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex);
             NetworkServer.Spawn(bodyInstanceObject);
             if (playerCharacterMasterController)
             {
@@ -252,6 +253,14 @@ namespace RoR2
         public class BodyLoadoutManager
         {
             private readonly Dictionary<BodyIndex, uint[]> variants = new Dictionary<BodyIndex, uint[]>();
+            private readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
+
+            public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out uint skin) ? skin : 0u;
+
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex)
+            {
+                if (bodyIndex != BodyIndex.None) skins[bodyIndex] = skinIndex;
+            }
 
             public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlot)
             {
@@ -288,6 +297,11 @@ namespace RoR2
                         }
                     }
                 }
+                foreach (BodyIndex body in new List<BodyIndex>(skins.Keys))
+                {
+                    SkinDef[] bodySkins = BodyCatalog.GetBodySkins(body);
+                    if (skins[body] >= bodySkins.Length || !userProfile.HasUnlockable(bodySkins[skins[body]].unlockableDef)) skins[body] = 0u;
+                }
             }
 
             internal void CopyTo(BodyLoadoutManager dest)
@@ -297,6 +311,8 @@ namespace RoR2
                 {
                     dest.variants[pair.Key] = (uint[])pair.Value.Clone();
                 }
+                dest.skins.Clear();
+                foreach (KeyValuePair<BodyIndex, uint> pair in skins) dest.skins[pair.Key] = pair.Value;
             }
         }
 

@@ -49,6 +49,14 @@ namespace RoR2
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
 
         public static GameObject FindBodyPrefab(CharacterBody characterBody) => GetBodyPrefab(FindBodyIndex(characterBody));
+
+        // The skins of the body's model (its ModelSkinController), in loadout order.
+        public static SkinDef[] GetBodySkins(BodyIndex bodyIndex)
+        {
+            Transform model = GetBodyPrefab(bodyIndex)?.GetComponent<ModelLocator>()?.modelTransform;
+            ModelSkinController controller = model ? model.GetComponent<ModelSkinController>() : null;
+            return controller ? controller.skins : new SkinDef[0];
+        }
     }
 
     public static class MasterCatalog

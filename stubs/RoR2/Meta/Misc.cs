@@ -118,6 +118,23 @@ namespace RoR2.SurvivorMannequins
     public class SurvivorMannequinSlotController : MonoBehaviour
     {
         public NetworkUser networkUser;
+        private SurvivorDef survivorDef;
+        private Transform mannequinInstanceTransform;
+
+        // The lobby shows the survivor's display model on the slot, in the skin of its user's loadout.
+        public SurvivorDef currentSurvivorDef
+        {
+            get => survivorDef;
+            set
+            {
+                survivorDef = value;
+                if (mannequinInstanceTransform) Destroy(mannequinInstanceTransform.gameObject);
+                mannequinInstanceTransform = value && value.displayPrefab ? Instantiate(value.displayPrefab, transform.position, transform.rotation, transform).transform : null;
+                ModelSkinController skins = mannequinInstanceTransform ? mannequinInstanceTransform.GetComponentInChildren<ModelSkinController>() : null;
+                UserProfile profile = networkUser ? networkUser.localUser?.userProfile : null;
+                if (skins && profile != null) skins.ApplySkin((int)profile.loadout.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex(value.bodyPrefab)));
+            }
+        }
     }
 }
 

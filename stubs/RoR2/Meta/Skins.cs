@@ -1,6 +1,6 @@
 // Stand-in for the game's skins (the game can't be had here): SkinDef (with its SkinDefParams) applies renderer
-// materials, object activations and mesh replacements to a model, finding each part by its path under the
-// skin's root object, so one skin fits every copy of the model; ModelSkinController applies the body's skin.
+// materials, object activations and mesh replacements to a model, finding each part by its path of names under
+// the skin's root object, so one skin fits every copy of the model; ModelSkinController applies the body's skin.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -133,21 +133,16 @@ namespace RoR2
             else if (found && found.GetComponent<MeshFilter>()) found.GetComponent<MeshFilter>().sharedMesh = mesh;
         }
 
-        // The part of the model at the same path under modelRoot as prefabPart has under rootObject.
+        // The part of the model at the same path of names under modelRoot as prefabPart has under rootObject.
         private T Find<T>(Transform modelRoot, T prefabPart) where T : Component
         {
             if (!prefabPart) return null;
             if (!rootObject || prefabPart.transform == modelRoot || !prefabPart.transform.IsChildOf(rootObject.transform))
                 return prefabPart.transform == modelRoot || prefabPart.transform.IsChildOf(modelRoot) ? prefabPart : null;
-            List<int> path = new List<int>();
-            for (Transform t = prefabPart.transform; t != rootObject.transform; t = t.parent) path.Insert(0, t.GetSiblingIndex());
-            Transform at = modelRoot;
-            foreach (int index in path)
-            {
-                if (index >= at.childCount) return null;
-                at = at.GetChild(index);
-            }
-            return at.GetComponent<T>();
+            string path = prefabPart.name;
+            for (Transform t = prefabPart.transform.parent; t != rootObject.transform; t = t.parent) path = t.name + "/" + path;
+            Transform at = modelRoot.Find(path);
+            return at ? at.GetComponent<T>() : null;
         }
     }
 
