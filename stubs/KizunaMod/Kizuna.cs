@@ -79,11 +79,7 @@ namespace KizunaMod
 
         public static void RegisterPlaces(string name, Func<CharacterBody, List<Vector3>> find) => places[name] = find;
 
-        public static List<Vector3> Places(string name, CharacterBody body) => places.TryGetValue(name, out var find) ? find(body) : new List<Vector3>();
-
         public static void Share(string name, GameObject effect) => shared[name] = effect;
-
-        public static GameObject Shared(string name) => shared.TryGetValue(name, out var effect) ? effect : null;
 
         public static void Publish(GameObject owner, string name, Transform at) => published[(owner, name)] = at;
 

@@ -1,6 +1,6 @@
 // Working replacement for KizunaMod (the maker's other mod, not to be had here): gifts between
 // allies, the lobby's skill panel rows and the lobby's valley scene. The panel and the scene are
-// the real mod's own screens; here Rows gives what the panel would list and KizunaValley.Play
+// the real mod's own screens; here Register holds what the panel would list and KizunaValley.Play
 // plays the scene in the world (its art and sound are blank placeholders).
 using System;
 using System.Collections.Generic;
@@ -55,9 +55,6 @@ namespace KizunaMod
         static readonly Dictionary<string, Func<IEnumerable<Row>>> lists = new Dictionary<string, Func<IEnumerable<Row>>>();
 
         public static void Register(string bodyName, Func<IEnumerable<Row>> rows) => lists[bodyName] = rows;
-
-        // what the lobby panel lists for a body now
-        public static List<Row> Rows(string bodyName) => lists.TryGetValue(bodyName, out var rows) ? rows().ToList() : new List<Row>();
 
         public static Row Key(Sprite icon, string nameToken, string descriptionToken, Color color, string keyLabel)
         {

@@ -19,13 +19,8 @@ namespace R2API
         public static void AddModdedDamageType(this BlastAttack attack, ModdedDamageType type) => attack.damageType = With(attack.damageType, type, true);
         public static void AddModdedDamageType(this OverlapAttack attack, ModdedDamageType type) => attack.damageType = With(attack.damageType, type, true);
         public static void AddModdedDamageType(this BulletAttack attack, ModdedDamageType type) => attack.damageType = With(attack.damageType, type, true);
-        public static void AddModdedDamageType(this ref DamageTypeCombo combo, ModdedDamageType type) => combo = With(combo, type, true);
-
-        public static bool RemoveModdedDamageType(this DamageInfo info, ModdedDamageType type) => Remove(ref info.damageType, type);
-        public static bool RemoveModdedDamageType(this ref DamageTypeCombo combo, ModdedDamageType type) => Remove(ref combo, type);
 
         public static bool HasModdedDamageType(this DamageInfo info, ModdedDamageType type) => Has(info.damageType, type);
-        public static bool HasModdedDamageType(this DamageTypeCombo combo, ModdedDamageType type) => Has(combo, type);
 
         private static ulong Bit(ModdedDamageType type) => 1UL << (int)type;
 
@@ -35,13 +30,6 @@ namespace R2API
         {
             combo.moddedDamageTypes = on ? combo.moddedDamageTypes | Bit(type) : combo.moddedDamageTypes & ~Bit(type);
             return combo;
-        }
-
-        private static bool Remove(ref DamageTypeCombo combo, ModdedDamageType type)
-        {
-            bool had = Has(combo, type);
-            combo = With(combo, type, false);
-            return had;
         }
     }
 }

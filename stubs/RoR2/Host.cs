@@ -21,7 +21,6 @@ namespace StandIn
 
         public static LocalUser user { get; private set; }
         public static CharacterMaster player { get; private set; }
-        public static CharacterBody body => player ? player.GetBody() : null;
         public static PlayerCharacterMasterController controller => player ? player.playerCharacterMasterController : null;
 
         // Once a process, as the game starts once: the plug-ins of the given assemblies, then the content.

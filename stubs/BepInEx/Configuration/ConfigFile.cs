@@ -94,7 +94,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -119,12 +118,6 @@ namespace BepInEx.Configuration
                 typedValue = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
-        }
-
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
         }
 
         private T Clamp(T value) => Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);

@@ -1,5 +1,5 @@
 // Stand-in for BepInEx's KeyboardShortcut (the loader can't be had here): a main key and its
-// modifiers, read through UnityEngine.Input, printed as BepInEx prints it ("X + LeftShift", "Not set").
+// modifiers, printed as BepInEx prints it ("X + LeftShift", "Not set").
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -8,8 +8,6 @@ namespace BepInEx.Configuration
 {
     public struct KeyboardShortcut
     {
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
-
         private readonly KeyCode[] keys;
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
@@ -19,12 +17,6 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey => keys == null ? KeyCode.None : keys[0];
         public IEnumerable<KeyCode> Modifiers => keys == null ? Enumerable.Empty<KeyCode>() : keys.Skip(1);
-
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
-        private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", keys);
         public override bool Equals(object obj) => obj is KeyboardShortcut other && MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);

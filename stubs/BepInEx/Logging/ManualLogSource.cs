@@ -11,12 +11,9 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogFatal(object data) => Add(data);
         public void LogError(object data) => Add(data);
         public void LogWarning(object data) => Add(data);
-        public void LogMessage(object data) => Add(data);
         public void LogInfo(object data) => Add(data);
-        public void LogDebug(object data) => Add(data);
 
         private void Add(object data) => StandIn.Report.Add("log", $"[{SourceName}] {data}");
     }

@@ -10,10 +10,7 @@ namespace RoR2.CharacterAI
     {
         public enum TargetType
         {
-            CurrentEnemy,
-            NearestFriendlyInSkillRange,
-            CurrentLeader,
-            Custom
+            CurrentEnemy
         }
 
         public enum MovementType
@@ -87,11 +84,6 @@ namespace RoR2.CharacterAI
             }
 
             public Vector3 position => characterBody ? characterBody.corePosition : _gameObject.transform.position;
-
-            public void Reset()
-            {
-                gameObject = null;
-            }
         }
 
         private const float driverUpdatePeriod = 0.2f;

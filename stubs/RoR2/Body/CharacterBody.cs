@@ -40,20 +40,7 @@ namespace RoR2
         {
             None = 0,
             IgnoreFallDamage = 1,
-            Mechanical = 2,
-            Masterless = 4,
-            ImmuneToGoo = 8,
-            IsCloaked = 16,
             ImmuneToExecutes = 32,
-            SprintAnyDirection = 64,
-            ResistantToAOE = 128,
-            HasBackstabPassive = 256,
-            HasBackstabImmunity = 512,
-            OverheatImmune = 1024,
-            Void = 2048,
-            ImmuneToVoidDeath = 4096,
-            IgnoreItemUpdates = 8192,
-            Devotion = 16384,
             IgnoreKnockback = 32768
         }
 
@@ -179,7 +166,6 @@ namespace RoR2
         public bool isBoss => master && master.isBoss;
         public bool isElite { get; private set; }
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
-        public bool outOfDanger => outOfDangerStopwatch >= 7f;
         public bool shouldAim => aimTimer > 0f && !isSprinting;
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
@@ -503,36 +489,6 @@ namespace RoR2
             }
             timedBuffs.Add(new TimedBuff { buffIndex = buffIndex, timer = duration });
             AddBuff(buffIndex);
-        }
-
-        public void AddTimedBuff(BuffIndex buffIndex, float duration)
-        {
-            AddTimedBuff(BuffCatalog.GetBuffDef(buffIndex), duration);
-        }
-
-        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks)
-        {
-            if (!buffDef)
-            {
-                return;
-            }
-            if (GetBuffCount(buffDef) < maxStacks)
-            {
-                AddTimedBuff(buffDef, duration);
-                return;
-            }
-            int shortest = -1;
-            for (int i = 0; i < timedBuffs.Count; i++)
-            {
-                if (timedBuffs[i].buffIndex == buffDef.buffIndex && (shortest < 0 || timedBuffs[i].timer < timedBuffs[shortest].timer))
-                {
-                    shortest = i;
-                }
-            }
-            if (shortest >= 0)
-            {
-                timedBuffs[shortest] = new TimedBuff { buffIndex = buffDef.buffIndex, timer = duration };
-            }
         }
 
         public void ClearTimedBuffs(BuffIndex buffIndex)

@@ -15,7 +15,6 @@ namespace StandIn
     [Flags]
     public enum Buttons
     {
-        None = 0,
         Skill1 = 1,
         Skill2 = 2,
         Skill3 = 4,
@@ -32,7 +31,6 @@ namespace RoR2
     public class CharacterMaster : NetworkBehaviour
     {
         private static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
-        public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instancesList.AsReadOnly();
 
         public GameObject bodyPrefab;
         public bool spawnOnStart;
@@ -136,11 +134,6 @@ namespace RoR2
         {
             money += amount;
         }
-
-        public void GiveExperience(ulong amount)
-        {
-            TeamManager.instance.GiveTeamExperience(teamIndex, amount);
-        }
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour
@@ -212,11 +205,6 @@ namespace RoR2
         public int GetItemCount(ItemDef itemDef)
         {
             return itemDef ? GetItemCount(itemDef.itemIndex) : 0;
-        }
-
-        public int GetItemCountEffective(ItemIndex itemIndex)
-        {
-            return GetItemCount(itemIndex);
         }
 
         public int GetItemCountEffective(ItemDef itemDef)

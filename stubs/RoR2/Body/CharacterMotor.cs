@@ -104,7 +104,6 @@ namespace RoR2
         public float capsuleHeight => Motor.Capsule.height;
         public float capsuleRadius => Motor.Capsule.radius;
         internal Vector3 capsuleCenter => Motor.Capsule.center;
-        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
 
         private void Awake()
         {

@@ -20,10 +20,8 @@ namespace EntityStates
         public CharacterBody characterBody => outer.commonComponents.characterBody;
         public CharacterMotor characterMotor => outer.commonComponents.characterMotor;
         public CharacterDirection characterDirection => outer.commonComponents.characterDirection;
-        public Rigidbody rigidbody => outer.commonComponents.rigidbody;
         public InputBankTest inputBank => outer.commonComponents.inputBank;
         public SkillLocator skillLocator => outer.commonComponents.skillLocator;
-        public HealthComponent healthComponent => outer.commonComponents.healthComponent;
         public TeamComponent teamComponent => outer.commonComponents.teamComponent;
         public ModelLocator modelLocator => outer.commonComponents.modelLocator;
 
@@ -80,11 +78,6 @@ namespace EntityStates
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return Object.Instantiate(original, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Object.Instantiate(original, parent);
         }
 
         public TeamIndex GetTeam()

@@ -168,19 +168,11 @@ namespace EntityStates
         [SerializeField] private string _typeName;
         [NonSerialized] private Type type;
 
-        public SerializableEntityStateType(string typeName)
-        {
-            _typeName = typeName;
-            type = null;
-        }
-
         public SerializableEntityStateType(Type stateType)
         {
             _typeName = stateType?.AssemblyQualifiedName;
             type = stateType;
         }
-
-        public string typeName => _typeName;
 
         public Type stateType
         {

@@ -26,7 +26,6 @@ namespace RoR2
             public bool hasPressBeenClaimed;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {
@@ -87,15 +86,12 @@ namespace RoR2
         [Serializable]
         public struct LightInfo
         {
-            public Light light;
-            public Color defaultColor;
         }
 
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public bool autoPopulateLightInfos = true;
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
-        public LightInfo[] baseLightInfos = Array.Empty<LightInfo>();
         public int invisibilityCount;
         public VisibilityLevel visibility = VisibilityLevel.Visible;
     }
@@ -133,11 +129,6 @@ namespace RoR2
             return -1;
         }
 
-        public int FindChildIndex(Transform childTransform)
-        {
-            return Array.FindIndex(transformPairs, p => p.transform == childTransform);
-        }
-
         public Transform FindChild(int childIndex)
         {
             return childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
@@ -153,10 +144,7 @@ namespace RoR2
     {
         public enum DamageModifier
         {
-            Normal,
-            SniperTarget,
-            Weak,
-            Barrier
+            Normal
         }
 
         public HealthComponent healthComponent;
@@ -167,9 +155,6 @@ namespace RoR2
         public short indexInGroup = -1;
 
         public Collider collider { get; private set; }
-
-        public TeamIndex teamIndex => healthComponent && healthComponent.body && healthComponent.body.teamComponent
-            ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
 
         private void Awake()
         {

@@ -25,8 +25,7 @@ namespace RoR2
             Loadout,
             Upgrade,
             Replacement,
-            Contextual,
-            Network
+            Contextual
         }
 
         private struct SkillOverride
@@ -57,8 +56,6 @@ namespace RoR2
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float finalRechargeInterval => Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale));
         public int rechargeStock => skillDef ? skillDef.rechargeStock : 1;
-        public int requiredStock => skillDef ? skillDef.requiredStock : 1;
-        public int stockToConsume => skillDef ? skillDef.stockToConsume : 1;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
         public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
 
@@ -209,7 +206,6 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
@@ -252,11 +248,6 @@ namespace RoR2
                 return SkillSlot.Utility;
             }
             return skillComponent == special ? SkillSlot.Special : SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            return Array.Find(allSkills, s => s.skillName == skillName);
         }
 
         // Each slot takes the variant the loadout holds for this body at the slot's index.
@@ -336,11 +327,6 @@ namespace RoR2.Skills
 
         public virtual void OnUnassigned(GenericSkill skillSlot)
         {
-        }
-
-        public virtual Sprite GetCurrentIcon(GenericSkill skillSlot)
-        {
-            return icon;
         }
 
         protected bool HasRequiredStockAndDelay(GenericSkill skillSlot)

@@ -160,16 +160,6 @@ namespace RoR2
             return teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamLevels[(int)teamIndex] : 1u;
         }
 
-        public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
-        {
-            if (teamIndex < 0 || teamIndex >= TeamIndex.Count)
-            {
-                return;
-            }
-            teamExperience[(int)teamIndex] = GetExperienceForLevel(newLevel);
-            OnTeamExperienceChanged(teamIndex);
-        }
-
         public void GiveTeamExperience(TeamIndex teamIndex, ulong experience)
         {
             if (teamIndex < 0 || teamIndex >= TeamIndex.Count)

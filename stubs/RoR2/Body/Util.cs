@@ -12,25 +12,16 @@ namespace RoR2
         public static class CommonMasks
         {
             public static readonly LayerMask bullet = world.mask | entityPrecise.mask;
-            public static readonly LayerMask characterBodiesOrDefault = defaultLayer.mask | playerBody.mask | enemyBody.mask;
         }
 
         public int intVal;
 
         public LayerMask mask => intVal >= 0 ? 1 << intVal : 0;
 
-        public static readonly LayerIndex invalidLayer = new LayerIndex { intVal = -1 };
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 };
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex { intVal = 2 };
-        public static readonly LayerIndex noCollision = new LayerIndex { intVal = 9 };
-        public static readonly LayerIndex pickups = new LayerIndex { intVal = 10 };
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 12 };
-        public static readonly LayerIndex debris = new LayerIndex { intVal = 13 };
         public static readonly LayerIndex projectile = new LayerIndex { intVal = 14 };
         public static readonly LayerIndex ragdoll = new LayerIndex { intVal = 15 };
-        public static readonly LayerIndex playerBody = new LayerIndex { intVal = 16 };
-        public static readonly LayerIndex enemyBody = new LayerIndex { intVal = 17 };
     }
 
     public static class Util
@@ -82,22 +73,6 @@ namespace RoR2
             return CheckRoll(percentChance, 0f, master);
         }
 
-        public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplificationPercentage)
-        {
-            return (1f - 100f / (100f + amplificationPercentage)) * 100f;
-        }
-
-        public static Vector3 GetCorePosition(CharacterBody characterBody)
-        {
-            return characterBody ? characterBody.corePosition : Vector3.zero;
-        }
-
-        public static Vector3 GetCorePosition(GameObject bodyObject)
-        {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.corePosition : bodyObject ? bodyObject.transform.position : Vector3.zero;
-        }
-
         public static string GetBestBodyName(GameObject bodyObject)
         {
             CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
@@ -107,11 +82,6 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
         {
             return forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
-        }
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
-        {
-            return forward.sqrMagnitude > Mathf.Epsilon && upwards.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
         }
 
         // The nearest hit that is not one of the body's own colliders or hurt boxes.

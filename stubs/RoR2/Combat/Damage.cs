@@ -9,9 +9,9 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, ResetCooldownsOnKill = 4, SlowOnHit = 8, WeakPointHit = 16,
-        Stun1s = 32, BypassBlock = 64, IgniteOnHit = 128, Freeze2s = 256, ClayGoo = 512, BleedOnHit = 1024,
-        BypassOneShotProtection = 2048, Shock5s = 32768, AOE = 65536, DoT = 131072, FallDamage = 8388608
+        Generic = 0, NonLethal = 1, BypassArmor = 2,
+        Stun1s = 32, IgniteOnHit = 128, Freeze2s = 256, ClayGoo = 512,
+        Shock5s = 32768, DoT = 131072, FallDamage = 8388608
     }
 
     [Flags]
@@ -23,12 +23,12 @@ namespace RoR2
     [Flags]
     public enum DamageSource : byte
     {
-        NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, Hazard = 32, DOT = 64
+        NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, DOT = 64
     }
 
     public enum DamageColorIndex : byte
     {
-        Default, Bleed, Heal, WeakPoint, Poison, Nearby, CritHeal, Item, Fragile, Void
+        Default, Bleed, Heal, WeakPoint, Poison, Nearby, CritHeal, Item
     }
 
     [Serializable]
@@ -54,19 +54,8 @@ namespace RoR2
         public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
 
-        public bool IsDamageSourceSkillBased =>
-            (damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
-
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
-        public static implicit operator DamageTypeCombo(DamageTypeExtended type) => new DamageTypeCombo(DamageType.Generic, type, DamageSource.NoneSpecified);
         public static implicit operator DamageTypeCombo(DamageSource source) => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, source);
-
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType | b.damageType,
-            a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource) { moddedDamageTypes = a.moddedDamageTypes | b.moddedDamageTypes };
-        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType & b.damageType,
-            a.damageTypeExtended & b.damageTypeExtended, a.damageSource & b.damageSource) { moddedDamageTypes = a.moddedDamageTypes & b.moddedDamageTypes };
-        public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.Equals(b);
-        public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !a.Equals(b);
 
         public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageTypeExtended == other.damageTypeExtended
             && damageSource == other.damageSource && moddedDamageTypes == other.moddedDamageTypes;
@@ -77,7 +66,7 @@ namespace RoR2
 
     public enum ProcType
     {
-        Behemoth, Missile, ChainLightning, Rings, BounceNearby, LightningStrikeOnHit, Count
+        Behemoth, Missile
     }
 
     public struct ProcChainMask : IEquatable<ProcChainMask>
@@ -85,7 +74,6 @@ namespace RoR2
         private ulong mask;
 
         public void AddProc(ProcType procType) => mask |= 1UL << (int)procType;
-        public bool HasProc(ProcType procType) => (mask & (1UL << (int)procType)) != 0;
         public bool Equals(ProcChainMask other) => mask == other.mask;
         public override bool Equals(object obj) => obj is ProcChainMask other && Equals(other);
         public override int GetHashCode() => mask.GetHashCode();

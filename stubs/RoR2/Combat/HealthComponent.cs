@@ -1,6 +1,6 @@
 // Stand-in for Risk of Rain 2's HealthComponent (the game can't be had here): health, shield and
 // barrier of a body, and TakeDamage run on the server as the game does it: incoming-damage receivers,
-// the On.RoR2.HealthComponent.TakeDamageProcess hook chain around crit, armor, force and health loss,
+// TakeDamageProcess (crit, armor, force and health loss) through the On.RoR2.HealthComponent hook chain,
 // then the take-damage receivers, the global damage events and, on the killing blow, the death events.
 using UnityEngine;
 
@@ -22,7 +22,6 @@ namespace RoR2
         public float fullShield => body ? body.maxShield : 0f;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
 
         public void TakeDamage(DamageInfo damageInfo)
         {
@@ -99,19 +98,14 @@ namespace RoR2
 
 namespace On.RoR2
 {
-    // MMHOOK-style hook of HealthComponent.TakeDamageProcess: the last hook added runs outermost.
+    // MMHOOK-style hook chain of HealthComponent.TakeDamageProcess, the last hook added outermost (the sources add
+    // none, so there is no event to add one with).
     public static class HealthComponent
     {
         public delegate void orig_TakeDamageProcess(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
         public delegate void hook_TakeDamageProcess(orig_TakeDamageProcess orig, global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
 
         private static readonly System.Collections.Generic.List<hook_TakeDamageProcess> hooks = new System.Collections.Generic.List<hook_TakeDamageProcess>();
-
-        public static event hook_TakeDamageProcess TakeDamageProcess
-        {
-            add => hooks.Add(value);
-            remove => hooks.Remove(value);
-        }
 
         internal static void RunTakeDamageProcess(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo)
         {

@@ -213,7 +213,6 @@ namespace RoR2.Achievements
         private bool _meetsBodyRequirement;
 
         public LocalUser localUser => owner.localUser;
-        public UserProfile userProfile => owner.userProfile;
 
         public bool meetsBodyRequirement
         {
@@ -278,8 +277,6 @@ namespace RoR2.Achievements
         public virtual void OnInstall() { }
 
         public virtual void OnUninstall() { }
-
-        public CharacterBody GetCurrentBody() => networkUser ? networkUser.GetCurrentBody() : null;
 
         public void Grant() => serverAchievementTracker.CallRpcGrantAchievement(achievementDef);
     }

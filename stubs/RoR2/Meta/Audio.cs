@@ -18,14 +18,6 @@ namespace RoR2.Audio
         Invalid = -1
     }
 
-    public static class EntitySoundManager
-    {
-        public static void EmitSoundServer(NetworkSoundEventIndex networkSoundEventIndex, GameObject entity) =>
-            EmitSoundLocal(NetworkSoundEventCatalog.GetEventNameFromNetworkSoundEventIndex(networkSoundEventIndex), entity);
-
-        public static void EmitSoundLocal(string soundEventName, GameObject entity) => Util.PlaySound(soundEventName, entity);
-    }
-
     public static class PointSoundManager
     {
         public static void EmitSoundServer(NetworkSoundEventIndex networkSoundEventIndex, Vector3 position) =>

@@ -55,7 +55,6 @@ namespace RoR2
         public struct CameraParamsOverrideHandle
         {
             public object target;
-            public bool isValid => target != null;
         }
 
         private class Override
@@ -99,7 +98,6 @@ namespace RoR2
         public Camera sceneCam;
         public GameObject target;
         public NetworkUser viewer;
-        public LocalUser localUserViewer;
         public bool enableFading = true;
         public CameraState currentCameraState;
         private CameraState lerpCameraState;

@@ -15,8 +15,6 @@ namespace RoR2
         private static CharacterBody[] bodyPrefabBodyComponents = new CharacterBody[0];
         private static readonly Dictionary<string, BodyIndex> nameToIndexMap = new Dictionary<string, BodyIndex>();
 
-        public static IEnumerable<GameObject> allBodyPrefabs => bodyPrefabs;
-
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)
         {
             bodyPrefabs = (GameObject[])newBodyPrefabs.Clone();
@@ -34,9 +32,6 @@ namespace RoR2
 
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => (uint)bodyIndex < (uint)bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
 
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex) =>
-            (uint)bodyIndex < (uint)bodyPrefabs.Length ? bodyPrefabBodyComponents[(int)bodyIndex] : null;
-
         public static string GetBodyName(BodyIndex bodyIndex) => GetBodyPrefab(bodyIndex)?.name;
 
         public static BodyIndex FindBodyIndex(string bodyName) =>
@@ -47,8 +42,6 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(CharacterBody characterBody) => characterBody ? characterBody.bodyIndex : BodyIndex.None;
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
-
-        public static GameObject FindBodyPrefab(CharacterBody characterBody) => GetBodyPrefab(FindBodyIndex(characterBody));
 
         // The skins of the body's model (its ModelSkinController), in loadout order.
         public static SkinDef[] GetBodySkins(BodyIndex bodyIndex)
@@ -64,11 +57,8 @@ namespace RoR2
         public struct MasterIndex
         {
             public readonly int i;
-            public static readonly MasterIndex none = new MasterIndex(-1);
 
             public MasterIndex(int i) { this.i = i; }
-
-            public bool isValid => i >= 0;
         }
 
         private static GameObject[] masterPrefabs = new GameObject[0];
@@ -82,8 +72,6 @@ namespace RoR2
         public static GameObject GetMasterPrefab(MasterIndex masterIndex) => (uint)masterIndex.i < (uint)masterPrefabs.Length ? masterPrefabs[masterIndex.i] : null;
 
         public static MasterIndex FindMasterIndex(string masterName) => new MasterIndex(Array.FindIndex(masterPrefabs, m => m.name == masterName));
-
-        public static MasterIndex FindMasterIndex(GameObject masterObject) => new MasterIndex(Array.IndexOf(masterPrefabs, masterObject));
 
         public static GameObject FindMasterPrefab(string masterName) => GetMasterPrefab(FindMasterIndex(masterName));
     }
@@ -99,8 +87,6 @@ namespace RoR2
             survivorDefs = (SurvivorDef[])newSurvivorDefs.Clone();
             for (int i = 0; i < survivorDefs.Length; i++) survivorDefs[i].survivorIndex = (SurvivorIndex)i;
         }
-
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => (uint)survivorIndex < (uint)survivorDefs.Length ? survivorDefs[(int)survivorIndex] : null;
 
         public static SurvivorDef FindSurvivorDefFromBody(GameObject characterBodyPrefab) =>
             characterBodyPrefab ? Array.Find(survivorDefs, d => d.bodyPrefab == characterBodyPrefab) : null;
@@ -145,16 +131,12 @@ namespace RoR2
             Array.Sort(itemDefs, (a, b) => string.CompareOrdinal(a.name, b.name));
             for (int i = 0; i < itemDefs.Length; i++) itemDefs[i].itemIndex = (ItemIndex)i;
         }
-
-        public static ItemDef GetItemDef(ItemIndex itemIndex) => (uint)itemIndex < (uint)itemDefs.Length ? itemDefs[(int)itemIndex] : null;
     }
 
     public static class SkillCatalog
     {
         private static SkillDef[] skillDefs = new SkillDef[0];
         private static SkillFamily[] skillFamilies = new SkillFamily[0];
-
-        public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
 
         public static void SetSkillDefs(SkillDef[] newSkillDefs)
         {
@@ -167,13 +149,10 @@ namespace RoR2
             skillFamilies = (SkillFamily[])newSkillFamilies.Clone();
             for (int i = 0; i < skillFamilies.Length; i++) skillFamilies[i].catalogIndex = i;
         }
-
-        public static SkillDef GetSkillDef(int skillDefIndex) => (uint)skillDefIndex < (uint)skillDefs.Length ? skillDefs[skillDefIndex] : null;
     }
 
     public enum EntityStateIndex
     {
-        Invalid = -1
     }
 
     public static class EntityStateCatalog
@@ -187,12 +166,6 @@ namespace RoR2
             stateTypeToIndex.Clear();
             for (int i = 0; i < stateIndexToType.Length; i++) stateTypeToIndex[stateIndexToType[i]] = (EntityStateIndex)i;
         }
-
-        public static EntityStateIndex GetStateIndex(Type entityStateType) =>
-            entityStateType != null && stateTypeToIndex.TryGetValue(entityStateType, out EntityStateIndex index) ? index : EntityStateIndex.Invalid;
-
-        public static Type GetStateType(EntityStateIndex entityStateIndex) =>
-            (uint)entityStateIndex < (uint)stateIndexToType.Length ? stateIndexToType[(int)entityStateIndex] : null;
     }
 
     public static class ProjectileCatalog
@@ -208,14 +181,6 @@ namespace RoR2
                 ProjectileController controller = projectilePrefabs[i].GetComponent<ProjectileController>();
                 if (controller) controller.catalogIndex = i;
             }
-        }
-
-        public static GameObject GetProjectilePrefab(int projectileIndex) => (uint)projectileIndex < (uint)projectilePrefabs.Length ? projectilePrefabs[projectileIndex] : null;
-
-        public static int GetProjectileIndex(GameObject projectileObject)
-        {
-            ProjectileController controller = projectileObject ? projectileObject.GetComponent<ProjectileController>() : null;
-            return controller ? controller.catalogIndex : -1;
         }
     }
 
@@ -234,8 +199,6 @@ namespace RoR2
                 if (component) component.effectIndex = (EffectIndex)i;
             }
         }
-
-        public static EffectDef GetEffectDef(EffectIndex effectIndex) => (uint)effectIndex < (uint)entries.Length ? entries[(int)effectIndex] : null;
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
         {
@@ -263,15 +226,11 @@ namespace RoR2
         }
 
         public static UnlockableDef GetUnlockableDef(string name) => name != null && nameToDefTable.TryGetValue(name, out UnlockableDef def) ? def : null;
-
-        public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => (uint)index < (uint)unlockableDefs.Length ? unlockableDefs[(int)index] : null;
     }
 
     public static class PickupCatalog
     {
         private static PickupDef[] entries = new PickupDef[0];
-
-        public static int pickupCount => entries.Length;
 
         public static void Init()
         {
@@ -312,8 +271,6 @@ namespace RoR2
             indexToSceneDef = (SceneDef[])newSceneDefs.Clone();
             for (int i = 0; i < indexToSceneDef.Length; i++) indexToSceneDef[i].sceneDefIndex = (SceneIndex)i;
         }
-
-        public static SceneDef GetSceneDefFromSceneName(string sceneName) => Array.Find(indexToSceneDef, d => d.cachedName == sceneName);
     }
 
     public static class DifficultyCatalog

@@ -14,11 +14,7 @@ namespace RoR2
     public enum ConVarFlags
     {
         None = 0,
-        ExecuteOnServer = 1,
-        SenderMustBeServer = 2,
-        Cheat = 4,
-        Engine = 8,
-        Archive = 16
+        ExecuteOnServer = 1
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
@@ -42,24 +38,10 @@ namespace RoR2
 
         public string this[int i] => userArgs[i];
         public int Count => userArgs.Count;
-        public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
-
-        public void CheckArgumentCount(int count)
-        {
-            if (userArgs.Count < count) throw new ConCommandException($"{count} argument(s) required, {userArgs.Count} argument(s) provided.");
-        }
-
-        public string GetArgString(int index)
-        {
-            CheckArgumentCount(index + 1);
-            return userArgs[index];
-        }
 
         public int GetArgInt(int index) => TryGetArgInt(index) ?? throw new ConCommandException($"Argument {index} must be an integer.");
 
         public float GetArgFloat(int index) => TryGetArgFloat(index) ?? throw new ConCommandException($"Argument {index} must be a number.");
-
-        public string TryGetArgString(int index) => index < userArgs.Count ? userArgs[index] : null;
 
         public int? TryGetArgInt(int index) =>
             index < userArgs.Count && int.TryParse(userArgs[index], NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : (int?)null;

@@ -47,8 +47,6 @@ namespace RoR2.ContentManagement
 
         public int Count => assets.Count;
 
-        public TAsset this[int i] => assets[i];
-
         public void Add(TAsset[] newAssets)
         {
             foreach (TAsset asset in newAssets)
@@ -67,8 +65,6 @@ namespace RoR2.ContentManagement
             byName.Clear();
             Add(other.assets.ToArray());
         }
-
-        public TAsset Find(string name) => byName.TryGetValue(name, out TAsset asset) ? asset : default;
 
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
 

@@ -10,7 +10,6 @@ namespace RoR2.ExpansionManagement
     {
         public string nameToken;
         public string descriptionToken;
-        public Sprite iconSprite;
     }
 }
 
@@ -33,7 +32,6 @@ namespace RoR2
         public string mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
         public SurvivorIndex survivorIndex { get; set; } = SurvivorIndex.None;
     }
 
@@ -47,7 +45,6 @@ namespace RoR2
         public string cachedName;
         public string nameToken;
         public Sprite achievementIcon;
-        public bool hidden;
         public UnlockableIndex index { get; set; } = UnlockableIndex.None;
     }
 
@@ -65,7 +62,7 @@ namespace RoR2
     {
         Any, Damage, Healing, Utility, OnKillEffect, EquipmentRelated, SprintRelated, AIBlacklist, Scrap, WorldUnique,
         LowHealth, HoldoutZoneRelated, InteractableRelated, ObliterationRelated, OnStageBeginEffect, CannotSteal,
-        CannotCopy, BrotherBlacklist, CannotDuplicate, PriorityScrap, Count
+        CannotCopy
     }
 
     public class ItemTierDef : ScriptableObject
@@ -85,7 +82,6 @@ namespace RoR2
         public string pickupToken;
         public string descriptionToken;
         public string loreToken;
-        public UnlockableDef unlockableDef;
         public GameObject pickupModelPrefab;
         public Sprite pickupIconSprite;
         public bool hidden;
@@ -111,7 +107,6 @@ namespace RoR2
         [Serializable]
         public struct KeyAssetRuleGroup
         {
-            public UnityEngine.Object keyAsset;
         }
 
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
@@ -126,7 +121,6 @@ namespace RoR2
     {
         public string cachedName;
         public string baseSceneNameOverride;
-        public string nameToken;
         public SceneIndex sceneDefIndex { get; set; } = SceneIndex.Invalid;
 
         public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
@@ -134,7 +128,7 @@ namespace RoR2
 
     public enum DifficultyIndex
     {
-        Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8, Count
+        Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8
     }
 
     public class DifficultyDef

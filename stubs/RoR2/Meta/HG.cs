@@ -1,21 +1,9 @@
-// Stand-in for the game's HG library (HG.dll; the game can't be had here): array helpers, blendable camera
-// values and the opt-in attribute search the game uses to find console commands and achievements.
+// Stand-in for the game's HG library (HG.dll; the game can't be had here): blendable camera values and the
+// opt-in attribute search the game uses to find console commands and achievements.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-
-namespace HG
-{
-    public static class ArrayUtils
-    {
-        public static void ArrayAppend<T>(ref T[] array, in T value)
-        {
-            Array.Resize(ref array, (array?.Length ?? 0) + 1);
-            array[array.Length - 1] = value;
-        }
-    }
-}
 
 namespace HG.BlendableTypes
 {

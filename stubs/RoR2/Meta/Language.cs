@@ -1,6 +1,5 @@
 // Stand-in for RoR2.Language (the game can't be had here): tokens kept per language name; lookups fall back
 // to English, then to the token itself.
-using System;
 using System.Collections.Generic;
 
 namespace RoR2
@@ -18,18 +17,10 @@ namespace RoR2
         public static Language currentLanguage { get; private set; } = english;
         public static string currentLanguageName => currentLanguage.name;
 
-        public static event Action onCurrentLanguageChanged;
-
         public static Language FindLanguageByName(string languageName)
         {
             if (!languagesByName.TryGetValue(languageName, out Language language)) languagesByName[languageName] = language = new Language(languageName);
             return language;
-        }
-
-        public static void SetCurrentLanguage(string languageName)
-        {
-            currentLanguage = FindLanguageByName(languageName);
-            onCurrentLanguageChanged?.Invoke();
         }
 
         public void SetStringByToken(string token, string localizedString) => stringsByToken[token] = localizedString;
@@ -42,9 +33,5 @@ namespace RoR2
         }
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
-
-        public static string GetString(string token, string language) => FindLanguageByName(language).GetLocalizedStringByToken(token);
-
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 }

@@ -42,7 +42,7 @@ namespace RoR2
 
     public enum HullClassification
     {
-        Human, Golem, BeetleQueen, Count
+        Human, Golem
     }
 
     public static class TeleportHelper

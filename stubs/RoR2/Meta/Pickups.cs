@@ -54,7 +54,6 @@ namespace RoR2
 
         public PickupIndex(int value) { this.value = value < 0 ? -1 : value; }
 
-        public bool isValid => (uint)value < (uint)PickupCatalog.pickupCount;
         public PickupDef pickupDef => PickupCatalog.GetPickupDef(this);
 
         public bool Equals(PickupIndex other) => value == other.value;

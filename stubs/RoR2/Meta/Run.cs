@@ -13,7 +13,6 @@ namespace RoR2
     {
         public static RoR2Application instance { get; private set; }
         public static bool loadFinished { get; private set; }
-        public static bool isInSinglePlayer = true;
 
         public static Action onLoad;
         public static event Action onUpdate;
@@ -86,7 +85,6 @@ namespace RoR2
         internal readonly Dictionary<CharacterMaster, BodyIndex> originalBodies = new Dictionary<CharacterMaster, BodyIndex>();
 
         public DifficultyIndex selectedDifficulty { get => ruleBook.difficultyIndex; set => ruleBook.difficultyIndex = value; }
-        public bool isRunStopwatchPaused => runStopwatch.isPaused;
         public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count;
 
         public int livingPlayerCount
@@ -137,8 +135,6 @@ namespace RoR2
         }
 
         public float GetRunStopwatch() => fixedTime - runStopwatch.offsetFromFixedTime;
-
-        public void SetRunStopwatchPaused(bool isPaused) => runStopwatch.isPaused = isPaused;
 
         // The game's scaling: linear in the minutes played, by difficulty and player count, times 1.15 per stage cleared.
         public void RecalculateDifficultyCoefficent()
@@ -269,11 +265,6 @@ namespace RoR2
             SceneCatalog.mostRecentSceneDef = sceneDef;
             onStageStartGlobal?.Invoke(this);
             if (NetworkServer.active) onServerStageBegin?.Invoke(this);
-        }
-
-        public void BeginAdvanceStage(SceneDef destinationStage)
-        {
-            if (Run.instance) Run.instance.AdvanceStage(destinationStage);
         }
 
         public void CompleteServer()

@@ -26,8 +26,6 @@ namespace RoR2
         [Serializable]
         public struct ProjectileGhostReplacement
         {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
         }
 
         [Serializable]
@@ -64,15 +62,11 @@ namespace RoR2
         [Serializable]
         public struct ProjectileGhostReplacement
         {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
         }
 
         [Serializable]
         public struct MinionSkinReplacement
         {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
         }
 
         public SkinDef[] baseSkins = new SkinDef[0];

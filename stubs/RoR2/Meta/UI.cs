@@ -18,7 +18,6 @@ namespace RoR2.UI
         public string titleToken = "";
         public string bodyToken = "";
         public Color titleColor = Color.clear;
-        public Color bodyColor;
         public string overrideTitleText = "";
         public string overrideBodyText = "";
 

@@ -55,7 +55,6 @@ namespace RoR2
         public UserProfile userProfile;
         public NetworkUser currentNetworkUser;
         public MPEventSystem eventSystem;
-        public CameraRigController cameraRigController;
         public PlayerCharacterMasterController cachedMasterController { get; private set; }
         public CharacterMaster cachedMaster { get; private set; }
         public CharacterBody cachedBody { get; private set; }
@@ -102,23 +101,11 @@ namespace RoR2
             onLocalUsersUpdated?.Invoke();
             return user.id;
         }
-
-        public static void ClearUsers()
-        {
-            foreach (LocalUser user in localUsersList.ToArray())
-            {
-                localUsersList.Remove(user);
-                onUserSignOut?.Invoke(user);
-            }
-            onLocalUsersUpdated?.Invoke();
-        }
     }
 
     public class NetworkUser : NetworkBehaviour
     {
         private static readonly List<NetworkUser> instancesList = new List<NetworkUser>();
-
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instancesList.AsReadOnly();
 
         public LocalUser localUser;
         public GameObject masterObject;
