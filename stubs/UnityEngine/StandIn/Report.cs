@@ -1,5 +1,5 @@
 // Stand-in only: no such type in the game or engine. The host's record of what happened while
-// the stand-in game ran (states entered, damage, buffs, projectiles, effects, log and chat lines),
+// the stand-in game ran (states entered, damage, buffs, projectiles, effects, log lines),
 // written by the stand-ins and read by the example and the tests.
 using System.Collections.Generic;
 using System.Linq;
