@@ -115,11 +115,25 @@ namespace StandIn
             return prefabs.TryGetValue(name, out GameObject prefab) ? prefab : BaseProjectiles.Get(name);
         }
 
-        private static GameObject Asset(string name, Transform parent)
+        internal static GameObject Asset(string name, Transform parent, int layer = 0)
         {
-            GameObject gameObject = new GameObject(name);
+            GameObject gameObject = new GameObject(name) { layer = layer };
             gameObject.transform.SetParent(parent ? parent : Engine.AssetRoot.transform, false);
             return gameObject;
+        }
+
+        // The model's hurtbox group with the one hurtbox on the given object, the body's main bullseye.
+        internal static HurtBoxGroup MainHurtBox(GameObject prefab, GameObject model, GameObject hurtBoxObject)
+        {
+            HurtBoxGroup group = model.AddComponent<HurtBoxGroup>();
+            HurtBox hurtBox = hurtBoxObject.AddComponent<HurtBox>();
+            hurtBox.healthComponent = prefab.GetComponent<HealthComponent>();
+            hurtBox.hurtBoxGroup = group;
+            hurtBox.isBullseye = true;
+            hurtBox.indexInGroup = 0;
+            group.hurtBoxes = new[] { hurtBox };
+            group.mainHurtBox = hurtBox;
+            return group;
         }
 
         private static GameObject Body(string name, float health, float damage, float speed, float armor, float radius, float height, float mass, bool champion)
@@ -153,21 +167,12 @@ namespace StandIn
             model.AddComponent<ChildLocator>();
             model.AddComponent<CharacterModel>().body = body;
             model.AddComponent<AimAnimator>();
-            HurtBoxGroup group = model.AddComponent<HurtBoxGroup>();
-            GameObject hurtBoxObject = Asset("MainHurtbox", model.transform);
-            hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
+            GameObject hurtBoxObject = Asset("MainHurtbox", model.transform, LayerIndex.entityPrecise.intVal);
             hurtBoxObject.transform.localPosition = new Vector3(0f, height * 0.5f, 0f);
             CapsuleCollider hurtCapsule = hurtBoxObject.AddComponent<CapsuleCollider>();
             hurtCapsule.radius = radius;
             hurtCapsule.height = height;
-            HurtBox hurtBox = hurtBoxObject.AddComponent<HurtBox>();
-            hurtBox.healthComponent = prefab.GetComponent<HealthComponent>();
-            hurtBox.hurtBoxGroup = group;
-            hurtBox.isBullseye = true;
-            hurtBox.indexInGroup = 0;
-            group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
-            group.bullseyeCount = 1;
+            MainHurtBox(prefab, model, hurtBoxObject).bullseyeCount = 1;
             foreach (string child in new[] { "Chest", "Head", "MuzzleLeft", "MuzzleRight" })
             {
                 Asset(child, model.transform).transform.localPosition = new Vector3(0f, height * 0.7f, 0f);

@@ -23,16 +23,9 @@ namespace StandIn
             return prefab;
         }
 
-        private static GameObject Asset(string name, Transform parent, int layer)
-        {
-            GameObject gameObject = new GameObject(name) { layer = layer };
-            gameObject.transform.SetParent(parent ? parent : Engine.AssetRoot.transform, false);
-            return gameObject;
-        }
-
         private static GameObject Projectile(string name, float radius, float speed, float lifetime, bool gravity)
         {
-            GameObject prefab = Asset(name, null, LayerIndex.projectile.intVal);
+            GameObject prefab = BaseGame.Asset(name, null, LayerIndex.projectile.intVal);
             prefab.AddComponent<NetworkIdentity>();
             Rigidbody body = prefab.AddComponent<Rigidbody>();
             body.useGravity = gravity;
@@ -50,7 +43,7 @@ namespace StandIn
         private static GameObject Shiv()
         {
             GameObject prefab = Projectile("Bandit2ShivProjectile", 0.3f, 80f, 5f, true);
-            GameObject ghost = Asset("Bandit2ShivGhost", null, 0);
+            GameObject ghost = BaseGame.Asset("Bandit2ShivGhost", null);
             ghost.AddComponent<ProjectileGhostController>();
             ghost.AddComponent<VFXAttributes>();
             prefab.GetComponent<ProjectileController>().ghostPrefab = ghost;
@@ -64,7 +57,7 @@ namespace StandIn
         {
             GameObject prefab = Projectile("VagrantTrackingBomb", 1f, 20f, 15f, false);
             prefab.AddComponent<ProjectileImpactExplosion>();
-            GameObject model = Asset("mdlVagrantTrackingBomb", prefab.transform, 0);
+            GameObject model = BaseGame.Asset("mdlVagrantTrackingBomb", prefab.transform);
             prefab.AddComponent<ModelLocator>().modelTransform = model.transform;
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<HealthComponent>();
@@ -72,16 +65,9 @@ namespace StandIn
             body.baseNameToken = "VAGRANTTRACKINGBOMB_BODY_NAME";
             body.baseMaxHealth = 100f;
             body.levelMaxHealth = 30f;
-            HurtBoxGroup group = model.AddComponent<HurtBoxGroup>();
-            GameObject hurtBoxObject = Asset("Hurtbox", model.transform, LayerIndex.entityPrecise.intVal);
+            GameObject hurtBoxObject = BaseGame.Asset("Hurtbox", model.transform, LayerIndex.entityPrecise.intVal);
             hurtBoxObject.AddComponent<SphereCollider>().radius = 1f;
-            HurtBox hurtBox = hurtBoxObject.AddComponent<HurtBox>();
-            hurtBox.healthComponent = prefab.GetComponent<HealthComponent>();
-            hurtBox.hurtBoxGroup = group;
-            hurtBox.isBullseye = true;
-            hurtBox.indexInGroup = 0;
-            group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
+            BaseGame.MainHurtBox(prefab, model, hurtBoxObject);
             return prefab;
         }
     }
