@@ -126,8 +126,10 @@ namespace RoR2
             bool wasGrounded = isGrounded;
             Vector3 fallVelocity = velocity;
             Motor.ungroundTimer -= deltaTime;
-            float probe = Mathf.Max(-displacement.y, 0f) + (wasGrounded ? groundSnap : skin);
-            if (Motor.ungroundTimer <= 0f && velocity.y <= 0f && GroundGap(position, probe, out float gap) && gap <= probe)
+            // Ungrounding only stops the snap down to the ground: a body moving down still lands on it.
+            bool unground = Motor.ungroundTimer > 0f;
+            float probe = Mathf.Max(-displacement.y, 0f) + (wasGrounded && !unground ? groundSnap : skin);
+            if ((!unground || displacement.y < 0f) && velocity.y <= 0f && GroundGap(position, probe, out float gap) && gap <= probe)
             {
                 position.y -= gap;
                 isGrounded = true;
