@@ -203,8 +203,7 @@ namespace NarutoSixPathsMod.Tests
         public void TheHudSlotShowsTheFillAReadyFlashTheKeyAndTheMasteryTooltip()
         {
             CharacterBody naruto = Game.Naruto();
-            HUD hud = new GameObject("HUD").AddComponent<HUD>();   // as the camera rig makes it for its user
-            hud.targetMaster = Host.player;
+            HUD hud = Host.hud;   // as the camera rig makes it for its user
             OgiGauge.Lend(naruto, 0.3f);
             Engine.Step(2);
             Transform slot = hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "OgiSlot");

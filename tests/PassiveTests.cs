@@ -76,10 +76,7 @@ namespace NarutoSixPathsMod.Tests
         {
             Game.Naruto();
             Host.SpawnMonster("LemurianBody", new Vector3(0f, 0f, 3f));
-            // as the camera rig does: the game's HUD for the local player, its Awake running the hooks
-            HUD hud = new GameObject("HUDSimple").AddComponent<HUD>();
-            hud.localUserViewer = Host.user;
-            hud.targetMaster = Host.player;
+            HUD hud = Host.hud;   // the game's HUD for the local player, its Awake running the hooks
 
             Host.Play("primary", "primary");
             Transform widget = hud.skillIcons[0].iconImage.transform.Find("PipHud");

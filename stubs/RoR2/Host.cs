@@ -1,8 +1,8 @@
 // Stand-in only: the host's part, which the real game and BepInEx do themselves. It loads the plug-ins
 // as BepInEx does and lets the game load its content, starts a run on a flat stand-in stage, spawns the
-// local player's survivor from its SurvivorDef with a chosen loadout and a few monsters, feeds the
-// player's inputs frame by frame and keeps the record (StandIn.Report). The example and the tests both
-// go through it.
+// local player's survivor from its SurvivorDef with a chosen loadout and the HUD, and a few monsters,
+// feeds the player's inputs, items and console lines frame by frame and keeps the record (StandIn.Report).
+// The example and the tests both go through it.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -22,6 +22,7 @@ namespace StandIn
         public static LocalUser user { get; private set; }
         public static CharacterMaster player { get; private set; }
         public static PlayerCharacterMasterController controller => player ? player.playerCharacterMasterController : null;
+        public static RoR2.UI.HUD hud { get; private set; }
 
         // Once a process, as the game starts once: the plug-ins of the given assemblies, then the content.
         public static void Boot(params Assembly[] plugins)
@@ -82,7 +83,13 @@ namespace StandIn
             networkUser.masterObject = masterObject;
             user.currentNetworkUser = networkUser;
             controller.networkUser = networkUser;
-            return Stand(player.SpawnBody(at, Quaternion.identity), at);
+            CharacterBody body = Stand(player.SpawnBody(at, Quaternion.identity), at);
+            // as the camera rig does for its local user: the game's HUD, its Awake running the plug-ins' hooks
+            if (hud) Object.DestroyImmediate(hud.gameObject);
+            hud = new GameObject("HUDSimple").AddComponent<RoR2.UI.HUD>();
+            hud.localUserViewer = user;
+            hud.targetMaster = player;
+            return body;
         }
 
         // A monster of the named body standing at the point on the monster team, facing the origin; with ai its master's BaseAI drives it.
@@ -110,18 +117,31 @@ namespace StandIn
         //   key:K          the keyboard key K (a KeyCode name, e.g. key:X) pressed, then gap seconds pass
         //   hold:BUTTON:S  a button held for S seconds     wait[:S]   S seconds pass (1 by default)
         //   move:X,Z       the stick, in world space       aim:X,Y,Z  the aim direction
+        //   give:ITEM[:N]  N (1 by default) of the item named into the survivor's inventory, as a pickup does
+        //   console:LINE   the line typed into the game's console
+        // A token it can't read throws an ArgumentException naming it, before that step runs.
         public static void Play(params string[] script)
         {
             foreach (string token in script)
             {
                 string[] parts = token.Split(':');
+                string Part(int i) => i < parts.Length ? parts[i] : throw new ArgumentException("input " + token + " lacks a part");
                 switch (parts[0])
                 {
                     case "wait": Engine.Run(parts.Length > 1 ? Number(parts[1]) : 1f); break;
-                    case "move": controller.standInMove = Vector(parts[1]); break;
-                    case "aim": controller.standInAim = Vector(parts[1]).normalized; break;
-                    case "hold": Hold(Button(parts[1]), Number(parts[2])); break;
-                    case "key": Press((KeyCode)Enum.Parse(typeof(KeyCode), parts[1])); Engine.Run(gap); break;
+                    case "move": controller.standInMove = Vector(Part(1)); break;
+                    case "aim": controller.standInAim = Vector(Part(1)).normalized; break;
+                    case "hold": Hold(Button(Part(1)), Number(Part(2))); break;
+                    case "key":
+                        if (!Enum.TryParse(Part(1), out KeyCode key)) throw new ArgumentException("no such key: " + parts[1]);
+                        Press(key);
+                        Engine.Run(gap);
+                        break;
+                    case "give":
+                        ItemDef item = ItemCatalog.allItemDefs.FirstOrDefault(d => d.name == Part(1)) ?? throw new ArgumentException("no such item: " + parts[1]);
+                        player.inventory.GiveItem(item, parts.Length > 2 ? (int)Number(parts[2]) : 1);
+                        break;
+                    case "console": RoR2.Console.instance.SubmitCmd(user.currentNetworkUser, token.Substring("console:".Length)); break;
                     default: Hold(Button(parts[0]), 0f); Engine.Run(gap); break;
                 }
             }
@@ -157,11 +177,13 @@ namespace StandIn
             }
         }
 
-        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+        private static float Number(string text) =>
+            float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float number) ? number : throw new ArgumentException("not a number: " + text);
 
         private static Vector3 Vector(string text)
         {
             float[] v = text.Split(',').Select(Number).ToArray();
+            if (v.Length != 2 && v.Length != 3) throw new ArgumentException("not a vector: " + text);
             return v.Length == 2 ? new Vector3(v[0], 0f, v[1]) : new Vector3(v[0], v[1], v[2]);
         }
     }

@@ -1,16 +1,29 @@
-// Stand-in for BepInEx's configuration (the loader can't be had here): ConfigFile binds entries
-// kept in memory (no file is written); set ConfigEntry.Value to change a setting.
+// Stand-in for BepInEx's configuration (the loader can't be had here): ConfigFile binds entries kept in
+// memory, each taking the value its file gives it ([Section] and `Key = Value` lines), where there is
+// one, when it is bound (no file is written); set ConfigEntry.Value to change a setting.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 
 namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> entries = new Dictionary<(string, string), ConfigEntryBase>();
+        private readonly Dictionary<(string, string), string> fileValues = new Dictionary<(string, string), string>();
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
+            if (!File.Exists(configPath)) return;
+            string section = "";
+            foreach (string line in File.ReadAllLines(configPath))
+            {
+                string text = line.Trim();
+                int equals = text.IndexOf('=');
+                if (text.StartsWith("[") && text.EndsWith("]")) section = text.Substring(1, text.Length - 2).Trim();
+                else if (!text.StartsWith("#") && equals > 0) fileValues[(section, text.Substring(0, equals).Trim())] = text.Substring(equals + 1).Trim();
+            }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -22,7 +35,18 @@ namespace BepInEx.Configuration
         {
             if (!entries.TryGetValue((section, key), out ConfigEntryBase entry))
             {
-                entries[(section, key)] = entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+                ConfigEntry<T> bound = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+                entries[(section, key)] = entry = bound;
+                // a value the file can't give as a T leaves the default, as BepInEx does
+                if (fileValues.TryGetValue((section, key), out string text))
+                {
+                    try
+                    {
+                        bound.Value = typeof(T) == typeof(KeyboardShortcut) ? (T)(object)KeyboardShortcut.Deserialize(text)
+                            : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                    }
+                    catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
+                }
             }
             return (ConfigEntry<T>)entry;
         }
