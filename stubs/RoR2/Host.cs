@@ -138,7 +138,8 @@ namespace StandIn
                         Engine.Run(gap);
                         break;
                     case "give":
-                        ItemDef item = ItemCatalog.allItemDefs.FirstOrDefault(d => d.name == Part(1)) ?? throw new ArgumentException("no such item: " + parts[1]);
+                        string itemName = Part(1);
+                        ItemDef item = ItemCatalog.allItemDefs.FirstOrDefault(d => d.name == itemName) ?? throw new ArgumentException("no such item: " + itemName);
                         player.inventory.GiveItem(item, parts.Length > 2 ? (int)Number(parts[2]) : 1);
                         break;
                     case "console": RoR2.Console.instance.SubmitCmd(user.currentNetworkUser, token.Substring("console:".Length)); break;
