@@ -69,7 +69,7 @@ namespace NarutoSixPathsMod.Tests
         public void OnceUnlockedTheLoadoutPicksKuramaAndTheOgiStandsDown()
         {
             GenericSkill slot = BodyCatalog.FindBodyPrefab(Game.Body).GetComponents<GenericSkill>().Single(s => s.skillFamily.name == Game.Body + "TransformationFamily");
-            Assert.True(slot.hideInCharacterSelect);
+            Assert.False(slot.hideInCharacterSelect);
             Assert.Equal(new[] { "NarutoSixPathsChoiceOgi/", "NarutoSixPathsChoiceKurama/Skills.Quanenia.NarutoSixPaths.Kurama" },
                 slot.skillFamily.variants.Select(v => v.skillDef.skillName + "/" + (v.unlockableDef ? v.unlockableDef.cachedName : "")));
 

@@ -24,8 +24,8 @@ namespace NarutoSixPathsMod.Forms
         // one skill slot holding every form as a variant
         public static GenericSkill Add(GameObject bodyPrefab, SkillDef[] forms, UnlockableDef[] unlockables = null)
         {
-            GenericSkill skill = Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, "Transformation", true);
-            skill.hideInCharacterSelect = true;
+            GenericSkill skill = Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, "Transformation", false);
+            skill.hideInCharacterSelect = false;
 
             Skills.AddSkillsToFamily(skill.skillFamily, forms);
             if (unlockables != null) Skills.AddUnlockablesToFamily(skill.skillFamily, unlockables);
