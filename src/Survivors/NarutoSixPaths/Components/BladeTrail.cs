@@ -107,7 +107,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             }
         }
 
-        /// <summary>Keeps the sword at its last shown scale whenever something shrinks it away.</summary>
+        /// <summary>Keeps the sword at its last shown scale while held, whenever something shrinks it away.</summary>
         private void HoldSword(float now)
         {
             if (!sword)
@@ -115,15 +115,18 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 return;
             }
 
-            // Any scale above 0.5 on x is taken as shown and remembered; at or below, the last
-            // remembered scale is put back.
+            // Any scale above 0.5 on x is taken as shown and remembered; at or below, while a hold
+            // is active, the last remembered scale is put back.
             if (sword.localScale.x > 0.5f)
             {
                 shownScale = sword.localScale;
                 return;
             }
 
-            sword.localScale = shownScale;
+            if (now < holdUntil)
+            {
+                sword.localScale = shownScale;
+            }
         }
 
         /// <summary>
