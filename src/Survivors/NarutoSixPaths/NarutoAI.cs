@@ -32,7 +32,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
             dash.buttonPressType = AISkillDriver.ButtonPressType.Hold;
             // The primary is used only within 5 units and without waiting for the skill to be
             // ready, so melee range alone picks it.
-            AddDriver(master, "Use Primary Taijutsu", SkillSlot.Primary, 0f, 5f, false, false);
+            AddDriver(master, "Use Primary Taijutsu", SkillSlot.Primary, 0f, 5f, false, false).buttonPressType = AISkillDriver.ButtonPressType.Hold;
             AddChase(master);
         }
 
