@@ -32,7 +32,7 @@ namespace NarutoSixPathsMod.Forms
         {
             // Once the fight flag is set, later bodies are ignored until a stage or run start
             // clears it.
-            if (!NetworkServer.active || !(bool)(Object)body || mithrixFight)
+            if (!NetworkServer.active || !body || mithrixFight)
             {
                 return;
             }
@@ -61,8 +61,8 @@ namespace NarutoSixPathsMod.Forms
         /// </summary>
         public static void OnOgiCast(CharacterBody body, float spent, float max)
         {
-            CharacterMaster master = (bool)(Object)body ? body.master : null;
-            if (!NetworkServer.active || !(bool)(Object)master || !(bool)(Object)master.playerCharacterMasterController)
+            CharacterMaster master = body ? body.master : null;
+            if (!NetworkServer.active || !master || !master.playerCharacterMasterController)
             {
                 return;
             }
@@ -104,14 +104,14 @@ namespace NarutoSixPathsMod.Forms
 
         public static bool Met(DamageReport report, NetworkUser user)
         {
-            CharacterMaster master = (bool)(Object)user ? user.master : null;
-            if (!(bool)(Object)master || !IsMithrixDefeated(report))
+            CharacterMaster master = user ? user.master : null;
+            if (!master || !IsMithrixDefeated(report))
             {
                 return false;
             }
             OgiDiscipline discipline = master.GetComponent<OgiDiscipline>();
             // A master without the component never cast an early Ogi, so it still qualifies.
-            return !(bool)(Object)discipline || !discipline.broken;
+            return !discipline || !discipline.broken;
         }
     }
 
