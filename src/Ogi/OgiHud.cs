@@ -45,7 +45,7 @@ namespace NarutoSixPathsMod.Ogi
 
             int gauge = targetBody.GetBuffCount(definition.gaugeBuff);
             // For example, 75 stacks of a gaugeMax of 100 gives 0.75, shown as "75".
-            float ratio = Mathf.Clamp01(gauge / (float)definition.gaugeMax);
+            float ratio = Mathf.Clamp01(gauge / definition.gaugeMax);
             Forms.FormDefinition f = Forms.FormController.DefinitionOf(targetBody);
             // With a form definition, transformed follows the shown form and the threshold is the
             // form's enterThreshold. Otherwise it follows an Ogi cast in progress.
@@ -229,30 +229,29 @@ namespace NarutoSixPathsMod.Ogi
         // icons have a measurable height.
         bool Place()
         {
-            // Despite its name, low holds the highest top edge among visible icons.
-            float low = float.MinValue, rowHeight = 0;
+            float highestTop = float.MinValue, rowHeight = 0;
             foreach (SkillIcon icon in hud.skillIcons)
             {
                 if (!icon || !icon.gameObject.activeInHierarchy) continue;
                 PictureBounds(icon, panel, out Vector3 bottomLeft, out Vector3 topRight);
-                low = Mathf.Max(low, topRight.y);
+                highestTop = Mathf.Max(highestTop, topRight.y);
                 rowHeight = Mathf.Max(rowHeight, topRight.y - bottomLeft.y);
             }
             // Icons report zero height before layout, so Update retries on later frames.
             if (rowHeight <= 0) return false;
-            float shelfLow = low + rowHeight * slotGap;
+            float shelfLow = highestTop + rowHeight * slotGap;
 
-            Transform parent = source.transform, gridParent = parent.parent;
+            Transform sourceTransform = source.transform, gridParent = sourceTransform.parent;
             PictureBounds(source, panel, out Vector3 iconLow, out _);
             // Both points are taken into the grid parent's space, so their difference is a local
             // offset for root.
             Vector3 now = gridParent.InverseTransformPoint(panel.TransformPoint(iconLow));
             Vector3 shelf = gridParent.InverseTransformPoint(panel.TransformPoint(new Vector3(iconLow.x, shelfLow, iconLow.z)));
 
-            root.localRotation = parent.localRotation;
-            root.localScale = parent.localScale;
+            root.localRotation = sourceTransform.localRotation;
+            root.localScale = sourceTransform.localScale;
             // The same x is used for both points, so only the height changes.
-            root.localPosition = parent.localPosition + (shelf - now);
+            root.localPosition = sourceTransform.localPosition + (shelf - now);
             return true;
         }
     }
