@@ -94,36 +94,35 @@ namespace NarutoSixPathsMod.Modules
         {
             if (minion) return "Minions";
             var info = report.damageInfo;
-            var prefix = "";
 
             // the order matters: status DoTs and the controller tags win over skill slots, so a
             // skill's bleed is listed as DoT and not under that skill
-            if (report.dotType != DotController.DotIndex.None) return prefix + "DoT " + report.dotType;
+            if (report.dotType != DotController.DotIndex.None) return "DoT " + report.dotType;
             var explicitTag = tag?.Invoke(info);
-            if (explicitTag != null) return prefix + explicitTag;
+            if (explicitTag != null) return explicitTag;
 
             // damage-over-time hits with no status attributed to them:
             // they'd otherwise land in the catch-all below
             var source = info.damageType.damageSource;
             if ((info.damageType.damageType & DamageType.DoT) != 0
                 || (source & DamageSource.DOT) != 0)
-                return prefix + "DoT (own)";
+                return "DoT (own)";
 
-            if ((source & DamageSource.Primary) != 0) return prefix + "M1";
-            if ((source & DamageSource.Secondary) != 0) return prefix + "M2";
-            if ((source & DamageSource.Utility) != 0) return prefix + "Utility";
-            if ((source & DamageSource.Special) != 0) return prefix + "Special";
+            if ((source & DamageSource.Primary) != 0) return "M1";
+            if ((source & DamageSource.Secondary) != 0) return "M2";
+            if ((source & DamageSource.Utility) != 0) return "Utility";
+            if ((source & DamageSource.Special) != 0) return "Special";
             if ((source & DamageSource.Equipment) != 0) return "Equipment";
             // proc chains are checked after the skill slots, so a proc carrying a skill's damage
             // source still counts as that skill
-            if (!info.procChainMask.Equals(default(ProcChainMask))) return prefix + "Items/other";
-            if (info.damageColorIndex == DamageColorIndex.Item) return prefix + "Items/other";
+            if (!info.procChainMask.Equals(default(ProcChainMask))) return "Items/other";
+            if (info.damageColorIndex == DamageColorIndex.Item) return "Items/other";
 
             // no damage source, no color: name whatever inflicted it, or guess from the active state
             if (info.inflictor && info.inflictor != owner.gameObject)
-                return prefix + "Untagged " + Clean(info.inflictor.name);
+                return "Untagged " + Clean(info.inflictor.name);
 
-            return prefix + Guess(owner);
+            return Guess(owner);
         }
 
         private static string Clean(string name)
@@ -154,8 +153,8 @@ namespace NarutoSixPathsMod.Modules
                 }
 
             // nothing matched, so fall back to the name of the state the "Body" machine is running
-            var body = EntityStateMachine.FindByCustomName(owner.gameObject, "Body");
-            return "Untagged " + (body && body.state != null ? body.state.GetType().Name : "?");
+            var bodyMachine = EntityStateMachine.FindByCustomName(owner.gameObject, "Body");
+            return "Untagged " + (bodyMachine && bodyMachine.state != null ? bodyMachine.state.GetType().Name : "?");
         }
 
         private static void OnServerDamageDealt(DamageReport report)
