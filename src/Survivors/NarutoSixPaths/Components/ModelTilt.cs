@@ -173,11 +173,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 enabled = false;
                 return;
             }
-            // Despite its name, this is true when the target is upright, meaning no tilt is asked
-            // for.
-            var wasTilted = Quaternion.Angle(target, Quaternion.identity) < 0.1f;
+            var targetUpright = Quaternion.Angle(target, Quaternion.identity) < 0.1f;
             floated = Mathf.MoveTowards(floated, floating ? 1f : 0f, Time.deltaTime / floatEase);
-            if (!tilted && wasTilted && floated <= 0f)
+            if (!tilted && targetUpright && floated <= 0f)
             {
                 // Nothing to turn: leave the animator pose completely untouched until a tilt is at
                 // least asked for, apart from handing back whatever the head-look wrote last frame.
@@ -187,7 +185,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             // Frame-rate independent easing: about 1 - e^(-14/60) ≈ 21% of the way each frame at
             // 60 fps.
             current = Quaternion.Slerp(current, target, 1f - Mathf.Exp(-easeRate * Time.deltaTime));
-            if (wasTilted && floated <= 0f && Quaternion.Angle(current, Quaternion.identity) < 0.5f)
+            if (targetUpright && floated <= 0f && Quaternion.Angle(current, Quaternion.identity) < 0.5f)
             {
                 // Settled: snap back to an exactly untouched model.
                 current = Quaternion.identity;
