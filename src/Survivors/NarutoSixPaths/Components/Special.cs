@@ -638,10 +638,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                     // The hand-back blends from a view facing the starting direction,
                     // then the rig's own state is put back as it was.
                     CameraState state = rig.currentCameraState;
-                    CameraState keep = state;
-                    keep.rotation = Quaternion.LookRotation(forward);
+                    CameraState blendStart = state;
+                    blendStart.rotation = Quaternion.LookRotation(forward);
                     // The temporary state sets where the blend starts, facing forward.
-                    rig.currentCameraState = keep;
+                    rig.currentCameraState = blendStart;
 
                     rig.SetOverrideCam(null, blend);
                     // The saved state is restored into the blend source and the current state, so
@@ -659,18 +659,18 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
         // Where the camera is at this moment, from the shot sampled at the current time.
         private void GetCameraState(ref CameraState cameraState)
         {
-            Shot first = Sample(time);
+            Shot shot = Sample(time);
 
             // The model's scale applies in full to close shots and fades out
             // between scaledUpTo and framedScale.
-            float contribution = Mathf.Lerp(scale, 1f, Mathf.SmoothStep(0f, 1f, (first.distance - scaledUpTo) / (framedScale - scaledUpTo)));
+            float contribution = Mathf.Lerp(scale, 1f, Mathf.SmoothStep(0f, 1f, (shot.distance - scaledUpTo) / (framedScale - scaledUpTo)));
 
-            Vector3 parent = feet + forward * first.ahead * contribution;
-            Vector3 target = parent + Vector3.up * first.look * contribution;
-            Vector3 offset = (Quaternion.AngleAxis(first.yaw, Vector3.up) * forward * first.distance + Vector3.up * first.height) * contribution;
+            Vector3 center = feet + forward * shot.ahead * contribution;
+            Vector3 target = center + Vector3.up * shot.look * contribution;
+            Vector3 offset = (Quaternion.AngleAxis(shot.yaw, Vector3.up) * forward * shot.distance + Vector3.up * shot.height) * contribution;
             // Kept off whatever world geometry stands between the two.
             Vector3 from = target;
-            Vector3 to = parent + offset;
+            Vector3 to = center + offset;
             Vector3 delta = to - from;
             float reach = delta.magnitude;
             if (reach > 0.01f && Physics.SphereCast(from, 0.3f, delta / reach, out RaycastHit hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
@@ -681,7 +681,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 
             cameraState.position = to;
             cameraState.rotation = Quaternion.LookRotation(target - to);
-            cameraState.fov = first.fov;
+            cameraState.fov = shot.fov;
         }
 
         private Shot Sample(float t)
