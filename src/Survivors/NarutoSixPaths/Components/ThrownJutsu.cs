@@ -111,7 +111,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             float force = -2700f / ticks;
 
             // The grind sound plays about six times, whatever the tick count.
-            int barThisTick = Mathf.Max(1, ticks / 6);
+            int ticksPerSound = Mathf.Max(1, ticks / 6);
             // A loop rather than a single check, so a long frame still fires every tick that fell
             // due.
             while (ticksDone < ticks && burstAge >= (ticksDone + 1) * interval)
@@ -119,7 +119,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 ticksDone++;
                 Blast(0.6f, 0.5f, 7f, force);
 
-                if (ticksDone % barThisTick == 0 && NarutoAssets.shurikenGrindSound)
+                if (ticksDone % ticksPerSound == 0 && NarutoAssets.shurikenGrindSound)
                 {
                     EffectManager.SimpleSoundEffect(NarutoAssets.shurikenGrindSound.index, center, true);
                 }
@@ -182,10 +182,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             center = point;
 
             // Attack speed adds ticks, never shortens the burst.
-            CharacterBody body_ = controller.owner ? controller.owner.GetComponent<CharacterBody>() : null;
+            CharacterBody ownerBody = controller.owner ? controller.owner.GetComponent<CharacterBody>() : null;
             // Rounded attack speed times six, floored at 1: attack speed 1.5 gives 9 ticks over
             // the same second and a half.
-            ticks = Mathf.Max(1, Mathf.RoundToInt(6 * (body_ ? body_.attackSpeed : 1f)));
+            ticks = Mathf.Max(1, Mathf.RoundToInt(6 * (ownerBody ? ownerBody.attackSpeed : 1f)));
 
             // Stopping the mover and freezing the body keeps the blasts centred where it burst.
             if (simple)
