@@ -342,7 +342,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 Vector3 outward = side * -arm.side;
                 Vector3 shoulder = top + outward * shoulderOut;
                 Vector3 meetAt = meet + outward * (radius * sideShare);
-                Vector3 held_ = meet + outward * handGap;
+                Vector3 holdAt = meet + outward * handGap;
                 Vector3 wrist; float width; float size;
                 if (age < reach)
                 {
@@ -355,18 +355,18 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 else if (age < join)
                 {
                     float k = (age - reach) / 0.26f;
-                    wrist = Vector3.Lerp(meetAt, held_, k * k);
+                    wrist = Vector3.Lerp(meetAt, holdAt, k * k);
                     width = 1f;
                 }
                 else if (age < held)
                 {
-                    wrist = held_;
+                    wrist = holdAt;
                     width = 1f;
                 }
                 else
                 {
                     float k = Smooth((age - held) / 0.22f);
-                    wrist = Vector3.Lerp(held_, shoulder, k);
+                    wrist = Vector3.Lerp(holdAt, shoulder, k);
                     // The tube thins to a tenth of full width as it returns to the shoulder.
                     width = Mathf.Lerp(1f, rise, k);
                 }
