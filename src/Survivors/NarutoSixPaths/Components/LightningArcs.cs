@@ -87,12 +87,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             age += Time.deltaTime;
 
             // Fade out over the lifetime, if there is one.
-            float ends = 1f;
+            float fade = 1f;
             if (lifetime > 0f)
             {
                 // A linear fade: halfway through the lifetime the arcs show at half alpha.
-                ends = 1f - age / lifetime;
-                if (ends <= 0f)
+                fade = 1f - age / lifetime;
+                if (fade <= 0f)
                 {
                     foreach (LineRenderer line in lines)
                     {
@@ -111,7 +111,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             nextJump = age + interval * Random.Range(0.7f, 1.3f);
 
             // The colour with the fade applied.
-            Color shown = new Color(color.r, color.g, color.b, color.a * ends);
+            Color shown = new Color(color.r, color.g, color.b, color.a * fade);
 
             foreach (LineRenderer line in lines)
             {
