@@ -311,10 +311,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             float uptilt = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(aim.y,
                 -1f, 1f)) * Mathf.Rad2Deg * tiltShare,
                 -tiltMost, tiltMost);
-            float away = Mathf.Clamp01(age / riseTime);
+            float risen = Mathf.Clamp01(age / riseTime);
             // Eases out: the sink is (1 − t)². At scale 1 it starts 4 below, is 1 below halfway
             // through the rise, and 0 at 0.35 s.
-            float rise = riseFrom * scale * (1f - away) * (1f - away);
+            float rise = riseFrom * scale * (1f - risen) * (1f - risen);
             avatar.transform.SetPositionAndRotation(
                 body.footPosition - flat * 4.5f * scale - Vector3.up * rise,
                 Quaternion.LookRotation(flat) * Quaternion.Euler(uptilt, 0f,
