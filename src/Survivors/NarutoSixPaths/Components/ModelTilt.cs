@@ -27,7 +27,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             if (tilt)
             {
                 // The forward lean is capped at 80° and the backward lean at -80°.
-                tilt.target = Quaternion.Euler(Mathf.Clamp(pitch, -80f, maxPitch), 0f, 0f);
+                tilt.target = Quaternion.Euler(Mathf.Clamp(pitch, -maxPitch, maxPitch), 0f, 0f);
             }
         }
 
