@@ -96,7 +96,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 arms.drivenWrist[i] = arms.Shoulder(i) + Vector3.up * 0.5f;
                 arms.drivenFingers[i] = Vector3.up;
                 arms.drivenPalm[i] = arms.model.forward;
-                arms.drivenSize[i] = shoulderOut;
+                arms.drivenSize[i] = 0.3f;
             }
             arms.PlaceDriven();
             return arms;
@@ -333,7 +333,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 
             // Phases: reach out by 0.2 s, close together by 0.46 s, hold until 0.6 s, then return
             // over 0.22 s.
-            const float reach = bow;
+            const float reach = 0.2f;
             const float join = reach + 0.26f;
             const float held = join + 0.14f;
 
@@ -368,7 +368,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                     float k = Smooth((age - held) / 0.22f);
                     wrist = Vector3.Lerp(holdAt, shoulder, k);
                     // The tube thins to a tenth of full width as it returns to the shoulder.
-                    width = Mathf.Lerp(1f, rise, k);
+                    width = Mathf.Lerp(1f, 0.1f, k);
                 }
                 float span = Mathf.Max(0.05f, (wrist - shoulder).magnitude);
                 Vector3 bend = (shoulder + wrist) * 0.5f + (outward * bow + Vector3.up * rise) * span;
@@ -418,7 +418,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 {
                     // Ring 13 sits 0.55 thickness past the wrist at 75% girth; ring 14 sits 0.8
                     // thickness out at 5% girth, nearly a point.
-                    center += tangent * (thick * (offset == 1 ? 0.55f : fingersUp));
+                    center += tangent * (thick * (offset == 1 ? 0.55f : 0.8f));
                     girth *= offset == 1 ? 0.75f : 0.05f;
                 }
                 for (int side = 0; side < sides; side++)
