@@ -156,7 +156,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             GameObject shuriken = Object.Instantiate(prefab);
             shuriken.transform.localScale *= scale;
             // A 1 s charge makes them grow over 0.9 s.
-            GrowIn.AddTo(shuriken, chargeFor * shurikenLift);
+            GrowIn.AddTo(shuriken, chargeFor * 0.9f);
             return shuriken;
         }
 
