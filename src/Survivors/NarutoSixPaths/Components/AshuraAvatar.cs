@@ -66,7 +66,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
         /// </summary>
         public static AshuraAvatar Of(GameObject bodyObject)
         {
-            if (!(bool)bodyObject) return null;
+            if (!bodyObject) return null;
             return bodyObject.GetComponent<AshuraAvatar>();
         }
 
@@ -75,7 +75,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
         {
             AshuraAvatar avatar =
                 bodyObject.GetComponent<AshuraAvatar>();
-            if (!(bool)avatar)
+            if (!avatar)
             {
                 avatar = bodyObject.AddComponent<AshuraAvatar>();
             }
@@ -91,7 +91,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             avatar.scale = Mathf.Max(0.1f, size);
             avatar.shurikenSize = 1f;
             // Without the prefab, only the camera is drawn back.
-            if ((bool)NarutoAssets.ashuraPrefab)
+            if (NarutoAssets.ashuraPrefab)
             {
                 avatar.avatar = Object.Instantiate(
                     NarutoAssets.ashuraPrefab);
@@ -102,7 +102,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                     .GetComponentsInChildren<Renderer>(true);
                 avatar.block = new MaterialPropertyBlock();
                 avatar.FindHands();
-                if ((bool)avatar.animator)
+                if (avatar.animator)
                 {
                     // Fits "Form" to 85% of the charge: a 1 s charge gives speed 1.5 / 0.85 ≈
                     // 1.76. It ends just as LateUpdate switches to "Hold".
@@ -129,7 +129,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
         public static void End(GameObject bodyObject, float seconds)
         {
             AshuraAvatar avatar = Of(bodyObject);
-            if ((bool)avatar) avatar.Clear(seconds);
+            if (avatar) avatar.Clear(seconds);
         }
 
         void FindHands()
@@ -152,7 +152,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 
         GameObject Grow(GameObject prefab)
         {
-            if (!(bool)prefab) return null;
+            if (!prefab) return null;
             GameObject shuriken = Object.Instantiate(prefab);
             shuriken.transform.localScale *= scale;
             // A 1 s charge makes them grow over 0.9 s.
@@ -166,7 +166,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             int count = 0;
             for (int i = 0; i < hands.Length; i++)
             {
-                if (!(bool)hands[i]) continue;
+                if (!hands[i]) continue;
                 sum += hands[i].position;
                 count++;
             }
@@ -178,17 +178,17 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 
         Vector3 Fallback(float side)
         {
-            if (!(bool)body) return transform.position;
+            if (!body) return transform.position;
             return body.corePosition + Vector3.up * 5f +
                 body.transform.right * side;
         }
 
         void Carry()
         {
-            if ((bool)rightShuriken)
+            if (rightShuriken)
                 rightShuriken.transform.position = Between(rightHands,
                     Fallback(3f));
-            if ((bool)leftShuriken)
+            if (leftShuriken)
                 leftShuriken.transform.position = Between(leftHands,
                     Fallback(-3f));
         }
@@ -198,7 +198,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             // Setting thrown first stops LateUpdate from switching to "Hold" later. Speed returns
             // to 1 because "Form" ran at the fitted speed.
             thrown = true;
-            if ((bool)animator)
+            if (animator)
             {
                 animator.speed = 1f;
                 animator.CrossFadeInFixedTime("Throw", 0.03f);
@@ -213,9 +213,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             GameObject shuriken = left ? leftShuriken : rightShuriken;
             if (left) leftShuriken = null;
             else rightShuriken = null;
-            if (!(bool)shuriken) return null;
+            if (!shuriken) return null;
             GrowIn growing = shuriken.GetComponent<GrowIn>();
-            if ((bool)growing)
+            if (growing)
             {
                 // Brought to its end state and stripped, so LateUpdate's size scaling no longer
                 // touches it.
@@ -230,7 +230,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             cameraParams = bodyObject.GetComponent<CameraTargetParams>();
             // One override at a time: a second call leaves the first in place until Clear removes
             // it.
-            if (!(bool)cameraParams || !(bool)cameraParams.cameraParams ||
+            if (!cameraParams || !cameraParams.cameraParams ||
                 cameraDrawn) return;
             CharacterCameraParamsData data = cameraParams.cameraParams.data;
             data.idealLocalCameraPos =
@@ -249,27 +249,27 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
         {
             // The giant is handed to SceneryFade and forgotten, so it fades where it stands. The
             // shurikens vanish at once. Calling Clear again is harmless.
-            if ((bool)avatar) SceneryFade.Begin(avatar, seconds);
+            if (avatar) SceneryFade.Begin(avatar, seconds);
             avatar = null;
             animator = null;
-            if ((bool)rightShuriken) Object.Destroy(rightShuriken);
-            if ((bool)leftShuriken) Object.Destroy(leftShuriken);
+            if (rightShuriken) Object.Destroy(rightShuriken);
+            if (leftShuriken) Object.Destroy(leftShuriken);
             rightShuriken = leftShuriken = null;
             for (int i = 0; i < 3; i++)
             {
                 rightHands[i] = leftHands[i] = null;
             }
-            if (cameraDrawn && (bool)cameraParams)
+            if (cameraDrawn && cameraParams)
                 cameraParams.RemoveParamsOverride(cameraHandle, 0.6f);
             cameraDrawn = false;
         }
 
         void LateUpdate()
         {
-            if (!(bool)avatar) return;
+            if (!avatar) return;
             age += Time.deltaTime;
             // Switches to "Hold" once, at 85% of the charge, unless already thrown.
-            if (!held && !thrown && (bool)animator &&
+            if (!held && !thrown && animator &&
                 age >= chargeFor * 0.85f)
             {
                 held = true;
@@ -286,8 +286,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 };
                 for (int i = 0; i < grown.Length; i++)
                 {
-                    if (!(bool)grown[i] ||
-                        !(bool)grown[i].GetComponent<GrowIn>()) continue;
+                    if (!grown[i] ||
+                        !grown[i].GetComponent<GrowIn>()) continue;
                     grown[i].transform.localScale *=
                         Mathf.Max(0.05f, shurikenSize);
                 }
@@ -300,8 +300,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
 
         void Place()
         {
-            if (!(bool)body) return;
-            Vector3 aim = (bool)body.inputBank ? body.inputBank.aimDirection
+            if (!body) return;
+            Vector3 aim = body.inputBank ? body.inputBank.aimDirection
                 : body.transform.forward;
             Vector3 flat = new Vector3(aim.x, 0f, aim.z);
             // Aiming straight up or down leaves no horizontal direction; LookRotation needs a
@@ -330,7 +330,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 Renderer one = renderers[i];
                 // Particle and line renderers are left out, so only the giant's meshes take the
                 // intensity.
-                if ((bool)one && !(one is ParticleSystemRenderer) &&
+                if (one && !(one is ParticleSystemRenderer) &&
                     !(one is LineRenderer)) one.SetPropertyBlock(block);
             }
         }
