@@ -33,7 +33,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
             public Transform knot;
             public Transform hand;
             public Quaternion handTurn;
-            public float wrist;
+            public float wristRadius;
             public Mesh tube;
             public Vector3[] points;
             public Vector3[] normals;
@@ -148,7 +148,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 float size = Mathf.Max(0.05f, drivenSize[i]);
                 // The half-span of the fingers, times size, sets the wrist thickness; size 0.3
                 // with a half-span of 0.1 gives 0.03.
-                Tube(arm, top, bend, wrist, arm.wrist * 0.5f * 2f * size);
+                Tube(arm, top, bend, wrist, arm.wristRadius * 0.5f * 2f * size);
 
                 Vector3 fingers = drivenFingers[i].sqrMagnitude > 0.0001f ? drivenFingers[i].normalized : Vector3.forward;
                 // The palm is made square to the fingers, and a palm parallel to them is replaced
@@ -198,7 +198,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 // out along the negative side axis.
                 arm.side = sideName == "l" ? 1f : -1f;
                 arm.hand = hand;
-                arm.wrist = Mathf.Max(0.02f, (fingerB.position - fingerC.position).magnitude * 0.5f);
+                arm.wristRadius = Mathf.Max(0.02f, (fingerB.position - fingerC.position).magnitude * 0.5f);
                 Vector3 palm = (fingerA.position - hand.position).normalized;
                 Vector3 across = (fingerB.position - fingerC.position).normalized;
                 // The cross order flips with the side so the back of each hand faces away from the
@@ -374,7 +374,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Components
                 Vector3 bend = (shoulder + wrist) * 0.5f + (outward * bow + Vector3.up * rise) * span;
                 // Full width gives hands 4.5 times their rest size.
                 size = 4.5f * width;
-                Tube(arm, shoulder, bend, wrist, arm.wrist * 0.5f * 2f * size);
+                Tube(arm, shoulder, bend, wrist, arm.wristRadius * 0.5f * 2f * size);
                 Vector3 fingers = (up * fingersUp + outward * fingersOut).normalized;
                 Vector3 palm = (meet - wrist).normalized + sky * palmAhead;
                 palm -= fingers * Vector3.Dot(palm, fingers);
