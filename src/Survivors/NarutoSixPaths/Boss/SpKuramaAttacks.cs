@@ -84,20 +84,19 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             leapAt = fixedAge;
             // 瞄的是玩家的脚, 不是玩家
             paws = SpStrike.Ground(aim ? aim.footPosition : characterBody.footPosition + Forward * 20f, 6f, 40f);
-            // This local offset shadows the KizunaLeap field that is assigned below.
-            var way = SpStrike.Flat(paws - characterBody.footPosition);
+            var offset = SpStrike.Flat(paws - characterBody.footPosition);
             // Under one unit of offset the direction falls back to facing, which avoids a
             // near-zero normalize.
-            var fwd = way.sqrMagnitude > 1f ? way.normalized : Forward;
+            var fwd = offset.sqrMagnitude > 1f ? offset.normalized : Forward;
             // 离得够远就落在爪子落点后面, 太近就原地起跳
-            to = InPool(way.magnitude > 12f ? SpStrike.Ground(paws - fwd * 12f, 6f, 20f) : characterBody.footPosition);
+            to = InPool(offset.magnitude > 12f ? SpStrike.Ground(paws - fwd * 12f, 6f, 20f) : characterBody.footPosition);
             // This is recomputed from the final landing spot, so the slam center is always 12
             // ahead along the leap line, even after grounding moves it.
             paws = to + fwd * 12f;
             var flight = 1.2f - 0.4f;
-            this.way = KizunaLeap.Plan(characterBody.footPosition, to, 60f, flight, flight + 0.3f, 12f);
+            way = KizunaLeap.Plan(characterBody.footPosition, to, 60f, flight, flight + 0.3f, 12f);
             Face(to);
-            Play("KurPounce", this.way.Duration + 0.3f, 0.05f, "BufferEmpty");
+            Play("KurPounce", way.Duration + 0.3f, 0.05f, "BufferEmpty");
             RoR2.Util.PlaySound(KuramaSounds.swing, gameObject);
             // 脚要离地, 否则 Move 往下走的部分会把它压回去
             if (isAuthority && characterMotor)
@@ -123,10 +122,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             var landAt = SpStrike.Ground(paws, 6f, 20f);
             // The slam fills this set, then it is handed to the follow-up wave.
             var hit = new HashSet<HealthComponent>();
-            var wave = SpStrike.Hit(characterBody,
+            var hits = SpStrike.Hit(characterBody,
                 body => SpStrike.InCircle(landAt, 12f, body, 10f, 4f),
                 6f, SpStrike.Away(landAt, 3200f, 900f), DamageTypeCombo.GenericUtility, 1f, hit, null);
-            Landed(wave);
+            Landed(hits);
             if (NarutoAssets.hammerBurstEffect)
             {
                 EffectManager.SpawnEffect(NarutoAssets.hammerBurstEffect, new EffectData { origin = landAt, scale = 12 }, true);
@@ -181,7 +180,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 {
                     var at = characterBody.footPosition;
                     var hit = new HashSet<HealthComponent>();
-                    var wave = SpStrike.Hit(characterBody,
+                    var hits = SpStrike.Hit(characterBody,
                         body => SpStrike.InCircle(at, 18f, body, 20f, 6f),
                         4f, SpStrike.Away(at, 2500f, 900f), DamageTypeCombo.GenericSpecial, 1f, hit, null);
                     // Only bodies the roar collected in hit get stunned.
@@ -192,7 +191,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                             SpStrike.Stun(h.body, 1.5f);
                         }
                     }
-                    Landed(wave);
+                    Landed(hits);
                     SpStrike.Shake(at, 3f, 0.6f, 100f);
                 }
             }
