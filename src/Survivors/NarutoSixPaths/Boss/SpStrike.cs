@@ -144,7 +144,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (!NetworkServer.active || !attacker) return 0;
 
             // An attacker with no team component is treated as Monster.
-            TeamIndex foe = attacker.teamComponent ? attacker.teamComponent.teamIndex : TeamIndex.Monster;
+            TeamIndex team = attacker.teamComponent ? attacker.teamComponent.teamIndex : TeamIndex.Monster;
             int hit = 0;
 
             // Read once for the whole sweep, so a swing either lands a crit on everything it touches or on nothing — re-rolling per
@@ -155,7 +155,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // mid-loop.
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToArray())
             {
-                if (!Foe(body, foe) || !inside(body)) continue;
+                if (!Foe(body, team) || !inside(body)) continue;
                 HealthComponent health = body.healthComponent;
                 // A set shared across calls lets each HealthComponent be struck only once over
                 // several sweeps. It is filled only with bodies that passed the foe and zone
@@ -253,17 +253,17 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         internal static List<CharacterBody> Foes(TeamIndex team)
         {
             List<CharacterBody> survivors = new List<CharacterBody>();
-            List<CharacterBody> all = new List<CharacterBody>();
+            List<CharacterBody> others = new List<CharacterBody>();
 
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
                 if (!Foe(body, team)) continue;
-                (body.isPlayerControlled ? survivors : all).Add(body);
+                (body.isPlayerControlled ? survivors : others).Add(body);
             }
 
             // Player-controlled foes are preferred. Other foes are returned only when no
             // player-controlled one is alive, and the list is empty if there are none.
-            return survivors.Count > 0 ? survivors : all;
+            return survivors.Count > 0 ? survivors : others;
         }
 
         private struct Later
