@@ -137,10 +137,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (!homeSet && SixPathsBoss.IsKurama(body))
             {
                 homeSet = true;
-                KizunaArena cycle = KizunaArena.current;
+                KizunaArena arena = KizunaArena.current;
                 // Home is set only once. If the arena is unknown at that moment, it stays at these
                 // feet.
-                Home = cycle != null && cycle.poolRadius > 0f ? cycle.poolGiant + cycle.poolFacing * 20f : body.footPosition;
+                Home = arena != null && arena.poolRadius > 0f ? arena.poolGiant + arena.poolFacing * 20f : body.footPosition;
             }
             if (phase >= 2)
             {
@@ -328,12 +328,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         /// once every 6 s each.</summary>
         void PullDown(float now)
         {
-            KizunaArena cycle = KizunaArena.current;
-            if (cycle == null || cycle.poolRadius <= 0f) { return; }
+            KizunaArena arena = KizunaArena.current;
+            if (arena == null || arena.poolRadius <= 0f) { return; }
             foreach (CharacterBody player in SpStrike.Foes(Team))
             {
                 if (!player.isPlayerControlled || !player.characterMotor) { continue; }
-                if (cycle.InPool(player.footPosition, 6f))
+                if (arena.InPool(player.footPosition, 6f))
                 {
                     // Leaving the pool resets the 3 s, so it must be spent out of the pool without
                     // a break.
@@ -348,17 +348,17 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 if (pulledAt.TryGetValue(player, out cast) && now - cast < 6f) { continue; }
                 pulledAt[player] = now;
                 upSince.Remove(player);
-                Vector3 off = Vector3.Cross(Vector3.up, cycle.poolFacing) * Random.Range(-15f, 15f);
+                Vector3 off = Vector3.Cross(Vector3.up, arena.poolFacing) * Random.Range(-15f, 15f);
                 // Once Home is set, the drop is centred 50 m out along the pool's facing (20 m to
                 // Home plus 30 m). It is then spread up to 15 m either side.
-                Vector3 drop = SpStrike.Ground((homeSet ? Home : cycle.poolGiant) + cycle.poolFacing * 30f + off, 15f, 30f);
+                Vector3 drop = SpStrike.Ground((homeSet ? Home : arena.poolGiant) + arena.poolFacing * 30f + off, 15f, 30f);
                 if (NarutoAssets.giantBurstGoldEffect)
                 {
                     EffectManager.SpawnEffect(NarutoAssets.giantBurstGoldEffect,
                         new EffectData { origin = player.corePosition, scale = 5f }, transmit: true);
                 }
                 Util.PlaySound(KuramaSounds.swing, player.gameObject);
-                cycle.Throw(player, drop);
+                arena.Throw(player, drop);
                 Log.Info("the Six Paths rival's Kurama pulls " + player.GetDisplayName() + " back down to the pool");
             }
         }
