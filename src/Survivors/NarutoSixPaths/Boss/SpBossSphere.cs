@@ -257,8 +257,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 }
 
                 // A shuriken lands 0.7 s after release, the same duration passed to Fly.
-                float at = delay + 0.7f;
-                if (NetworkServer.active && flown[i] && !burst[i] && since >= at)
+                float landsAt = delay + 0.7f;
+                if (NetworkServer.active && flown[i] && !burst[i] && since >= landsAt)
                 {
                     // Until it bursts, the landed shuriken pulls nearby foes in.
                     foreach (var body in SpStrike.Foes(Team))
@@ -277,7 +277,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
                 // It bursts 1.5 s after landing. The flag is also set on clients so they reach
                 // Descend too.
-                if (flown[i] && !burst[i] && since >= at + 1.5f)
+                if (flown[i] && !burst[i] && since >= landsAt + 1.5f)
                 {
                     burst[i] = true;
                     Util.PlaySound(NarutoSounds.shurikenBlast, gameObject);
