@@ -86,17 +86,17 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 look.enabled = false;
             }
-            var steering = prefab.GetComponent<ProjectileController>();
-            if (steering)
+            var controller = prefab.GetComponent<ProjectileController>();
+            if (controller)
             {
                 // no ghost, by prefab or by address
-                steering.ghostPrefab = null;
+                controller.ghostPrefab = null;
                 // The ghost field is looked up by either name. If neither exists, only ghostPrefab
                 // is cleared.
                 var ghost = typeof(ProjectileController).GetField("ghostPrefabAddress")
                     ?? typeof(ProjectileController).GetField("ghostPrefabReference");
-                ghost?.SetValue(steering, new AssetReferenceT<GameObject>(string.Empty));
-                steering.procCoefficient = 0f;
+                ghost?.SetValue(controller, new AssetReferenceT<GameObject>(string.Empty));
+                controller.procCoefficient = 0f;
             }
             var body = prefab.GetComponent<Rigidbody>();
             if (body)
@@ -122,16 +122,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     sphere.radius = hurtRadius / Mathf.Max(0.01f, collider.transform.lossyScale.x);
                 }
             }
-            var stone = prefab.GetComponent<CharacterBody>();
-            if (stone)
+            var characterBody = prefab.GetComponent<CharacterBody>();
+            if (characterBody)
             {
-                stone.baseMaxHealth = 100f;
+                characterBody.baseMaxHealth = 100f;
                 // Health does not grow with level. The base value is replaced by the spawn's life
                 // anyway.
-                stone.levelMaxHealth = 0f;
-                stone.baseArmor = 0f;
-                stone.baseNameToken = nameToken;
-                stone.bodyFlags |= CharacterBody.BodyFlags.ImmuneToExecutes;
+                characterBody.levelMaxHealth = 0f;
+                characterBody.baseArmor = 0f;
+                characterBody.baseNameToken = nameToken;
+                characterBody.bodyFlags |= CharacterBody.BodyFlags.ImmuneToExecutes;
             }
             prefab.AddComponent<SpSphereOrb>();
             if (looks)
@@ -139,7 +139,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 prefab.AddComponent<OrbLook>();
             }
             Content.AddProjectilePrefab(prefab);
-            if (stone)
+            if (characterBody)
             {
                 Content.AddCharacterBodyPrefab(prefab);
             }
