@@ -190,9 +190,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 // Progress runs from the moment of the dash, not state entry, clamped so landing
                 // fires on the first frame it reaches 1.
-                float which = Mathf.Clamp01((fixedAge - dashAt) / way.Duration);
-                PlaceFeet(way.At(which));
-                if (which >= 1f) Land();
+                float progress = Mathf.Clamp01((fixedAge - dashAt) / way.Duration);
+                PlaceFeet(way.At(progress));
+                if (progress >= 1f) Land();
                 return;
             }
 
@@ -416,9 +416,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
             // Progress runs from state entry over the planned leap duration; landing fires once it
             // reaches 1.
-            float which = Mathf.Clamp01(fixedAge / duration);
-            PlaceFeet(leap.At(which));
-            if (which >= 1f) Land();
+            float progress = Mathf.Clamp01(fixedAge / duration);
+            PlaceFeet(leap.At(progress));
+            if (progress >= 1f) Land();
         }
 
         private void Land()
