@@ -572,13 +572,13 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         {
             if (!body || !model) return;
             // the buff, or a ShowNow beat still running
-            bool moment = SixPathsBoss.IsKurama(body);
+            bool buffOn = SixPathsBoss.IsKurama(body);
             // Once the buff itself says Kurama, the show timer is dropped. Once it says not, the
             // hide timer is dropped, so a hide beat only overrides a buff that is still on.
-            if (moment) showUntil = -1f; else hideUntil = -1f;
+            if (buffOn) showUntil = -1f; else hideUntil = -1f;
             // Example: after ShowNow(false) at time t with the buff still on, he stays hidden
             // until t + 1.5. If the buff is still on then, Kurama comes back.
-            bool on = (moment || Time.time < showUntil) && !(Time.time < hideUntil);
+            bool on = (buffOn || Time.time < showUntil) && !(Time.time < hideUntil);
             // Show runs only on a change. A second "on" would find the worn parts already hidden,
             // record none, and lose the list needed to bring them back.
             if (on != shown) Show(on);
