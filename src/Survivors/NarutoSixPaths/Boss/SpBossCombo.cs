@@ -37,11 +37,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             blowStart = fixedAge;
             struck = false;
             lunged = 0f;
-            CharacterBody cast = TargetBody;
-            if (cast)
+            CharacterBody targetBody = TargetBody;
+            if (targetBody)
             {
                 // The first blow may turn fully toward the target; later blows turn at most 30°.
-                Turn(cast.footPosition, blow == 0 ? 180f : 30f);
+                Turn(targetBody.footPosition, blow == 0 ? 180f : 30f);
             }
 
             string state = SixPathsBossValues.comboStates[blow];

@@ -174,12 +174,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         void Move()
         {
             var arena = KizunaArena.current;
-            var dark = Team;
+            var team = Team;
             var players = new List<CharacterBody>();
             // Players are foes that are player controlled or minions whose owner is a player.
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
-                if (!SpStrike.Foe(body, dark)) continue;
+                if (!SpStrike.Foe(body, team)) continue;
                 var master = body.master;
                 var owner = master && master.minionOwnership ? master.minionOwnership.ownerMaster : null;
                 if (body.isPlayerControlled || (owner && owner.playerCharacterMasterController))

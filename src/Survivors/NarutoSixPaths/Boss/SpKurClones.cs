@@ -88,12 +88,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             HealthComponent health = characterBody.healthComponent;
             // Example: 60000 full health gives 1200. With no health component, 1000 gives 20,
             // which is raised to the 100 floor.
-            float quarter = Mathf.Max(100f, (health ? health.fullHealth : 1000f) * 0.02f);
+            float coreHealth = Mathf.Max(100f, (health ? health.fullHealth : 1000f) * 0.02f);
             Vector3 chest = ChildAt("KuramaChest", characterBody.corePosition + Vector3.up * 8f);
             // Beam 0 has no core, so cores[0] stays null and Standing(0) is always true.
             for (int c = 1; c < beams; c++)
             {
-                cores[c] = SpSphereOrb.Spawn(characterBody, chest + offsets[c], 0f, c, quarter, OnCoreBroken, true);
+                cores[c] = SpSphereOrb.Spawn(characterBody, chest + offsets[c], 0f, c, coreHealth, OnCoreBroken, true);
             }
             // Bit mask of standing clones: bit 0 is beam 1 and bit 1 is beam 2, so 3 means both
             // stand. Standing reads the mask back from the clonesBuff count, and that is how
