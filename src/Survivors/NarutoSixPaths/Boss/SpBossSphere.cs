@@ -284,16 +284,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     if (NetworkServer.active)
                     {
                         // Copy the aim to a local so the lambda does not capture the array slot.
-                        var at2 = aims[i];
+                        var spot = aims[i];
                         // The radius shrinks toward half as orbs break: Power 0.56 gives 15 × 0.78
                         // ≈ 11.7. Damage scales with 8 × Power.
                         float radius = 15f * Mathf.Lerp(0.5f, 1f, Power);
                         SpStrike.Hit(characterBody,
-                            body => SpStrike.InCircle(at2, radius, body, radius, 6f),
-                            8f * Power, SpStrike.Away(at2, 2500f, 900f),
+                            body => SpStrike.InCircle(spot, radius, body, radius, 6f),
+                            8f * Power, SpStrike.Away(spot, 2500f, 900f),
                             DamageTypeCombo.GenericSpecial, 1f, null);
-                        Fx(i == 0 ? NarutoAssets.giantBurstGoldEffect : NarutoAssets.giantBurstDarkEffect, at2 + Vector3.up, radius, true);
-                        SpStrike.Shake(at2, 4f, 0.6f, radius * 4f);
+                        Fx(i == 0 ? NarutoAssets.giantBurstGoldEffect : NarutoAssets.giantBurstDarkEffect, spot + Vector3.up, radius, true);
+                        SpStrike.Shake(spot, 4f, 0.6f, radius * 4f);
                     }
                 }
             }
