@@ -612,7 +612,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     caught++;
                     // The 2.4s stun from the grab at 1.0s outlasts the stab at 2.2s.
                     SpStrike.Stun(foe, 2.4f);
-                    if ((object)arena != null && foe.characterMotor) arena.Throw(foe, drop);
+                    if (arena != null && foe.characterMotor) arena.Throw(foe, drop);
                     else TeleportHelper.TeleportBody(foe, drop);
                 }
             }
