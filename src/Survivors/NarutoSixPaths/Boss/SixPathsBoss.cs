@@ -185,15 +185,15 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             body.subtitleNameToken = TOKEN + "SUBTITLE";
             // Health at level L is 3800 + 1140 x (L - 1), so level 10 gives 14060. Damage follows
             // 20 + 4 x (L - 1), which is 56 at level 10.
-            body.baseMaxHealth = 3800f;
-            body.levelMaxHealth = 1140f;
+            body.baseMaxHealth = SixPathsBossValues.maxHealth;
+            body.levelMaxHealth = SixPathsBossValues.levelHealth;
             body.baseRegen = 0f;
             body.levelRegen = 0f;
-            body.baseArmor = 25f;
+            body.baseArmor = SixPathsBossValues.armor;
             body.levelArmor = 0f;
-            body.baseDamage = 20f;
-            body.levelDamage = 4f;
-            body.baseMoveSpeed = 13f;
+            body.baseDamage = SixPathsBossValues.damage;
+            body.levelDamage = SixPathsBossValues.levelDamage;
+            body.baseMoveSpeed = SixPathsBossValues.moveSpeed;
             body.levelMoveSpeed = 0f;
             body.baseJumpCount = 1;
             body.isChampion = true;
@@ -206,16 +206,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
             // the model up, the body's children and the character controller's capsule with it
             ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-            if (modelLocator && modelLocator.modelTransform) modelLocator.modelTransform.localScale *= 2.5f;
+            if (modelLocator && modelLocator.modelTransform) modelLocator.modelTransform.localScale *= SixPathsBossValues.scale;
             // Only direct children move. Their offsets grow by the same 2.5 as the model, so
             // attach points keep their place on the larger body.
-            foreach (Transform child in bodyPrefab.transform) child.localPosition *= 2.5f;
+            foreach (Transform child in bodyPrefab.transform) child.localPosition *= SixPathsBossValues.scale;
             KinematicCharacterController.KinematicCharacterMotor motor = bodyPrefab.GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
             // The capsule grows with the model so collision and hull match the visible size.
-            if (motor && motor.Capsule) motor.SetCapsuleDimensions(motor.CurrentCapsuleRadius * 2.5f, motor.CurrentCapsuleHeight * 2.5f, motor.CurrentCapsuleYOffset * 2.5f);
+            if (motor && motor.Capsule) motor.SetCapsuleDimensions(motor.CurrentCapsuleRadius * SixPathsBossValues.scale, motor.CurrentCapsuleHeight * SixPathsBossValues.scale, motor.CurrentCapsuleYOffset * SixPathsBossValues.scale);
             // and a heavy mass: knockback barely moves him
             CharacterMotor charMotor = bodyPrefab.GetComponent<CharacterMotor>();
-            if (charMotor) charMotor.mass = 3200f;
+            if (charMotor) charMotor.mass = SixPathsBossValues.mass;
 
             // no hit stun, stun or freeze
             SetStateOnHurt hurt = bodyPrefab.GetComponent<SetStateOnHurt>();
@@ -238,7 +238,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             rivalFaces.transitionState = new EntityStates.SerializableEntityStateType(typeof(SpBossWake));
             rivalFaces.phaseTwoNameToken = TOKEN + "KURAMA_NAME";
             rivalFaces.phaseTwoSubtitleToken = TOKEN + "KURAMA_SUBTITLE";
-            rivalFaces.phaseTwoHealth = 1.3f;
+            rivalFaces.phaseTwoHealth = SixPathsBossValues.kuramaHealth;
             rivalFaces.longestChange = 16f;
 
             bodyPrefab.AddComponent<SpBossGuard>();
@@ -309,8 +309,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (!IsBoss(sender) || !IsKurama(sender)) return;
             // On the base armor of 25 this gives 40 as Kurama. The 0.3 damage multiplier adds 30%
             // on top of his level damage.
-            args.armorAdd += 15f;
-            args.damageMultAdd += 0.3f;
+            args.armorAdd += SixPathsBossValues.kuramaArmor;
+            args.damageMultAdd += SixPathsBossValues.kuramaDamage;
         }
 
         private static void OnServerDamageDealt(DamageReport report)
@@ -620,7 +620,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // The scale is always taken from the size cached at Start, which already includes the
             // prefab's 2.5x, so toggling never compounds: shown, he is 2.5 x 1.6 = 4 times the
             // hero's model size.
-            model.localScale = on ? modelScale * 1.6f : modelScale;
+            model.localScale = on ? modelScale * SixPathsBossValues.kuramaScale : modelScale;
             // his tails' hurtboxes with him (SpKuramaTails)
             SpKuramaTails.EnableHurtBoxes(model, on);
             KuramaLook.Show(body, model, on);
