@@ -94,7 +94,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         {
             machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
             // The first pattern waits out the start-up delays plus 8-11 s.
-            nextPattern = Time.fixedTime + 1.2f + 1.4f + 1.6f + Random.Range(8f, 11f);
+            nextPattern = Time.fixedTime + SixPathsBossValues.entranceColumnAt + SixPathsBossValues.entranceFall + SixPathsBossValues.entranceAfter + Random.Range(SixPathsBossValues.gapMin1, SixPathsBossValues.gapMax1);
         }
 
         /// <summary>A hit the rival took, in damage. A minion's hit is credited to its
@@ -132,7 +132,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
             // Only the last 10 s of hits count toward the pick, and a hit whose credited body is
             // gone is dropped.
-            hurts.RemoveAll(delegate (Hurt hurt) { return now - hurt.at > 10f || !hurt.who; });
+            hurts.RemoveAll(delegate (Hurt hurt) { return now - hurt.at > SixPathsBossValues.damageMemory || !hurt.who; });
             int phase = rival ? rival.phase : 1;
             if (!homeSet && SixPathsBoss.IsKurama(body))
             {
@@ -140,7 +140,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 KizunaArena arena = KizunaArena.current;
                 // Home is set only once. If the arena is unknown at that moment, it stays at these
                 // feet.
-                Home = arena != null && arena.poolRadius > 0f ? arena.poolGiant + arena.poolFacing * 20f : body.footPosition;
+                Home = arena != null && arena.poolRadius > 0f ? arena.poolGiant + arena.poolFacing * SixPathsBossValues.homeAhead : body.footPosition;
             }
             if (phase >= 2)
             {
@@ -158,15 +158,15 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 lastPhase = phase;
                 patternRunning = basicRunning = false;
                 apartSince = -1f;
-                nextPattern = now + 3f;
-                nextBasic = now + 1.5f;
+                nextPattern = now + SixPathsBossValues.phaseTwoBreath;
+                nextBasic = now + SixPathsBossValues.basicRest;
                 nextLeap = now + 3f;
             }
             // These flags clear on the first idle tick after a move ends, so the next pattern's
             // 7-10 s (Kurama) or 8-11 s (Sage) wait counts from the move's end, not its start. A
             // basic attack is also held at least 1.5 s past that end.
-            if (patternRunning) { patternRunning = false; nextPattern = now + (phase >= 2 ? Random.Range(7f, 10f) : Random.Range(8f, 11f)); nextBasic = Mathf.Max(nextBasic, now + 1.5f); }
-            if (basicRunning) { basicRunning = false; nextBasic = Mathf.Max(nextBasic, now + 1.5f); }
+            if (patternRunning) { patternRunning = false; nextPattern = now + (phase >= 2 ? Random.Range(SixPathsBossValues.gapMin2, SixPathsBossValues.gapMax2) : Random.Range(SixPathsBossValues.gapMin1, SixPathsBossValues.gapMax1)); nextBasic = Mathf.Max(nextBasic, now + SixPathsBossValues.patternRest); }
+            if (basicRunning) { basicRunning = false; nextBasic = Mathf.Max(nextBasic, now + SixPathsBossValues.basicRest); }
 
             target = Pick(now);
             Aim(target);
@@ -193,18 +193,18 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             bool footed = Footing(of, now, out Vector3 under);
             float distance = SpStrike.Flat(under - body.footPosition).magnitude;
             // Level means within 6 m vertically.
-            bool level = Mathf.Abs(under.y - body.footPosition.y) <= 6f;
+            bool level = Mathf.Abs(under.y - body.footPosition.y) <= SixPathsBossValues.levelHeight;
             // The apart clock: away from the target for 1.2 s, then a flash or a leap,
             // with 4 s between leaps.
-            if (!footed || (level && distance <= 30f && !Stuck(now, distance))) { apartSince = -1f; }
+            if (!footed || (level && distance <= SixPathsBossValues.chaseDistance && !Stuck(now, distance))) { apartSince = -1f; }
             else if (apartSince < 0f) { apartSince = now; }
-            else if (now - apartSince >= 1.2f && now >= nextLeap)
+            else if (now - apartSince >= SixPathsBossValues.chaseDelay && now >= nextLeap)
             {
                 apartSince = -1f;
                 // Flash needs the target level, at least 20 m away and Flash off cooldown.
                 // Otherwise the boss leaps onto the ground under the target.
-                if (level && distance >= 20f && Ready(Pattern.Flash, now)) { Begin(Pattern.Flash, now); return; }
-                nextLeap = now + 4f;
+                if (level && distance >= SixPathsBossValues.flashMinDistance && Ready(Pattern.Flash, now)) { Begin(Pattern.Flash, now); return; }
+                nextLeap = now + SixPathsBossValues.chaseCooldown;
                 Log.Info("the Six Paths rival flies after " + of.GetDisplayName() + " (" + (level ? "far" : "another level") + ", " + distance.ToString("0") + " m)");
                 Do(new SpBossLeap { destination = under, target = of.gameObject });
                 return;
@@ -218,7 +218,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 if (pick != Pattern.None) { Begin(pick, now); return; }
             }
             // The combo needs the target level and within 10 m plus its radius.
-            if (level && distance < 10f + of.radius && now >= nextBasic)
+            if (level && distance < SixPathsBossValues.basicReach + of.radius && now >= nextBasic)
             {
                 basicRunning = true;
                 Do(new SpBossCombo { target = of.gameObject });
@@ -263,7 +263,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             Vector3 facing = body.characterDirection ? SpStrike.Flat(body.characterDirection.forward) : body.transform.forward;
             // Claws only reach a target in the front half-plane, within 22 m plus its radius.
             if (Vector3.Dot(SpStrike.Flat(target.footPosition - body.footPosition), facing) > 0f
-                && distance < 22f + target.radius && now >= nextBasic)
+                && distance < SixPathsBossValues.clawRadius + target.radius && now >= nextBasic)
             {
                 basicRunning = true;
                 Do(new SpKurClaws { step = basicStep++, target = target.gameObject });
@@ -277,7 +277,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (Ready(Pattern.Lava, now)) { pool.Add(Pattern.Lava); }
             // Arms need the target within 40 m. Flash needs it level and at least 20 m away.
             if (Ready(Pattern.Arms, now) && distance <= 40f) { pool.Add(Pattern.Arms); }
-            if (level && Ready(Pattern.Flash, now) && distance >= 20f) { pool.Add(Pattern.Flash); }
+            if (level && Ready(Pattern.Flash, now) && distance >= SixPathsBossValues.flashMinDistance) { pool.Add(Pattern.Flash); }
             // Dropping the last pattern only when another is ready lets a lone ready pattern
             // repeat.
             if (pool.Count > 1) { pool.Remove(last); }
@@ -288,7 +288,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         {
             List<Pattern> pool = new List<Pattern>();
             // Clones join only at or under 0.6 of the bar. Roar needs the target within 24 m.
-            if (life <= 0.6f && Ready(Pattern.Clones, now)) { pool.Add(Pattern.Clones); }
+            if (life <= SixPathsBossValues.clonesBelow && Ready(Pattern.Clones, now)) { pool.Add(Pattern.Clones); }
             if (Ready(Pattern.Leap, now)) { pool.Add(Pattern.Leap); }
             if (Ready(Pattern.Roar, now) && distance <= 24f) { pool.Add(Pattern.Roar); }
             if (Ready(Pattern.Barrage, now)) { pool.Add(Pattern.Barrage); }
@@ -312,11 +312,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 // Behind means more than about 101.5° off the boss's flat facing, since the cosine
                 // is under -0.2, and within 26 m. A player standing exactly on the boss's feet has
                 // a dot of 0 and never counts.
-                if (toward.magnitude > 26f || Vector3.Dot(toward, aim) >= -0.2f * toward.magnitude) { continue; }
+                if (toward.magnitude > SixPathsBossValues.sweepRadius || Vector3.Dot(toward, aim) >= -0.2f * toward.magnitude) { continue; }
                 touched.Remove(player);
                 float since;
                 if (!behindSince.TryGetValue(player, out since)) { behindSince[player] = now; continue; }
-                if (now - since >= 4f) { hit = player; }
+                if (now - since >= SixPathsBossValues.sweepBehindTime) { hit = player; }
             }
             // Players who were not behind this tick lose their clock, so the 4 s must be
             // continuous.
@@ -342,16 +342,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 }
                 float since;
                 if (!upSince.TryGetValue(player, out since)) { upSince[player] = now; continue; }
-                if (now - since < 3f) { continue; }
+                if (now - since < SixPathsBossValues.upTime) { continue; }
                 float cast;
                 // Entries in pulledAt are kept, so each player waits at least 6 s between throws.
-                if (pulledAt.TryGetValue(player, out cast) && now - cast < 6f) { continue; }
+                if (pulledAt.TryGetValue(player, out cast) && now - cast < SixPathsBossValues.upCooldown) { continue; }
                 pulledAt[player] = now;
                 upSince.Remove(player);
                 Vector3 off = Vector3.Cross(Vector3.up, arena.poolFacing) * Random.Range(-15f, 15f);
                 // Once Home is set, the drop is centred 50 m out along the pool's facing (20 m to
                 // Home plus 30 m). It is then spread up to 15 m either side.
-                Vector3 drop = SpStrike.Ground((homeSet ? Home : arena.poolGiant) + arena.poolFacing * 30f + off, 15f, 30f);
+                Vector3 drop = SpStrike.Ground((homeSet ? Home : arena.poolGiant) + arena.poolFacing * SixPathsBossValues.poolSpread + off, 15f, 30f);
                 if (NarutoAssets.giantBurstGoldEffect)
                 {
                     EffectManager.SpawnEffect(NarutoAssets.giantBurstGoldEffect,
@@ -373,7 +373,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (airborne != of) { airborne = of; airSince = now; }
             // After 3 s in the air the target has no footing, which resets the apart clock in
             // Sage.
-            if (now - airSince > 3f) { return false; }
+            if (now - airSince > SixPathsBossValues.airSettle) { return false; }
             // The ray starts 0.5 m above the feet, reaches 200 m, and hits world geometry only,
             // ignoring triggers.
             if (!Physics.Raycast(of.footPosition + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 200f,
@@ -394,7 +394,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 nearestAt = now;
                 return false;
             }
-            return distance > 13f && now - nearestAt > 3f;
+            return distance > 13f && now - nearestAt > SixPathsBossValues.stuckTime;
         }
 
         /// <summary>Whether any of the master's AIs is enabled; with none the brain leaves
@@ -436,7 +436,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 totals.TryGetValue(target, out float stays);
                 // Switch only when the incumbent's damage falls under 60% of the newcomer's.
-                if (now - pickedAt < 4f || stays >= biggest * 0.6f) { return target; }
+                if (now - pickedAt < SixPathsBossValues.targetHold || stays >= biggest * SixPathsBossValues.targetSwitchShare) { return target; }
             }
             // pickedAt moves only on a switch, so the 4 s lock counts from the last change of
             // target.
@@ -489,17 +489,17 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         {
             switch (pattern)
             {
-                case Pattern.OrbRain: return 14f;
-                case Pattern.Lava: return 18f;
-                case Pattern.Arms: return 16f;
-                case Pattern.Flash: return 12f;
-                case Pattern.Leap: return 16f;
-                case Pattern.Roar: return 18f;
-                case Pattern.Barrage: return 14f;
-                case Pattern.Clones: return 30f;
-                case Pattern.Sweep: return 10f;
-                case Pattern.Shuriken: return 20f;
-                case Pattern.TailsBall: return 25f;
+                case Pattern.OrbRain: return SixPathsBossValues.orbsCooldown;
+                case Pattern.Lava: return SixPathsBossValues.lavaCooldown;
+                case Pattern.Arms: return SixPathsBossValues.armsCooldown;
+                case Pattern.Flash: return SixPathsBossValues.flashCooldown;
+                case Pattern.Leap: return SixPathsBossValues.leapCooldown;
+                case Pattern.Roar: return SixPathsBossValues.roarCooldown;
+                case Pattern.Barrage: return SixPathsBossValues.barrageCooldown;
+                case Pattern.Clones: return SixPathsBossValues.clonesCooldown;
+                case Pattern.Sweep: return SixPathsBossValues.sweepCooldown;
+                case Pattern.Shuriken: return SixPathsBossValues.shurikenCooldown;
+                case Pattern.TailsBall: return SixPathsBossValues.tailsBallCooldown;
                 // Sphere and anything unlisted fall back to 5 s.
                 default: return 5f;
             }
