@@ -31,7 +31,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 return;
             }
             Vector3 toward = SpStrike.Flat(brain.Home - characterBody.footPosition);
-            moveVector = toward.magnitude > 10f ? toward.normalized : Vector3.zero;
+            moveVector = toward.magnitude > SixPathsBossValues.homeRadius ? toward.normalized : Vector3.zero;
         }
 
         private Vector3 going;

@@ -51,7 +51,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             }
             var spill = SpStrike.Flat(point - room.pool);
             // At least 5m, e.g. a 30m pool allows 12m.
-            var limit = Mathf.Max(5f, room.poolRadius - 18f);
+            var limit = Mathf.Max(5f, room.poolRadius - SixPathsBossValues.poolMargin);
             // a point below the floor is set down on the pool's floor first
             if (point.y < room.pool.y - 5f)
             {
@@ -107,7 +107,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 {
                     Turn(target.footPosition, 40f * Time.fixedDeltaTime);
                 }
-                if (fixedAge >= 1f)
+                if (fixedAge >= SixPathsBossValues.clawWindup)
                 {
                     Strike();
                 }
@@ -132,27 +132,26 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             var origin = characterBody.footPosition;
             var forward = Forward;
             // the hit set is shared with the wave, so no one is struck by both
-            const float wavemeters = 22f;
             // A fresh set per swing, handed on to the wave.
             var already = new HashSet<HealthComponent>();
             var hits = SpStrike.Hit(characterBody, body =>
             {
-                return SpStrike.InSector(origin + Vector3.up * 2f, forward, wavemeters, 65f, body, 14f);
-            }, 5f, body =>
+                return SpStrike.InSector(origin + Vector3.up * 2f, forward, SixPathsBossValues.clawRadius, SixPathsBossValues.clawHalfAngle, body, 14f);
+            }, SixPathsBossValues.clawDamage, body =>
             {
-                return forward * 3000f + Vector3.up * 800f;
+                return forward * SixPathsBossValues.clawForce + Vector3.up * 800f;
             }, DamageTypeCombo.GenericPrimary, 1f, already, NarutoAssets.hitSparkEffect);
             Landed(hits);
             if (NarutoAssets.hammerBurstEffect)
             {
                 EffectManager.SpawnEffect(NarutoAssets.hammerBurstEffect, new EffectData
                 {
-                    origin = SpStrike.Ground(origin + forward * wavemeters * 0.6f, 6f, 12f), scale = 9f,
+                    origin = SpStrike.Ground(origin + forward * SixPathsBossValues.clawRadius * 0.6f, 6f, 12f), scale = 9f,
                 }, true);
             }
             SpStrike.Shake(origin, 1.5f, 0.3f, 60f);
             // The wave starts at his feet with the claws' 65 degree half angle.
-            SpWave.Begin(characterBody, origin, forward, 65f, already);
+            SpWave.Begin(characterBody, origin, forward, SixPathsBossValues.clawHalfAngle, already);
         }
 
         public override void OnExit()
