@@ -49,7 +49,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 // The orbs are 40° apart on a ring of radius 9, the same as the landing blast
                 // radius.
                 Vector3 direction = Quaternion.AngleAxis(360f * i / orbs, Vector3.up) * toward;
-                ring[i] = SpStrike.Ground(landing + direction * 9f, 4f, 10f);
+                ring[i] = SpStrike.Ground(landing + direction * SixPathsBossValues.entranceRadius, 4f, 10f);
             }
             // Invincibility is added only on the server and is removed in OnExit.
             if (NetworkServer.active)
@@ -66,7 +66,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 // Ungrounding stops the motor from snapping back to the ground while the boss is
                 // placed in the air.
                 characterMotor.Motor.ForceUnground(0.2f);
-                PlaceFeet(landing + Vector3.up * 40f);
+                PlaceFeet(landing + Vector3.up * SixPathsBossValues.entranceHeight);
             }
             if (NetworkServer.active)
             {
@@ -74,7 +74,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 {
                     SpVfx.Warn(SpVfx.Shape.Circle, ring[i], toward, 2.2f, 1f, SpVfx.gold);
                     SpVfx.Fly(SpVfx.Look.Orb, ring[i] + Vector3.up * 45f + toward * 6f, ring[i] + Vector3.up * 1.2f,
-                        1f, 1.2f);
+                        SixPathsBossValues.entranceOrbsFall, 1.2f);
                 }
             }
             Util.PlaySound(NarutoSounds.orbShot, gameObject);
@@ -107,7 +107,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (!fell && fixedAge >= 1.0f)
+            if (!fell && fixedAge >= SixPathsBossValues.entranceOrbsFall)
             {
                 fell = true;
                 foreach (Vector3 at in ring)
@@ -117,7 +117,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 Util.PlaySound(NarutoSounds.orbHit, gameObject);
                 SpStrike.Shake(landing, intensity: 1.5f, duration: 0.3f, range: 80f);
             }
-            if (!column && fixedAge >= 1.2f)
+            if (!column && fixedAge >= SixPathsBossValues.entranceColumnAt)
             {
                 column = true;
                 if (NarutoAssets.pillarPrefab)
@@ -144,16 +144,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (!landed)
             {
                 // Before 1.2 s the boss is pinned in the air on every tick.
-                if (fixedAge < 1.2f)
+                if (fixedAge < SixPathsBossValues.entranceColumnAt)
                 {
-                    PlaceFeet(landing + Vector3.up * 40f);
+                    PlaceFeet(landing + Vector3.up * SixPathsBossValues.entranceHeight);
                 }
                 else
                 {
                     // Eased fall over 1.4 s: at p = 0.5, 1 - (1 - p)^2 has covered 75% of the 40
                     // units, leaving the boss 10 units up. The fall slows near the ground.
-                    float progress = Mathf.Clamp01((fixedAge - 1.2f) / 1.4f);
-                    PlaceFeet(Vector3.Lerp(landing + Vector3.up * 40f, landing,
+                    float progress = Mathf.Clamp01((fixedAge - SixPathsBossValues.entranceColumnAt) / SixPathsBossValues.entranceFall);
+                    PlaceFeet(Vector3.Lerp(landing + Vector3.up * SixPathsBossValues.entranceHeight, landing,
                         1f - (1f - progress) * (1f - progress)));
                     if (progress >= 1f)
                     {
@@ -164,7 +164,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             else
             {
                 Hold();
-                if (isAuthority && fixedAge - landedAt >= 1.6f)
+                if (isAuthority && fixedAge - landedAt >= SixPathsBossValues.entranceAfter)
                 {
                     outer.SetNextStateToMain();
                 }
@@ -192,7 +192,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     Vector3 home = OrbsVisual.Place(gameObject, i, characterBody.corePosition);
                     SpVfx.Fly(SpVfx.Look.Orb, ring[i] + Vector3.up * 1.2f, home, 0.45f, 0.9f, 3f);
                 }
-                SpStrike.Blast(characterBody, landing, 9f, 1.5f, 2600f, 600f, DamageTypeCombo.Generic, 1f);
+                SpStrike.Blast(characterBody, landing, SixPathsBossValues.entranceRadius, SixPathsBossValues.entranceDamage, SixPathsBossValues.entranceForce, 600f, DamageTypeCombo.Generic, 1f);
                 SpStrike.Shake(landing, intensity: 3f, duration: 0.5f, range: 80f);
             }
         }
