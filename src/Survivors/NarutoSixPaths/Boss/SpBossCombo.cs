@@ -41,7 +41,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (targetBody)
             {
                 // The first blow may turn fully toward the target; later blows turn at most 30°.
-                Turn(targetBody.footPosition, blow == 0 ? 180f : 30f);
+                Turn(targetBody.footPosition, blow == 0 ? 180f : SixPathsBossValues.comboTurn);
             }
 
             string state = SixPathsBossValues.comboStates[blow];
@@ -51,8 +51,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 // comboHits[0], which puts its hit frame at 0.55 s, and then finishes at normal
                 // pace. Example: comboHits[0] = 0.5 and comboDurations[0] = 1.2 give a 1.1 s pace
                 // up to the hit, then 0.6 s more, for a duration of 1.15 s.
-                hitAt = 0.55f;
-                duration = 0.55f + SixPathsBossValues.comboDurations[0] * (1f - SixPathsBossValues.comboHits[0]);
+                hitAt = SixPathsBossValues.comboWindup;
+                duration = SixPathsBossValues.comboWindup + SixPathsBossValues.comboDurations[0] * (1f - SixPathsBossValues.comboHits[0]);
                 Play(state, hitAt / SixPathsBossValues.comboHits[0], 0.12f);
             }
             else
@@ -81,7 +81,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (recovering)
             {
                 Hold();
-                if (isAuthority && elapsed >= 1f)
+                if (isAuthority && elapsed >= SixPathsBossValues.comboRecover)
                 {
                     outer.SetNextStateToMain();
                 }
@@ -150,9 +150,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // The last blow knocks targets away at 2600 forward and 800 up; the others push 800
             // forward.
             int hits = SpStrike.Hit(characterBody,
-                body => SpStrike.InSector(apex, forward, 9.5f, 70f, body, 6f),
+                body => SpStrike.InSector(apex, forward, 9.5f, SixPathsBossValues.comboHalfAngle, body, 6f),
                 SixPathsBossValues.comboDamages[blow],
-                body => last ? forward * 2600f + Vector3.up * 800f : forward * 800f,
+                body => last ? forward * SixPathsBossValues.comboLastForce + Vector3.up * SixPathsBossValues.comboLastLift : forward * SixPathsBossValues.comboForce,
                 DamageTypeCombo.GenericPrimary, 1f, null, NarutoAssets.hitSparkEffect);
             // The hit sound, and the shake on the last blow, play only when something was hit.
             if (hits > 0)
