@@ -47,7 +47,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             }
 
             if (NetworkServer.active && target)
-                SpVfx.Warn(SpVfx.Shape.Circle, target.footPosition, Vector3.forward, 8f, 1.5f, SpVfx.lava, 0f,
+                SpVfx.Warn(SpVfx.Shape.Circle, target.footPosition, Vector3.forward, SixPathsBossValues.lavaRadius, 1.5f, SpVfx.lava, 0f,
                     target.gameObject, 0.6f);
         }
 
@@ -62,7 +62,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 if (target) Turn(target.footPosition, 120f * Time.fixedDeltaTime);
                 // Thrown at 0.9s and landing at 1.5s gives the 0.6s flight that the Fly call below
                 // is given.
-                if (fixedAge >= 0.9f) Throw(target);
+                if (fixedAge >= SixPathsBossValues.lavaWindup) Throw(target);
                 return;
             }
 
@@ -73,7 +73,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 Util.PlaySound(NarutoSounds.shurikenGrind, gameObject);
                 if (NetworkServer.active)
                 {
-                    SpStrike.Blast(characterBody, point, 8f, 3.5f, 600f, 300f,
+                    SpStrike.Blast(characterBody, point, SixPathsBossValues.lavaRadius, SixPathsBossValues.lavaHitDamage, 600f, 300f,
                         DamageTypeCombo.GenericSecondary, 1f);
                     SpStrike.Shake(point, 1.5f, 0.3f, 40f);
                 }
@@ -85,22 +85,22 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 if (NetworkServer.active)
                 {
                     foreach (CharacterBody foe in SpStrike.Foes(Team))
-                        if (SpStrike.InCircle(point, 12.8f, foe, 6f, 3f)) SpStrike.Pull(foe, point, 8f);
+                        if (SpStrike.InCircle(point, 12.8f, foe, 6f, 3f)) SpStrike.Pull(foe, point, SixPathsBossValues.lavaPull);
                     // Grinding ticks fall due every 0.25s from landing, capped at 6; the loop
                     // catches up if frames were skipped. Example: down 0.6 gives floor(2.4)+1 = 3
                     // ticks owed.
-                    int due = Mathf.Min(6, Mathf.FloorToInt(down / 0.25f) + 1);
+                    int due = Mathf.Min(SixPathsBossValues.lavaGrindTicks, Mathf.FloorToInt(down / 0.25f) + 1);
                     while (ticks < due)
                     {
                         ticks++;
-                        SpStrike.Hit(characterBody, body => SpStrike.InCircle(point, 8f, body, 5f, 3f),
-                            0.4f, null, DamageTypeCombo.GenericSecondary, 0.5f, null, null);
+                        SpStrike.Hit(characterBody, body => SpStrike.InCircle(point, SixPathsBossValues.lavaRadius, body, 5f, 3f),
+                            SixPathsBossValues.lavaGrindDamage, null, DamageTypeCombo.GenericSecondary, 0.5f, null, null);
                         Fx(NarutoAssets.shurikenGrindEffect, point + Vector3.up, 3.2f, true);
                     }
                 }
                 // By 1.5s all six ticks are due (they are capped from 1.25s), so the pool always
                 // follows the full grind.
-                if (down >= 1.5f)
+                if (down >= SixPathsBossValues.lavaGrind)
                 {
                     pooled = true;
                     Util.PlaySound(NarutoSounds.shurikenBlast, gameObject);
@@ -130,7 +130,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // below is server-gated too.
             point = target ? SpStrike.Ground(target.footPosition, 2f, 40f)
                 : SpStrike.Ground(characterBody.footPosition + Forward * 15f, 3f, 25f);
-            SpVfx.Fly(SpVfx.Look.Lava, from, point + Vector3.up * 1.2f, 0.6f, 2.5f, 3f);
+            SpVfx.Fly(SpVfx.Look.Lava, from, point + Vector3.up * 1.2f, SixPathsBossValues.lavaFlight, 2.5f, 3f);
         }
 
         public override void OnExit()
@@ -182,7 +182,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 CharacterBody target = TargetBody;
                 if (target) Face(target.footPosition);
                 // One second of wind-up facing the target before the dash.
-                if (fixedAge >= 1f) Dash(target);
+                if (fixedAge >= SixPathsBossValues.flashCharge) Dash(target);
                 return;
             }
 
@@ -197,7 +197,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             }
 
             Hold();
-            if (isAuthority && fixedAge - landedAt >= 1f) outer.SetNextStateToMain();
+            if (isAuthority && fixedAge - landedAt >= SixPathsBossValues.flashRest) outer.SetNextStateToMain();
         }
 
         private void Dash(CharacterBody target)
@@ -207,7 +207,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             Vector3 mark = target ? SpStrike.Ground(target.footPosition, 2f, 40f)
                 : characterBody.footPosition + Forward * 20f;
             to = Short(characterBody.footPosition, mark);
-            way = KizunaLeap.Plan(characterBody.footPosition, to, 70f, 0.15f, 1.2f, 2f);
+            way = KizunaLeap.Plan(characterBody.footPosition, to, SixPathsBossValues.flashSpeed, 0.15f, 1.2f, 2f);
             Face(to);
             Play("DashFly", way.Duration, 0.03f, "DiveFall");
             Fx(NarutoAssets.dashBurstEffect, characterBody.corePosition, 5f, false);
@@ -235,7 +235,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             Util.PlaySound(NarutoSounds.armHit, gameObject);
 
             if (!NetworkServer.active) return;
-            SpStrike.Blast(characterBody, to, 6f, 2.5f, 2200f, 700f, DamageTypeCombo.GenericUtility, 1f);
+            SpStrike.Blast(characterBody, to, SixPathsBossValues.flashRadius, SixPathsBossValues.flashDamage, SixPathsBossValues.flashForce, 700f, DamageTypeCombo.GenericUtility, 1f);
             SpStrike.Shake(to, 2f, 0.3f, 50f);
         }
 
@@ -284,7 +284,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             base.OnEnter();
             // Five orbs when Life is at or below 0.5, otherwise three; every array is sized from
             // this.
-            count = Life <= 0.5f ? 5 : 3;
+            count = Life <= SixPathsBossValues.orbsLowBelow ? SixPathsBossValues.orbsCountLow : SixPathsBossValues.orbsCount;
             warned = new bool[count];
             launched = new bool[count];
             landed = new bool[count];
@@ -292,7 +292,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             points = new Vector3[count];
             // Last orb lands at Start(count-1)+0.8, then 0.7s of follow-through. Example: 3 orbs
             // give 0.7+0.8+0.7 = 2.2s; 5 orbs give 2.9s.
-            duration = (count - 1) * 0.35f + 0.8f + 0.7f;
+            duration = (count - 1) * SixPathsBossValues.orbsEvery + SixPathsBossValues.orbsWarning + 0.7f;
             Play("Throw", 0.9f, 0.08f, "BufferEmpty");
             Say(NarutoVoiceLines.Throw, 0.8f, false);
             CharacterBody target = TargetBody;
@@ -313,7 +313,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
         private float Start(int i)
         {
-            return i * 0.35f;
+            return i * SixPathsBossValues.orbsEvery;
         }
 
         public override void FixedUpdate()
@@ -328,13 +328,13 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 {
                     warned[i] = true;
                     if (NetworkServer.active && aims[i])
-                        SpVfx.Warn(SpVfx.Shape.Circle, aims[i].footPosition, Vector3.forward, 4f, 0.8f, SpVfx.gold,
-                            0f, aims[i].gameObject, 0.45f);
+                        SpVfx.Warn(SpVfx.Shape.Circle, aims[i].footPosition, Vector3.forward, SixPathsBossValues.orbsRadius, SixPathsBossValues.orbsWarning, SpVfx.gold,
+                            0f, aims[i].gameObject, SixPathsBossValues.orbsFlight);
                 }
 
                 // Launches 0.45s before landing, the same flight time given to Fly, so the orb
                 // arrives as its warning ends.
-                if (!launched[i] && fixedAge >= start + 0.8f - 0.45f)
+                if (!launched[i] && fixedAge >= start + SixPathsBossValues.orbsWarning - SixPathsBossValues.orbsFlight)
                 {
                     launched[i] = true;
                     Vector3 from = OrbsVisual.Launch(gameObject, characterBody.corePosition + Vector3.up * 2f);
@@ -345,16 +345,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                         // where the foe stands then.
                         points[i] = aims[i] ? SpStrike.Ground(aims[i].footPosition, 2f, 40f)
                             : characterBody.footPosition + Forward * 10f;
-                        SpVfx.Fly(SpVfx.Look.Orb, from, points[i] + Vector3.up * 0.5f, 0.45f, 0.9f, 12f);
+                        SpVfx.Fly(SpVfx.Look.Orb, from, points[i] + Vector3.up * 0.5f, SixPathsBossValues.orbsFlight, 0.9f, 12f);
                     }
                 }
 
-                if (!landed[i] && fixedAge >= start + 0.8f)
+                if (!landed[i] && fixedAge >= start + SixPathsBossValues.orbsWarning)
                 {
                     landed[i] = true;
                     if (NetworkServer.active)
                     {
-                        SpStrike.Blast(characterBody, points[i], 4f, 2f, 900f, 500f,
+                        SpStrike.Blast(characterBody, points[i], SixPathsBossValues.orbsRadius, SixPathsBossValues.orbsDamage, 900f, 500f,
                             DamageTypeCombo.GenericSecondary, 1f);
                         Fx(NarutoAssets.orbBurstEffect, points[i] + Vector3.up * 0.5f, 4f, true);
                         SpStrike.Shake(points[i], 1f, 0.2f, 30f);
@@ -395,7 +395,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         {
             base.OnEnter();
             to = Short(characterBody.footPosition, SpStrike.Ground(destination, 6f, 30f));
-            leap = KizunaLeap.Plan(characterBody.footPosition, to, 34f, 0.8f, 2.4f, -1f);
+            leap = KizunaLeap.Plan(characterBody.footPosition, to, SixPathsBossValues.leapSpeed, SixPathsBossValues.leapMinTime, SixPathsBossValues.leapMaxTime, -1f);
             duration = leap.Duration;
             Face(to);
             Play("DashFly", duration, 0.05f, "DiveFall");
@@ -410,7 +410,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (landed)
             {
                 Hold();
-                if (isAuthority && fixedAge - landedAt >= 0.5f) outer.SetNextStateToMain();
+                if (isAuthority && fixedAge - landedAt >= SixPathsBossValues.leapRecover) outer.SetNextStateToMain();
                 return;
             }
 
@@ -430,7 +430,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             Fx(NarutoAssets.dashEndEffect, to + Vector3.up * 0.2f, 7f, false);
 
             if (!NetworkServer.active) return;
-            SpStrike.Blast(characterBody, to, 7f, 2f, 2000f, 400f, DamageTypeCombo.Generic, 1f);
+            SpStrike.Blast(characterBody, to, SixPathsBossValues.leapLandRadius, SixPathsBossValues.leapLandDamage, SixPathsBossValues.leapLandForce, 400f, DamageTypeCombo.Generic, 1f);
             SpStrike.Shake(to, 2f, 0.3f, 50f);
         }
 
@@ -541,7 +541,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 Vector3 spot = SpStrike.Ground(foes[i].footPosition, 2f, 40f);
                 spots.Add(spot);
-                SpVfx.Warn(SpVfx.Shape.Circle, spot, Vector3.forward, 4f, 1f, SpVfx.gold, 0f, null, 0f);
+                SpVfx.Warn(SpVfx.Shape.Circle, spot, Vector3.forward, SixPathsBossValues.armsRadius, 1f, SpVfx.gold, 0f, null, 0f);
             }
         }
 
@@ -550,7 +550,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             base.FixedUpdate();
             Hold();
 
-            if (!grabbed && fixedAge >= 1f)
+            if (!grabbed && fixedAge >= SixPathsBossValues.armsWarning)
             {
                 grabbed = true;
                 Util.PlaySound(NarutoSounds.armHit, gameObject);
@@ -575,7 +575,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     Vector3 apex = characterBody.corePosition - Forward * 1.5f;
                     Vector3 forward = Forward;
                     int hits = SpStrike.Hit(characterBody,
-                        body => SpStrike.InSector(apex, forward, 13f, 75f, body, 8f), 5f,
+                        body => SpStrike.InSector(apex, forward, 13f, 75f, body, 8f), SixPathsBossValues.armsDamage,
                         body => forward * 1500f + Vector3.up * 700f,
                         DamageTypeCombo.GenericUtility, 1f, null, NarutoAssets.hitSparkEffect);
                     if (hits > 0 && NarutoAssets.staffHitSound)
@@ -604,7 +604,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 Fx(NarutoAssets.giantBurstGoldEffect, spot + Vector3.up, 3.2f, true);
                 foreach (CharacterBody foe in SpStrike.Foes(Team))
                 {
-                    if (!SpStrike.InCircle(spot, 4f, foe, 5f, 3f)) continue;
+                    if (!SpStrike.InCircle(spot, SixPathsBossValues.armsRadius, foe, 5f, 3f)) continue;
                     Vector3 drop = SpStrike.Ground(
                         characterBody.footPosition + forward * 6f + side * (placed % 2 == 0 ? -2.5f : 2.5f),
                         4f, 20f);
@@ -651,7 +651,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // Destroy is deferred to the end of the frame, so OnDestroy has not removed the entry
             // yet; without RemoveAt the loop would never end. At most three pools exist, oldest
             // first out.
-            while (pools.Count >= 3)
+            while (pools.Count >= SixPathsBossValues.lavaPoolsMost)
             {
                 if (pools[0]) Destroy(pools[0].gameObject);
                 pools.RemoveAt(0);
@@ -660,7 +660,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             pool.owner = owner;
             pool.at = at;
             pools.Add(pool);
-            SpVfx.Lava(at, 6f, 8f);
+            SpVfx.Lava(at, SixPathsBossValues.lavaPoolRadius, SixPathsBossValues.lavaPoolTime);
         }
 
         public static void ClearAll()
@@ -675,7 +675,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         private void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
-            if (age >= 8f || !owner || !owner.healthComponent || !owner.healthComponent.alive)
+            if (age >= SixPathsBossValues.lavaPoolTime || !owner || !owner.healthComponent || !owner.healthComponent.alive)
             {
                 Destroy(gameObject);
                 return;
@@ -684,7 +684,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // the 8s life.
             if (age < nextTick) return;
             nextTick = age + 0.5f;
-            SpStrike.Hit(owner, body => SpStrike.InCircle(at, 6f, body, 3f, 2f),
+            SpStrike.Hit(owner, body => SpStrike.InCircle(at, SixPathsBossValues.lavaPoolRadius, body, 3f, 2f),
                 0.5f, null, DamageTypeCombo.Generic, 0.2f, null, null);
         }
 
