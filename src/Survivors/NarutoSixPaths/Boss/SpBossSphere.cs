@@ -48,7 +48,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // The rise ends 8 units above the floor found under the arena centre, not above where
             // the boss stood.
             ground = SpStrike.Ground(FloorCenter, 4f, 20f);
-            up = ground + Vector3.up * 8f;
+            up = ground + Vector3.up * SixPathsBossValues.sphereRise;
             step = Step.Rising;
             stepAt = 0f;
             Play("FlyHover", 9.2f, 0.1f, "OgiCast");
@@ -89,8 +89,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 case Step.Rising:
                     // SmoothStep clamps t, so once past 1.2 s the boss holds at the top until
                     // Close runs.
-                    PlaceFeet(Vector3.Lerp(from, up, Mathf.SmoothStep(0f, 1f, since / 1.2f)));
-                    if (since >= 1.2f) Close();
+                    PlaceFeet(Vector3.Lerp(from, up, Mathf.SmoothStep(0f, 1f, since / SixPathsBossValues.sphereRiseTime)));
+                    if (since >= SixPathsBossValues.sphereRiseTime) Close();
                     break;
 
                 case Step.Charging:
@@ -101,10 +101,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     // Clients never see OnBroken, so the size comes from the buff count. With 3
                     // orbs broken the size is 1 - 0.33 = 0.67. With 9 it is the 0.05 floor, since
                     // 1 - 0.99 = 0.01.
-                    if (avatar) avatar.shurikenSize = Mathf.Max(0.05f, 1f - 0.11f * BrokenShown);
+                    if (avatar) avatar.shurikenSize = Mathf.Max(0.05f, 1f - SixPathsBossValues.sphereShrink * BrokenShown);
                     // Only the server counts broken orbs, so only the server drops the boss. The
                     // return skips the throw on that tick.
-                    if (NetworkServer.active && broken >= 9)
+                    if (NetworkServer.active && broken >= SixPathsBossValues.sphereOrbs)
                     {
                         // Nine orbs down: it drops at once and lies broken.
                         outer.SetNextState(new SpBossFallen { from = up });
@@ -112,7 +112,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     }
                     // The 8 s charge matches the avatar's 8 s build-up in Close; it is the window
                     // for breaking orbs.
-                    if (since >= 8f) Throw();
+                    if (since >= SixPathsBossValues.sphereCharge) Throw();
                     break;
 
                 case Step.Throwing:
@@ -123,8 +123,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 }
 
                 case Step.Descending:
-                    PlaceFeet(Vector3.Lerp(up, ground, Mathf.SmoothStep(0f, 1f, since / 0.8f)));
-                    if (isAuthority && since >= 0.8f)
+                    PlaceFeet(Vector3.Lerp(up, ground, Mathf.SmoothStep(0f, 1f, since / SixPathsBossValues.sphereDescend)));
+                    if (isAuthority && since >= SixPathsBossValues.sphereDescend)
                         outer.SetNextState(new SpBossRest { duration = 1.5f, pose = "Land" });
                     break;
             }
@@ -145,13 +145,13 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     shell = SpVfx.MeshObject("NarutoSixPathsBossSphere", null, SpVfx.sphereMesh, shellMaterial);
                     shell.transform.position = center;
                     // The shell is scaled from the same 6 used as the orb radius in Spawn.
-                    shell.transform.localScale = Vector3.one * 6f * 1.7f;
+                    shell.transform.localScale = Vector3.one * SixPathsBossValues.sphereOrbRadius * 1.7f;
                     var follow = shell.AddComponent<FollowAbove>();
                     follow.Set(characterBody.coreTransform ? characterBody.coreTransform : transform, 0f);
                 }
             }
 
-            AshuraAvatar.Begin(gameObject, 8f, false, 2.5f);
+            AshuraAvatar.Begin(gameObject, SixPathsBossValues.sphereCharge, false, 2.5f);
             Util.PlaySound(NarutoSounds.bijuudamaForm, gameObject);
             KizunaArena.current?.Tremble(8f);
 
@@ -165,10 +165,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // Each orb's health is a share of the boss's full health that grows with the team
             // size. At 10000 health, one player gives 200 and four players give 0.038 × 10000 =
             // 380. The floor is 50.
-            float each = Mathf.Max(50f, (hp ? hp.fullHealth : 1000f) * (0.02f + 0.006f * (team - 1)));
-            for (int i = 0; i < 9; i++)
+            float each = Mathf.Max(50f, (hp ? hp.fullHealth : 1000f) * (SixPathsBossValues.orbShare + SixPathsBossValues.orbSharePerPlayer * (team - 1)));
+            for (int i = 0; i < SixPathsBossValues.sphereOrbs; i++)
             {
-                var orb = SpSphereOrb.Spawn(characterBody, center, 6f, i, each, OnBroken, false);
+                var orb = SpSphereOrb.Spawn(characterBody, center, SixPathsBossValues.sphereOrbRadius, i, each, OnBroken, false);
                 if (orb) orbs.Add(orb);
             }
 
@@ -188,7 +188,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             SixPathsBoss.Count(characterBody, SixPathsBoss.orbsBuff, broken);
 
             var kb = GetComponent<KizunaRivalBoss>();
-            if (kb) kb.SetGuard(1f - broken / 9f, guardColor);
+            if (kb) kb.SetGuard(1f - broken / (float)SixPathsBossValues.sphereOrbs, guardColor);
 
             // A hurt line plays at 3, 6 and 9 orbs broken.
             if (broken % 3 == 0) Say(NarutoVoiceLines.Hurt, 0.7f, false);
@@ -222,8 +222,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     : SpStrike.Ground(ground + Forward * 15f + skew, 4f, 60f);
                 // The warning lasts for flight, stagger and fuse: 0.7 + 1.5 = 2.2 s for the first,
                 // 2.55 s for the second. This matches the burst times in Throwing.
-                SpVfx.Warn(SpVfx.Shape.Circle, aims[i], Vector3.forward, 15f,
-                    0.7f + i * 0.35f + 1.5f, i == 0 ? SpVfx.gold : SpVfx.violet, 0f);
+                SpVfx.Warn(SpVfx.Shape.Circle, aims[i], Vector3.forward, SixPathsBossValues.sphereShurikenRadius,
+                    SixPathsBossValues.sphereShurikenFlight + i * SixPathsBossValues.sphereSecondAfter + SixPathsBossValues.sphereShurikenGrind, i == 0 ? SpVfx.gold : SpVfx.violet, 0f);
             }
         }
 
@@ -231,14 +231,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         /// Power uses the same curve as the shuriken size, but from the server's own tally. Four
         /// broken orbs give 0.56.
         /// </summary>
-        float Power { get { return Mathf.Max(0.05f, 1f - 0.11f * broken); } }
+        float Power { get { return Mathf.Max(0.05f, 1f - SixPathsBossValues.sphereShrink * broken); } }
 
         void Throwing(float since)
         {
             for (int i = 0; i < 2; i++)
             {
                 // The second shuriken leaves 0.35 s after the first.
-                float delay = i * 0.35f;
+                float delay = i * SixPathsBossValues.sphereSecondAfter;
                 if (!flown[i] && since >= delay)
                 {
                     flown[i] = true;
@@ -253,18 +253,18 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
                     if (NetworkServer.active)
                         SpVfx.Fly(i == 0 ? SpVfx.Look.OrbGold : SpVfx.Look.OrbViolet,
-                            from, aims[i] + Vector3.up * 1.5f, 0.7f, size, 2f);
+                            from, aims[i] + Vector3.up * 1.5f, SixPathsBossValues.sphereShurikenFlight, size, 2f);
                 }
 
                 // A shuriken lands 0.7 s after release, the same duration passed to Fly.
-                float landsAt = delay + 0.7f;
+                float landsAt = delay + SixPathsBossValues.sphereShurikenFlight;
                 if (NetworkServer.active && flown[i] && !burst[i] && since >= landsAt)
                 {
                     // Until it bursts, the landed shuriken pulls nearby foes in.
                     foreach (var body in SpStrike.Foes(Team))
                     {
-                        if (SpStrike.InCircle(aims[i], 15f, body, 8f, 4f))
-                            SpStrike.Pull(body, aims[i], 12f);
+                        if (SpStrike.InCircle(aims[i], SixPathsBossValues.sphereShurikenRadius, body, 8f, 4f))
+                            SpStrike.Pull(body, aims[i], SixPathsBossValues.sphereShurikenPull);
                     }
                     // lastPull is shared by both shurikens, so grind effects appear at most every
                     // 0.25 s in total. The pull itself still runs every tick.
@@ -277,7 +277,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
                 // It bursts 1.5 s after landing. The flag is also set on clients so they reach
                 // Descend too.
-                if (flown[i] && !burst[i] && since >= landsAt + 1.5f)
+                if (flown[i] && !burst[i] && since >= landsAt + SixPathsBossValues.sphereShurikenGrind)
                 {
                     burst[i] = true;
                     Util.PlaySound(NarutoSounds.shurikenBlast, gameObject);
@@ -287,10 +287,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                         var spot = aims[i];
                         // The radius shrinks toward half as orbs break: Power 0.56 gives 15 × 0.78
                         // ≈ 11.7. Damage scales with 8 × Power.
-                        float radius = 15f * Mathf.Lerp(0.5f, 1f, Power);
+                        float radius = SixPathsBossValues.sphereShurikenRadius * Mathf.Lerp(0.5f, 1f, Power);
                         SpStrike.Hit(characterBody,
                             body => SpStrike.InCircle(spot, radius, body, radius, 6f),
-                            8f * Power, SpStrike.Away(spot, 2500f, 900f),
+                            SixPathsBossValues.sphereShurikenDamage * Power, SpStrike.Away(spot, 2500f, 900f),
                             DamageTypeCombo.GenericSpecial, 1f, null);
                         Fx(i == 0 ? NarutoAssets.giantBurstGoldEffect : NarutoAssets.giantBurstDarkEffect, spot + Vector3.up, radius, true);
                         SpStrike.Shake(spot, 4f, 0.6f, radius * 4f);
@@ -395,7 +395,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 {
                     down = true;
                     downAt = fixedAge;
-                    Play("DiveLand", 5f, 0.05f, "Land");
+                    Play("DiveLand", SixPathsBossValues.sphereDown, 0.05f, "Land");
                     Util.PlaySound(NarutoSounds.armHit, gameObject);
                     Fx(NarutoAssets.hammerBurstEffect, to, 6f, false);
                     SpStrike.Shake(to, 2.5f, 0.4f, 60f);
@@ -404,7 +404,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             }
             Hold();
             // It lies down for 5 s, counted from landing rather than from entry.
-            if (isAuthority && fixedAge - downAt >= 5f)
+            if (isAuthority && fixedAge - downAt >= SixPathsBossValues.sphereDown)
                 outer.SetNextStateToMain();
         }
 
