@@ -36,11 +36,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             pool = arena != null && arena.poolRadius > 0f;
 
             from = characterBody.footPosition;
-            high = from + Vector3.up * 12f;
+            high = from + Vector3.up * SixPathsBossValues.wakeRiseHeight;
             // In the pool, the giant stands 20 units out from the pool's giant point along the
             // pool facing.
             giant = pool
-                ? SpStrike.Ground(arena.poolGiant + arena.poolFacing * 20f, 10f, 30f)
+                ? SpStrike.Ground(arena.poolGiant + arena.poolFacing * SixPathsBossValues.homeAhead, 10f, 30f)
                 : SpStrike.Ground(from + Forward * 10f, 6f, 30f);
             facing = pool ? arena.poolFacing : Forward;
             // Flatten the facing, and fall back to world forward when almost nothing is left. A
@@ -76,7 +76,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             switch (step)
             {
                 case Step.Rising:
-                    PlaceFeet(Vector3.Lerp(from, high, Mathf.SmoothStep(0f, 1f, since / 1.4f)));
+                    PlaceFeet(Vector3.Lerp(from, high, Mathf.SmoothStep(0f, 1f, since / SixPathsBossValues.wakeRise)));
                     // nextSeal starts at 0, so the first seal effect shows on the first tick and
                     // then every 0.3 s.
                     if (fixedAge >= nextSeal)
@@ -84,7 +84,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                         nextSeal = fixedAge + 0.3f;
                         Fx(NarutoAssets.awakenEffect, ChildAt("PalmL", characterBody.corePosition + Vector3.up * 2f), 2f, false);
                     }
-                    if (since >= 1.4f) Dive();
+                    if (since >= SixPathsBossValues.wakeRise) Dive();
                     break;
 
                 case Step.Diving:
@@ -97,7 +97,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
                 case Step.Emerging:
                     PlaceFeet(giant);
-                    if (since >= 1f) Roar();
+                    if (since >= SixPathsBossValues.wakeEmerge) Roar();
                     break;
 
                 case Step.Roaring:
@@ -122,8 +122,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // lasts for the dive plus the 1 s emerge plus 0.5 s.
             if (pool)
                 KizunaBossCinematic.Play(characterBody, KizunaBossCinematic.Kind.Transform,
-                    dive.Duration + 1f + 0.5f,
-                    giant + facing * 62f + Vector3.up * 14f);
+                    dive.Duration + SixPathsBossValues.wakeEmerge + 0.5f,
+                    giant + facing * SixPathsBossValues.wakeCameraAhead + Vector3.up * SixPathsBossValues.wakeCameraUp);
         }
 
         void Emerge()
@@ -190,15 +190,15 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 // Players are spread from -45° to 45°, 30 units in front of the giant. Three
                 // players get -45°, 0° and 45°; a lone player stands straight ahead.
-                float angle = players.Count > 1 ? Mathf.Lerp(-45f, 45f, (float)i / (players.Count - 1)) : 0f;
-                var to = SpStrike.Ground(giant + Quaternion.AngleAxis(angle, Vector3.up) * facing * 30f, 15f, 30f);
+                float angle = players.Count > 1 ? Mathf.Lerp(-SixPathsBossValues.poolSpreadAngle, SixPathsBossValues.poolSpreadAngle, (float)i / (players.Count - 1)) : 0f;
+                var to = SpStrike.Ground(giant + Quaternion.AngleAxis(angle, Vector3.up) * facing * SixPathsBossValues.poolSpread, 15f, 30f);
                 // Bodies with a motor are thrown; bodies without one are teleported.
                 if (players[i].characterMotor) arena.Throw(players[i], to);
                 else TeleportHelper.TeleportBody(players[i], to);
             }
 
             // The duel spot is 30 × 1.4 = 42 units in front, beyond the players' arc.
-            arena.MoveDuel(SpStrike.Ground(giant + facing * 30f * 1.4f, 15f, 30f));
+            arena.MoveDuel(SpStrike.Ground(giant + facing * SixPathsBossValues.poolSpread * 1.4f, 15f, 30f));
             Log.Info($"the Six Paths rival's Kurama: {players.Count} thrown to the pool");
         }
 
