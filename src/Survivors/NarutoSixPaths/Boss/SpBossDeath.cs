@@ -68,7 +68,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 Hold();
 
             // Timeline: revert at 1.2 s, pose at 1.8 s, leave at 3.4 s, gone about 1.4 s later.
-            if (!apart && fixedAge >= 1.2f)
+            if (!apart && fixedAge >= SixPathsBossValues.deathDown)
             {
                 apart = true;
                 // Revert also runs when the giant look is shown without the Kurama buff.
@@ -97,12 +97,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 leaving = true;
                 leaveAt = fixedAge;
-                Play("DashFly", 1.4f, 0.1f, "Arrive");
+                Play("DashFly", SixPathsBossValues.deathLeave, 0.1f, "Arrive");
                 Util.PlaySound(NarutoSounds.dash, gameObject);
             }
             if (leaving && !gone)
             {
-                float t = (fixedAge - leaveAt) / 1.4f;
+                float t = (fixedAge - leaveAt) / SixPathsBossValues.deathLeave;
                 // t × t rises 45 units by t = 1. t is not clamped, but gone stops the motion after
                 // that tick.
                 PlaceFeet(feet + Vector3.up * 45f * t * t);
