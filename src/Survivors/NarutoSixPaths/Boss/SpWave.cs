@@ -34,22 +34,22 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // The direction is flattened, and a vertical or zero one falls back to world forward.
             wave.forward = forward.sqrMagnitude > 0.001f ? forward.normalized : Vector3.forward;
             wave.halfAngle = halfAngle;
-            wave.reach = 45f;
-            wave.damage = 3f;
+            wave.reach = SixPathsBossValues.waveReach;
+            wave.damage = SixPathsBossValues.waveDamage;
             wave.struck = already ?? new HashSet<HealthComponent>();
-            var shown = 45f / 22f;
+            var shown = SixPathsBossValues.waveReach / SixPathsBossValues.waveSpeed;
             if (halfAngle >= 179f)
             {
-                SpVfx.Warn(SpVfx.Shape.Ring, apex, wave.forward, 45f, shown, SpVfx.gold, 3f, null, 0f);
+                SpVfx.Warn(SpVfx.Shape.Ring, apex, wave.forward, SixPathsBossValues.waveReach, shown, SpVfx.gold, 3f, null, 0f);
                 return;
             }
-            SpVfx.Warn(SpVfx.Shape.Sector, apex, wave.forward, 45f, shown, SpVfx.gold, halfAngle, null, 0f);
+            SpVfx.Warn(SpVfx.Shape.Sector, apex, wave.forward, SixPathsBossValues.waveReach, shown, SpVfx.gold, halfAngle, null, 0f);
         }
 
         void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
-            var front = age * 22f;
+            var front = age * SixPathsBossValues.waveSpeed;
             // Gone once the front passes 46m or the owner is gone.
             if (front > reach + 1f || !owner)
             {
@@ -62,7 +62,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 var distance = flat.magnitude;
                 // The band runs from 3m behind the front to 1m plus the body's radius ahead. The
                 // struck set keeps each target to one hit.
-                if (distance < front - 3f || distance > front + 1f + body.radius)
+                if (distance < front - SixPathsBossValues.waveDepth || distance > front + 1f + body.radius)
                 {
                     return false;
                 }
@@ -73,7 +73,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     return false;
                 }
                 // only what stands near the ground and near the wave's own height
-                return body.footPosition.y - SpStrike.Ground(body.footPosition, 0.5f, 12f).y < 1.6f
+                return body.footPosition.y - SpStrike.Ground(body.footPosition, 0.5f, 12f).y < SixPathsBossValues.waveJump
                     && Mathf.Abs(body.footPosition.y - apex.y) < 8f;
             }, damage, SpStrike.Away(apex, 1400f, 700f), DamageTypeCombo.Generic, 0.5f, struck, null);
             if (age < nextSplash || !NarutoAssets.hammerBurstEffect)
