@@ -35,8 +35,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             {
                 // The 1.2 s warning spans the 0.4 s windup plus the 0.8 s flight planned in Leap,
                 // so change these together.
-                SpVfx.Warn(SpVfx.Shape.Circle, aim.footPosition, Vector3.forward, 12f, 1.2f, SpVfx.red, 0f,
-                    aim.gameObject, 1.2f - 0.4f);
+                SpVfx.Warn(SpVfx.Shape.Circle, aim.footPosition, Vector3.forward, SixPathsBossValues.leapRadius, SixPathsBossValues.leapWarning, SpVfx.red, 0f,
+                    aim.gameObject, SixPathsBossValues.leapWarning - SixPathsBossValues.leapCrouch);
             }
         }
 
@@ -53,7 +53,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     Face(aim.footPosition);
                 }
                 // 等摆姿态走完再起跳, 否则脚会在"蓄力"的时候就飘走
-                if (fixedAge >= 0.4f)
+                if (fixedAge >= SixPathsBossValues.leapCrouch)
                 {
                     Leap(aim);
                 }
@@ -89,11 +89,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // near-zero normalize.
             var fwd = offset.sqrMagnitude > 1f ? offset.normalized : Forward;
             // 离得够远就落在爪子落点后面, 太近就原地起跳
-            to = InPool(offset.magnitude > 12f ? SpStrike.Ground(paws - fwd * 12f, 6f, 20f) : characterBody.footPosition);
+            to = InPool(offset.magnitude > SixPathsBossValues.leapShort ? SpStrike.Ground(paws - fwd * SixPathsBossValues.leapShort, 6f, 20f) : characterBody.footPosition);
             // This is recomputed from the final landing spot, so the slam center is always 12
             // ahead along the leap line, even after grounding moves it.
-            paws = to + fwd * 12f;
-            var flight = 1.2f - 0.4f;
+            paws = to + fwd * SixPathsBossValues.leapShort;
+            var flight = SixPathsBossValues.leapWarning - SixPathsBossValues.leapCrouch;
             way = KizunaLeap.Plan(characterBody.footPosition, to, 60f, flight, flight + 0.3f, 12f);
             Face(to);
             Play("KurPounce", way.Duration + 0.3f, 0.05f, "BufferEmpty");
@@ -123,8 +123,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // The slam fills this set, then it is handed to the follow-up wave.
             var hit = new HashSet<HealthComponent>();
             var hits = SpStrike.Hit(characterBody,
-                body => SpStrike.InCircle(landAt, 12f, body, 10f, 4f),
-                6f, SpStrike.Away(landAt, 3200f, 900f), DamageTypeCombo.GenericUtility, 1f, hit, null);
+                body => SpStrike.InCircle(landAt, SixPathsBossValues.leapRadius, body, 10f, 4f),
+                SixPathsBossValues.leapDamage, SpStrike.Away(landAt, SixPathsBossValues.leapForce, 900f), DamageTypeCombo.GenericUtility, 1f, hit, null);
             Landed(hits);
             if (NarutoAssets.hammerBurstEffect)
             {
@@ -169,7 +169,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             base.FixedUpdate();
             Hold();
 
-            if (!roared && fixedAge >= 1f)
+            if (!roared && fixedAge >= SixPathsBossValues.roarWindup)
             {
                 roared = true;
                 // 跟地震一起炸, 不然吼声先鼓上耳朵才见震
@@ -181,14 +181,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     var at = characterBody.footPosition;
                     var hit = new HashSet<HealthComponent>();
                     var hits = SpStrike.Hit(characterBody,
-                        body => SpStrike.InCircle(at, 18f, body, 20f, 6f),
-                        4f, SpStrike.Away(at, 2500f, 900f), DamageTypeCombo.GenericSpecial, 1f, hit, null);
+                        body => SpStrike.InCircle(at, SixPathsBossValues.roarRadius, body, 20f, 6f),
+                        SixPathsBossValues.roarDamage, SpStrike.Away(at, 2500f, 900f), DamageTypeCombo.GenericSpecial, 1f, hit, null);
                     // Only bodies the roar collected in hit get stunned.
                     foreach (var h in hit)
                     {
                         if (h && h.body)
                         {
-                            SpStrike.Stun(h.body, 1.5f);
+                            SpStrike.Stun(h.body, SixPathsBossValues.roarStun);
                         }
                     }
                     Landed(hits);
@@ -227,10 +227,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         {
             base.OnEnter();
             // Three shots, or five at half life or below.
-            count = Life <= 0.5f ? 5 : 3;
+            count = Life <= 0.5f ? SixPathsBossValues.barrageCountLow : SixPathsBossValues.barrageCount;
             // The animation length follows the firing schedule: 2.45 s for three shots, 3.35 s for
             // five.
-            Play(count > 3 ? "KurBarrageEx" : "KurBarrage", 0.8f + count * 0.45f + 0.3f, 0.06f, "BufferEmpty");
+            Play(count > 3 ? "KurBarrageEx" : "KurBarrage", SixPathsBossValues.barrageWindup + count * SixPathsBossValues.barrageEvery + 0.3f, 0.06f, "BufferEmpty");
             Say(NarutoVoiceLines.KuramaGrowl, 0.6f);
             RoR2.Util.PlaySound(KuramaSounds.tails, gameObject);
             SpBossState.Fx(NarutoAssets.giantBurstGoldEffect, Mouth, 4f, false);
@@ -267,13 +267,13 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
             // Shots are due at 0.8 s and then every 0.45 s. The loop catches up if one tick passes
             // several deadlines.
-            while (fired < count && fixedAge >= 0.8f + fired * 0.45f)
+            while (fired < count && fixedAge >= SixPathsBossValues.barrageWindup + fired * SixPathsBossValues.barrageEvery)
             {
                 Fire(fired++);
             }
 
             // This exits 0.9 s after the last slot: 3.05 s for three shots, 3.95 s for five.
-            if (isAuthority && fixedAge >= 0.8f + count * 0.45f + 0.9f)
+            if (isAuthority && fixedAge >= SixPathsBossValues.barrageWindup + count * SixPathsBossValues.barrageEvery + 0.9f)
             {
                 outer.SetNextState(new SpBossRest { duration = 1.5f });
             }
@@ -297,19 +297,19 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
             var spot = SpStrike.Ground(target.footPosition, 2f, 60f);
             // The 0.9 s warning matches the delay before the blast.
-            SpVfx.Warn(SpVfx.Shape.Circle, spot, Vector3.forward, 6f, 0.9f, SpVfx.violet);
-            SpVfx.Fly(SpVfx.Look.Bijuu, Mouth, spot + Vector3.up, 0.9f, 2.2f, 4f);
+            SpVfx.Warn(SpVfx.Shape.Circle, spot, Vector3.forward, SixPathsBossValues.barrageRadius, SixPathsBossValues.barrageFlight, SpVfx.violet);
+            SpVfx.Fly(SpVfx.Look.Bijuu, Mouth, spot + Vector3.up, SixPathsBossValues.barrageFlight, 2.2f, 4f);
             // The blast runs 0.9 s later, possibly after this state has ended, so it captures the
             // body and checks it first.
             var self = characterBody;
             var once = litOne;
-            SpStrike.After(0.9f, () =>
+            SpStrike.After(SixPathsBossValues.barrageFlight, () =>
             {
                 if (!self)
                 {
                     return;
                 }
-                var hit = SpStrike.Blast(self, spot, 6f, 3f, 1500f, 600f,
+                var hit = SpStrike.Blast(self, spot, SixPathsBossValues.barrageRadius, SixPathsBossValues.barrageDamage, 1500f, 600f,
                     DamageTypeCombo.GenericSecondary, 1f);
                 // 整轮连发只回一条尾巴
                 var tails = self.GetComponent<SpKuramaTails>();
