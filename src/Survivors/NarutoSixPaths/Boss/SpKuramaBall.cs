@@ -11,7 +11,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
     public class SpKurTailsBall : SpKuramaState
     {
         const float Charge = 1.4f;
-        const float FireAt = 3.5f;
+        const float FireAt = SixPathsBossValues.tailsBallCharge;
         GameObject ball;
         bool fired;
         bool holding;
@@ -25,7 +25,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         /// <summary>
         /// One tail gives radius 11, nine give 35.
         /// </summary>
-        static float Radius(int tails) => 8f + 3f * tails;
+        static float Radius(int tails) => SixPathsBossValues.tailsBallRadiusBase + SixPathsBossValues.tailsBallRadiusPerTail * tails;
 
         public override void OnEnter()
         {
@@ -42,7 +42,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             var aim = TargetBody;
             var to = aim ? SpStrike.Flat(aim.footPosition - characterBody.footPosition) : Forward;
             // 贴脸放几乎打不到人, 退一点
-            var dist = Mathf.Clamp(to.magnitude, 20f, 45f);
+            var dist = Mathf.Clamp(to.magnitude, SixPathsBossValues.tailsBallMinAhead, SixPathsBossValues.tailsBallMaxAhead);
             // A near-zero offset falls back to facing.
             to = to.sqrMagnitude > 0.01f ? to.normalized : Forward;
             Turn(characterBody.footPosition + to, 40f);
@@ -127,10 +127,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // over radius 11.
             var tails = Tails ? Tails.Spend() : 0;
             tails = Mathf.Max(1, tails);
-            SpVfx.Fly(SpVfx.Look.Bijuu, Mouth, point + Vector3.up * 2f, 1f, full, 3f);
+            SpVfx.Fly(SpVfx.Look.Bijuu, Mouth, point + Vector3.up * 2f, SixPathsBossValues.tailsBallFlight, full, 3f);
             var self = characterBody;
             var shot = point;
-            SpStrike.After(1f, () =>
+            SpStrike.After(SixPathsBossValues.tailsBallFlight, () =>
             {
                 if (!self)
                 {
@@ -143,7 +143,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 type.damageType |= DamageType.Stun1s;
                 SpStrike.Hit(self,
                     body => SpStrike.InCircle(shot, radius, body, radius, 10f) && SpStrike.Exposed(heart, body),
-                    2f * tails, SpStrike.Away(shot, 3000f, 1200f), type, 1f, null, null);
+                    SixPathsBossValues.tailsBallPerTail * tails, SpStrike.Away(shot, 3000f, 1200f), type, 1f, null, null);
                 if (NarutoAssets.giantBurstDarkEffect)
                 {
                     EffectManager.SpawnEffect(NarutoAssets.giantBurstDarkEffect,
@@ -183,7 +183,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
         public override void OnEnter()
         {
             base.OnEnter();
-            Play("KurSpent", 5f, 0.5f, "KurBallHold");
+            Play("KurSpent", SixPathsBossValues.spentTime, 0.5f, "KurBallHold");
             RoR2.Util.PlaySound(KuramaSounds.revert, gameObject);
             if (NetworkServer.active)
             {
@@ -198,7 +198,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             base.FixedUpdate();
             Hold();
             // The boss lies down for 5 s, matching the animation length.
-            if (isAuthority && fixedAge >= 5f)
+            if (isAuthority && fixedAge >= SixPathsBossValues.spentTime)
             {
                 outer.SetNextStateToMain();
             }
@@ -269,7 +269,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             base.FixedUpdate();
             Hold();
 
-            if (!swept && fixedAge >= 1f)
+            if (!swept && fixedAge >= SixPathsBossValues.sweepWarning)
             {
                 swept = true;
                 RoR2.Util.PlaySound(KuramaSounds.swing, gameObject);
@@ -278,14 +278,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     var apex = characterBody.footPosition;
                     var back = -Forward;
                     var hit = SpStrike.Hit(characterBody,
-                        body => SpStrike.InSector(apex + Vector3.up * 2f, back, 26f, 95f, body, 12f),
-                        4f, body => back * 1500f + Vector3.up * 2200f, DamageTypeCombo.GenericPrimary,
+                        body => SpStrike.InSector(apex + Vector3.up * 2f, back, SixPathsBossValues.sweepRadius, 95f, body, 12f),
+                        SixPathsBossValues.sweepDamage, body => back * 1500f + Vector3.up * SixPathsBossValues.sweepLift, DamageTypeCombo.GenericPrimary,
                         1f, null, NarutoAssets.hitSparkEffect);
                     Landed(hit);
                     if (NarutoAssets.hammerBurstEffect)
                     {
                         EffectManager.SpawnEffect(NarutoAssets.hammerBurstEffect,
-                            new EffectData { origin = SpStrike.Ground(apex + back * 26f * 0.6f, 6f, 12f), scale = 8f }, true);
+                            new EffectData { origin = SpStrike.Ground(apex + back * SixPathsBossValues.sweepRadius * 0.6f, 6f, 12f), scale = 8f }, true);
                     }
                     SpStrike.Shake(apex, 1.5f, 0.3f, 60f);
                 }
@@ -348,8 +348,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             if (NetworkServer.active && aim)
             {
                 // The 2 s warning covers the 1.2 s windup plus the 0.8 s flight.
-                SpVfx.Warn(SpVfx.Shape.Circle, aim.footPosition, Vector3.forward, 12f, 2f, SpVfx.gold,
-                    0f, aim.gameObject, 0.8f);
+                SpVfx.Warn(SpVfx.Shape.Circle, aim.footPosition, Vector3.forward, SixPathsBossValues.shurikenRadius, 2f, SpVfx.gold,
+                    0f, aim.gameObject, SixPathsBossValues.shurikenFlight);
             }
         }
 
@@ -365,7 +365,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 {
                     Turn(aim.footPosition, 40f * Time.fixedDeltaTime);
                 }
-                if (fixedAge >= 1.2f)
+                if (fixedAge >= SixPathsBossValues.shurikenWindup)
                 {
                     Throw(aim);
                 }
@@ -391,29 +391,29 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     {
                         if (SpStrike.InCircle(point, 16.8f, inside, 8f, 4f))
                         {
-                            SpStrike.Pull(inside, point, 10f);
+                            SpStrike.Pull(inside, point, SixPathsBossValues.shurikenPull);
                         }
                     }
                     // Grind ticks fall at 0, 0.25 and on up to 1.25 s after landing, six in all.
                     // At 0.6 s three are due, and the loop catches up any missed ones.
-                    var due = Mathf.Min(6, Mathf.FloorToInt(went / 0.25f) + 1);
+                    var due = Mathf.Min(SixPathsBossValues.shurikenTicks, Mathf.FloorToInt(went / 0.25f) + 1);
                     while (ticks < due)
                     {
                         ticks++;
                         SpStrike.Hit(characterBody,
-                            body => SpStrike.InCircle(point, 12f, body, 6f, 4f),
-                            0.6f, null, DamageTypeCombo.GenericSecondary, 0.5f, null, null);
+                            body => SpStrike.InCircle(point, SixPathsBossValues.shurikenRadius, body, 6f, 4f),
+                            SixPathsBossValues.shurikenGrindDamage, null, DamageTypeCombo.GenericSecondary, 0.5f, null, null);
                         SpBossState.Fx(NarutoAssets.shurikenGrindEffect, point + Vector3.up * 1.5f, 6f, true);
                     }
                 }
                 // The blast comes 1.5 s after landing, after the last grind tick at 1.25 s.
-                if (went >= 1.5f)
+                if (went >= SixPathsBossValues.shurikenGrind)
                 {
                     burst = true;
                     RoR2.Util.PlaySound(NarutoSounds.shurikenBlast, gameObject);
                     if (NetworkServer.active)
                     {
-                        var hit = SpStrike.Blast(characterBody, point, 12f, 6f, 2500f, 900f,
+                        var hit = SpStrike.Blast(characterBody, point, SixPathsBossValues.shurikenRadius, SixPathsBossValues.shurikenBurstDamage, 2500f, 900f,
                             DamageTypeCombo.GenericSecondary, 1f);
                         Landed(hit);
                         SpBossState.Fx(NarutoAssets.shurikenBlastEffect, point + Vector3.up, 12f, true);
@@ -454,7 +454,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
 
             // Without a target, the blade lands 30 ahead.
             point = SpStrike.Ground(aim ? aim.footPosition : characterBody.footPosition + Forward * 30f, 6f, 60f);
-            SpVfx.Fly(SpVfx.Look.Beast, from, point + Vector3.up * 1.5f, 0.8f, scale, 4f);
+            SpVfx.Fly(SpVfx.Look.Beast, from, point + Vector3.up * 1.5f, SixPathsBossValues.shurikenFlight, scale, 4f);
         }
 
         public override void OnExit()
