@@ -118,7 +118,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             timer += Time.fixedDeltaTime;
             // The timer resets rather than carrying the remainder. From zero, nine tails take 54
             // seconds.
-            if (timer >= 6f)
+            if (timer >= SixPathsBossValues.tailEvery)
             {
                 timer = 0f;
                 Add(1);
@@ -185,7 +185,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             var health = body.healthComponent;
             // With 20000 full health the bar is 300, so a 700 hit puts out two and keeps 100.
             // Without health it falls back to 15, and it is never below 1.
-            var bar = Mathf.Max(1f, (health ? health.fullHealth : 1000f) * 0.015f);
+            var bar = Mathf.Max(1f, (health ? health.fullHealth : 1000f) * SixPathsBossValues.tailShare);
             tally += report.damageDealt;
             // at most one line a second
             if (Time.fixedTime - lastStruckLog > 1f)
