@@ -61,8 +61,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             // Beam 0 sits on the boss. Beams 1 and 2 sit 46 units to the left and right and 4
             // units behind it.
             offsets[0] = Vector3.zero;
-            offsets[1] = -right * 46f - facing * 4f;
-            offsets[2] = right * 46f - facing * 4f;
+            offsets[1] = -right * SixPathsBossValues.clonesBeside - facing * SixPathsBossValues.clonesBack;
+            offsets[2] = right * SixPathsBossValues.clonesBeside - facing * SixPathsBossValues.clonesBack;
 
             Play("KurClones", 5.6f, 0.05f);
             Say(NarutoVoiceLines.KuramaBijuudama);
@@ -88,7 +88,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
             HealthComponent health = characterBody.healthComponent;
             // Example: 60000 full health gives 1200. With no health component, 1000 gives 20,
             // which is raised to the 100 floor.
-            float coreHealth = Mathf.Max(100f, (health ? health.fullHealth : 1000f) * 0.02f);
+            float coreHealth = Mathf.Max(100f, (health ? health.fullHealth : 1000f) * SixPathsBossValues.cloneShare);
             Vector3 chest = ChildAt("KuramaChest", characterBody.corePosition + Vector3.up * 8f);
             // Beam 0 has no core, so cores[0] stays null and Standing(0) is always true.
             for (int c = 1; c < beams; c++)
@@ -139,7 +139,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 float fan = (i - 1) * 70f / beams;
                 float sway = Mathf.Lerp(-35f, 35f, progress) * (i == 2 ? -1f : 1f);
                 Vector3 direction = Quaternion.AngleAxis(sway + fan * 0.3f, Vector3.up) * facing;
-                points[i] = SpStrike.Ground(characterBody.footPosition + offsets[i] + direction * 42f, 15f, 40f);
+                points[i] = SpStrike.Ground(characterBody.footPosition + offsets[i] + direction * SixPathsBossValues.clonesAhead, 15f, 40f);
             }
         }
 
@@ -166,8 +166,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                     lasers[i] = null;
                 }
             }
-            const float open = 1f;
-            const float close = 5f;
+            const float open = SixPathsBossValues.clonesWarning;
+            const float close = SixPathsBossValues.clonesWarning + SixPathsBossValues.clonesBeam;
             // The beams are live from 1 s to 5 s, and progress runs from 0 to 1 over those 4 s.
             if (!done && fixedAge >= open && fixedAge <= close)
             {
@@ -202,7 +202,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 // Damage is dealt only on the server, once every 0.25 s for each standing beam.
                 if (NetworkServer.active && fixedAge >= nextTick)
                 {
-                    nextTick = fixedAge + 0.25f;
+                    nextTick = fixedAge + SixPathsBossValues.clonesTick;
                     Strike();
                 }
             }
@@ -248,8 +248,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Boss
                 Vector3 point = points[i];
                 Vector3 mouth = Mouth + offsets[i];
                 SpStrike.Hit(characterBody, body =>
-                        SpStrike.InCircle(point, 4.5f, body, 8f, 4f) && SpStrike.Exposed(mouth, body),
-                    1.2f, null, DamageTypeCombo.GenericSpecial, 0.3f, null, null);
+                        SpStrike.InCircle(point, SixPathsBossValues.clonesBeamRadius, body, 8f, 4f) && SpStrike.Exposed(mouth, body),
+                    SixPathsBossValues.clonesDamage, null, DamageTypeCombo.GenericSpecial, 0.3f, null, null);
             }
         }
 
