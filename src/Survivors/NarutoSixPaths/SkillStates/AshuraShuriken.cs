@@ -202,9 +202,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             {
                 HealthComponent health = body ? body.healthComponent : null;
                 if (!health || !health.alive || ReferenceEquals(body, self)) continue;
-                float at = (body.corePosition - point).sqrMagnitude;
-                if (at >= reach || !FriendlyFireManager.ShouldDirectHitProceed(health, team)) continue;
-                reach = at;
+                float sqr = (body.corePosition - point).sqrMagnitude;
+                if (sqr >= reach || !FriendlyFireManager.ShouldDirectHitProceed(health, team)) continue;
+                reach = sqr;
                 best = body;
             }
             return best;
@@ -262,17 +262,17 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         private void Fly(int i)
         {
             AshuraAvatar ashura = AshuraAvatar.Of(gameObject);
-            GameObject beam = ashura ? ashura.Release(i == 1) : null;
-            if (beam)
+            GameObject shuriken = ashura ? ashura.Release(i == 1) : null;
+            if (shuriken)
             {
-                // Skips turning when the beam already sits on the point, where LookRotation would
+                // Skips turning when the shuriken already sits on the point, where LookRotation would
                 // get a zero vector.
-                if ((to - beam.transform.position).sqrMagnitude > 0.01f)
+                if ((to - shuriken.transform.position).sqrMagnitude > 0.01f)
                 {
-                    beam.transform.rotation = Quaternion.LookRotation(to - beam.transform.position);
+                    shuriken.transform.rotation = Quaternion.LookRotation(to - shuriken.transform.position);
                 }
-                HomingFlight.Begin(beam, followed, to, flight);
-                flying[i] = beam;
+                HomingFlight.Begin(shuriken, followed, to, flight);
+                flying[i] = shuriken;
             }
             Util.PlaySound(NarutoSounds.shurikenThrow, gameObject);
         }
@@ -287,8 +287,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             // The burst goes out from the authority; the blast is the server's.
             if (isAuthority)
             {
-                GameObject mark = i == 1 ? NarutoAssets.giantBurstDarkEffect : NarutoAssets.giantBurstGoldEffect;
-                if (mark) EffectManager.SpawnEffect(mark, new EffectData { origin = to, scale = radius }, true);
+                GameObject burst = i == 1 ? NarutoAssets.giantBurstDarkEffect : NarutoAssets.giantBurstGoldEffect;
+                if (burst) EffectManager.SpawnEffect(burst, new EffectData { origin = to, scale = radius }, true);
             }
             if (!NetworkServer.active) return;
             DamageTypeCombo type = DamageTypeCombo.Generic;
