@@ -610,11 +610,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
 
             if (along.sqrMagnitude >= 0.0001f)
             {
-                Vector3 up = Vector3.Cross(Vector3.up, intoWall);
+                Vector3 side = Vector3.Cross(Vector3.up, intoWall);
                 // Zero means straight up the wall and the sign follows the sideways component;
                 // moving straight along the wall to one side gives 90 or -90, straight down gives
                 // 180.
-                targetHeading = Mathf.Atan2(-Vector3.Dot(along, up), along.y) * Mathf.Rad2Deg;
+                targetHeading = Mathf.Atan2(-Vector3.Dot(along, side), along.y) * Mathf.Rad2Deg;
             }
             if (snapHeading)
             {
