@@ -347,11 +347,11 @@ public override ItemDisplaysBase itemDisplays => null;
             if (displayPrefab) displayPrefab.AddComponent<NarutoLobbyVoice>();
 
             // Each sound bank must be registered where its events are posted.
-            foreach (GameObject located in new GameObject[] { bodyPrefab, displayPrefab })
+            foreach (GameObject prefab in new GameObject[] { bodyPrefab, displayPrefab })
             {
                 // This skips the display prefab when there is none.
-                if (!located) continue;
-                var loader = located.AddComponent<RoR2.WwiseUtils.SoundbankLoader>();
+                if (!prefab) continue;
+                var loader = prefab.AddComponent<RoR2.WwiseUtils.SoundbankLoader>();
                 loader.soundbankStrings = NarutoSounds.soundbanks;
             }
         }
