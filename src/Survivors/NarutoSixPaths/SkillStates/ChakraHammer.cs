@@ -30,7 +30,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 // Flat forward scaled by 0.45 plus straight down gives a steep dive, about 24° off
                 // vertical. A facing with no flat part normalizes to zero, which leaves a
                 // straight-down dive.
-                direction = (forward.normalized * landDuration + Vector3.down).normalized;
+                direction = (forward.normalized * 0.45f + Vector3.down).normalized;
                 SkillCancel.CancelCombo(gameObject);
             }
 
@@ -135,7 +135,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             //BufferEmpty on early cancel so the pose doesn't get stuck on the
             //dive clip.
-            if (!landed) PlayCrossfade("FullBody, Override", "BufferEmpty", minimumRecover);
+            if (!landed) PlayCrossfade("FullBody, Override", "BufferEmpty", 0.15f);
             base.OnExit();
         }
 

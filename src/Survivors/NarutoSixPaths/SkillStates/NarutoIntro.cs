@@ -139,11 +139,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             {
                 new IntroCamera.Shot(0f, 170f, kuramaAhead + 10f, 1.6f, 7.5f, 60f, kuramaAhead),
                 new IntroCamera.Shot(kuramaFistAt, 176f, kuramaAhead + 5.5f, 1.4f, 7f, 58f, kuramaAhead),
-                new IntroCamera.Shot(2.6666667f, 96f, 5.6f, 1.3f, orbSize, 52f, 1.2f),
+                new IntroCamera.Shot(2.6666667f, 96f, 5.6f, 1.3f, 1.5f, 52f, 1.2f),
                 new IntroCamera.Shot(fadeAt, 88f, 5f, 1.25f, 1.45f, 50f, 1f),
                 new IntroCamera.Shot(changeAt, 28f, 6.2f, 1f, 1.6f, 56f, 0f),
-                new IntroCamera.Shot(flareAt, -6f, 4.6f, 1.2f, orbSize, 46f, 0f),
-                new IntroCamera.Shot(5.266667f, -70f, 5f, orbSize, orbSize, 52f, 0f),
+                new IntroCamera.Shot(flareAt, -6f, 4.6f, 1.2f, 1.5f, 46f, 0f),
+                new IntroCamera.Shot(5.266667f, -70f, 5f, 1.5f, 1.5f, 52f, 0f),
                 new IntroCamera.Shot(duration, -176f, 6.2f, 1.7f, 1.6f, 55f, 0f),
             });
 
@@ -185,7 +185,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                     // fails both is very unlikely to win.
                     score += 6f;
                 }
-                if (Physics.Linecast(feet + Vector3.up * orbSize, there + Vector3.up * orbSize, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(feet + Vector3.up * 1.5f, there + Vector3.up * 1.5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     score += 4f;
                 }
