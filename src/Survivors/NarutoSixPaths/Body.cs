@@ -99,7 +99,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
          */
         public static string Resolve(Animator animator, string layerName, string stateName, string fallbackStateName)
         {
-            if (!(bool)(Object)animator)
+            if (!animator)
             {
                 return stateName;
             }

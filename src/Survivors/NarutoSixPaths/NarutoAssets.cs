@@ -212,14 +212,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         {
             // If the ghost fails to load, the projectile keeps the shiv's own ghost.
             GameObject ghost = Ghost(ghostName, ghostName + "Ghost");
-            if ((bool)(Object)ghost)
+            if (ghost)
             {
                 ghost.transform.localScale = Vector3.one * ghostScale;
             }
 
             // Without the shiv nothing is registered and callers get null.
             GameObject shiv = LoadVanillaAsset<GameObject>(RoR2_Base_Bandit2.Bandit2ShivProjectile_prefab);
-            if (!(bool)(Object)shiv)
+            if (!shiv)
             {
                 return null;
             }
@@ -227,10 +227,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
             // A networked clone, since the projectile itself is spawned across the network.
             GameObject prefab = PrefabAPI.InstantiateClone(shiv, name, true);
             ProjectileController controller = prefab.GetComponent<ProjectileController>();
-            if ((bool)(Object)controller)
+            if (controller)
             {
                 controller.procCoefficient = 1f;
-                if ((bool)(Object)ghost)
+                if (ghost)
                 {
                     controller.ghostPrefab = ghost;
                     // Clear the addressable ghost reference so the assigned ghost prefab is used.
@@ -255,7 +255,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
             prefab.AddComponent<ThrownJutsu>().kind = kind;
 
             ProjectileSimple simple = prefab.GetComponent<ProjectileSimple>();
-            if ((bool)(Object)simple)
+            if (simple)
             {
                 simple.desiredForwardSpeed = speed;
                 // The lifetime is the travel time for the range plus half a second. For example,
@@ -265,14 +265,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
                 simple.updateAfterFiring = false;
             }
             Rigidbody body = prefab.GetComponent<Rigidbody>();
-            if ((bool)(Object)body)
+            if (body)
             {
                 // No gravity, so the projectile flies straight and covers its full range.
                 body.useGravity = false;
             }
 
             ProjectileDamage damage = prefab.GetComponent<ProjectileDamage>();
-            if ((bool)(Object)damage)
+            if (damage)
             {
                 damage.damageType = damageType;
             }
@@ -284,7 +284,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         private static GameObject Ghost(string name, string cloneName)
         {
             GameObject original = LoadPrefab(name);
-            if (!(bool)(Object)original)
+            if (!original)
             {
                 return null;
             }
@@ -313,7 +313,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         internal static GameObject LoadPrefab(string name)
         {
             GameObject go = bundle.LoadAsset<GameObject>(name);
-            if (!(bool)(Object)go)
+            if (!go)
             {
                 Log.ErrorAssetBundle(name, bundle.name);
             }
@@ -323,7 +323,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         internal static Material LoadMaterial(string name)
         {
             Material mat = bundle.LoadAsset<Material>(name);
-            if (!(bool)(Object)mat)
+            if (!mat)
             {
                 Log.ErrorAssetBundle(name, bundle.name);
             }
@@ -335,7 +335,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
             string sound = "")
         {
             GameObject effect = Modules.Asset.LoadEffect(bundle, name, sound, parentToTransform);
-            if ((bool)(Object)effect)
+            if (effect)
             {
                 // Expects the loaded effect to carry DestroyOnTimer and VFXAttributes; without
                 // them GetComponent returns null and this line throws.
@@ -349,7 +349,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         internal static GameObject LoadScaledEffect(string name, float lifetime, string sound = "")
         {
             GameObject effect = LoadEffect(name, lifetime, false, sound);
-            if ((bool)(Object)effect)
+            if (effect)
             {
                 effect.GetComponent<EffectComponent>().applyScale = true;
             }
@@ -360,7 +360,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         {
             // Blocks until the addressable load finishes.
             T asset = Addressables.LoadAssetAsync<T>(guid).WaitForCompletion();
-            if (!(bool)(Object)asset)
+            if (!asset)
             {
                 Log.Error($"Could not load vanilla asset {guid} as {typeof(T).Name}");
             }

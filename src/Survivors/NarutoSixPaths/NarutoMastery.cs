@@ -18,7 +18,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         /// </summary>
         public static UnlockableDef Unlockable(string skinNameToken, Sprite icon)
         {
-            if ((bool)(UnityEngine.Object)unlockable)
+            if (unlockable)
             {
                 return unlockable;
             }
