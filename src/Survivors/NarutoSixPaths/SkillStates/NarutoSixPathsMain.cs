@@ -698,8 +698,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             if (headingParameterFound == 0)
             {
                 headingParameterFound = -1;
-                AnimatorControllerParameter[] parameters = animator.parameters;
-                foreach (AnimatorControllerParameter parameter in parameters)
+                foreach (AnimatorControllerParameter parameter in animator.parameters)
                 {
                     if (parameter.name == wallHeadingParameter)
                     {
@@ -1008,8 +1007,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 fired[i] = true;
                 // OverlapAttack keeps its own hit list, so firing each tick does not hit the same
                 // target twice.
-                bool hit = extra[i].Fire();
-                if (hit)
+                if (extra[i].Fire())
                 {
                     OnHitEnemyAuthority();
                 }
