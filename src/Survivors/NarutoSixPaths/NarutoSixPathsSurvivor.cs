@@ -289,8 +289,8 @@ public override ItemDisplaysBase itemDisplays => null;
             // This scale must be set before AdditionalBodySetup runs, because
             // CreateHitboxTransform reads the model's lossyScale to cancel it out. Scaling the
             // model after the hitboxes exist would enlarge them by 1.17.
-            characterModelObject.transform.localScale = Vector3.one * 1.17f;
-            if (displayPrefab) displayPrefab.transform.localScale = Vector3.one * 1.17f;
+            characterModelObject.transform.localScale = Vector3.one * NarutoStaticValues.modelScale;
+            if (displayPrefab) displayPrefab.transform.localScale = Vector3.one * NarutoStaticValues.modelScale;
             
             StormVoice.Init(new string[] { "NarutoSixPaths_Voices.bnk", "NarutoSixPaths_Sfx.bnk" });
             NarutoDamage.Init();
@@ -485,8 +485,8 @@ public override ItemDisplaysBase itemDisplays => null;
                 activationStateMachineName = "Weapon",
                 interruptPriority = InterruptPriority.Skill,
 
-                baseRechargeInterval = 6f,
-                baseMaxStock = 2,
+                baseRechargeInterval = NarutoStaticValues.shurikenCooldown,
+                baseMaxStock = NarutoStaticValues.shurikenCharges,
                 rechargeStock = 1,
                 requiredStock = 1,
                 stockToConsume = 1,
@@ -521,7 +521,7 @@ public override ItemDisplaysBase itemDisplays => null;
                 activationStateMachineName = "Grip",
                 interruptPriority = InterruptPriority.Skill,
 
-                baseRechargeInterval = 8f,
+                baseRechargeInterval = NarutoStaticValues.gripCooldown,
                 baseMaxStock = 1,
                 rechargeStock = 1,
                 requiredStock = 1,
@@ -575,7 +575,7 @@ public override ItemDisplaysBase itemDisplays => null;
                 activationStateMachineName = "Barrage",
                 interruptPriority = InterruptPriority.Skill,
 
-                baseRechargeInterval = 12f,
+                baseRechargeInterval = NarutoStaticValues.barrageCooldown,
                 baseMaxStock = 1,
 
                 isCombatSkill = true,
@@ -609,8 +609,8 @@ public override ItemDisplaysBase itemDisplays => null;
             {
                 bodyName = bodyName,
                 gaugeBuff = gauge,
-                gaugeMax = 100f,
-                castThreshold = 50f,
+                gaugeMax = NarutoStaticValues.gaugeMax,
+                castThreshold = NarutoStaticValues.castThreshold,
                 key = Config.BindAndOptions<KeyboardShortcut>("Ogi", "Ogi cast key",
                     new KeyboardShortcut(KeyCode.X), "Casts his Ogi (Ashura's avatar and its two Rasen-Shuriken) once its gauge holds enough"),
                 castState = () => new AshuraShuriken(),
@@ -670,9 +670,9 @@ public override ItemDisplaysBase itemDisplays => null;
         private static void RecalculateStatsAPI_GetStatCoefficients(CharacterBody sender, StatHookEventArgs args)
         {
             // Slowed adds 0.18 to the move speed reduction multiplier.
-            if (sender.HasBuff(NarutoBuffs.slowedBuff)) args.moveSpeedReductionMultAdd += 0.18f;
+            if (sender.HasBuff(NarutoBuffs.slowedBuff)) args.moveSpeedReductionMultAdd += NarutoStaticValues.comboMoveSlow;
             // Ashura's buff grants a flat 100 armour.
-            if (sender.HasBuff(NarutoBuffs.ashuraBuff)) args.armorAdd += 100f;
+            if (sender.HasBuff(NarutoBuffs.ashuraBuff)) args.armorAdd += NarutoStaticValues.ashuraArmor;
         }
 
         // Only direct hits from his own skills count here.
@@ -710,10 +710,10 @@ public override ItemDisplaysBase itemDisplays => null;
                             // Barrage hits fill at 0.34 of their proc coefficient. A proc 1.0
                             // barrage hit adds 0.34, while the same hit from another skill adds 1.
                             Gudodama.Fill(attacker, info.procCoefficient
-                                * (NarutoDamage.IsBarrage(info) ? 0.34f : 1f), report.victim);
+                                * (NarutoDamage.IsBarrage(info) ? NarutoStaticValues.barrageOrbShare : 1f), report.victim);
                             // A proc 1.0 hit adds 0.5 to the gauge, so with no kills it takes 100
                             // such hits to reach the 50 cast threshold.
-                            OgiGauge.Add(attacker, 0.5f * info.procCoefficient);
+                            OgiGauge.Add(attacker, NarutoStaticValues.gaugePerHit * info.procCoefficient);
                         }
 
                     // A kill by a primary hit whose force magnitude is within 1 of 800 launches
@@ -722,8 +722,8 @@ public override ItemDisplaysBase itemDisplays => null;
                     // turns off the launch.
                     if (!report.victim.alive
                         && (info.damageType.damageSource & DamageSource.Primary) != 0
-                        && Mathf.Abs(info.force.magnitude - 800f) < 1f)
-                        report.victim.TakeDamageForce(info.force.normalized * 2000f, true, false);
+                        && Mathf.Abs(info.force.magnitude - NarutoStaticValues.finisherForce) < 1f)
+                        report.victim.TakeDamageForce(info.force.normalized * NarutoStaticValues.finisherKillForce, true, false);
                 }
             }
         }
@@ -736,8 +736,8 @@ public override ItemDisplaysBase itemDisplays => null;
             CharacterBody victim = report.victimBody;
             // Champions and bosses give 25 and elites give 10. Anything else, including a missing
             // victim body, gives 3. Two boss kills alone reach the 50 cast threshold.
-            float gain = victim && (victim.isChampion || victim.isBoss) ? 25f
-                : victim && victim.isElite ? 10f : 3f;
+            float gain = victim && (victim.isChampion || victim.isBoss) ? NarutoStaticValues.gaugePerBossKill
+                : victim && victim.isElite ? NarutoStaticValues.gaugePerEliteKill : NarutoStaticValues.gaugePerKill;
             OgiGauge.Add(report.attackerBody, gain);
         }
     }
