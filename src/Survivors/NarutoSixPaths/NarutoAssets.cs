@@ -200,7 +200,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths
         private static void CreateProjectiles()
         {
             shurikenProjectile = CreateThrown("NarutoSixPathsShurikenProjectile", "NarutoSixPathsShuriken", 1.0f,
-                ThrownJutsu.Kind.RasenShuriken, 70f, 55f, DamageTypeCombo.GenericSecondary);
+                ThrownJutsu.Kind.RasenShuriken, NarutoStaticValues.shurikenSpeed, NarutoStaticValues.shurikenRange, DamageTypeCombo.GenericSecondary);
         }
 
         /*
