@@ -31,7 +31,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             // and AirHold returns early there anyway.
             if (isAuthority)
             {
-                lunge = AirFollow.Lunge(characterBody, GetAimRay(), GetTeam(), 10f, 25f, 2f, 5f);
+                lunge = AirFollow.Lunge(characterBody, GetAimRay(), GetTeam(), NarutoStaticValues.airFollowRange, NarutoStaticValues.airFollowAngle, NarutoStaticValues.airFollowStop, NarutoStaticValues.airFollowMax);
                 chain = AirChain.Get(gameObject);
             }
             //Air swings always use the wide hitbox group.
@@ -103,20 +103,20 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             if (!authority || !motor || motor.isGrounded || inHitPause) return;
             // The lunge is spread over the first 30% of the duration. Each tick adds lunge × dt /
             // push, so the ticks sum to the whole lunge.
-            float push = duration * 0.3f;
+            float push = duration * NarutoStaticValues.airFollowPercentTime;
             bool lunging = lunge != Vector3.zero && stopwatch < push;
             if (lunging)
             {
                 motor.rootMotion += lunge * (Time.fixedDeltaTime / push);
             }
-            else if (!chain || !chain.Striking(0.6f))
+            else if (!chain || !chain.Striking(NarutoStaticValues.airHoldTime))
             {
                 return;
             }
             Vector3 velocity = motor.velocity;
             // Upward speed is kept. Falling is stopped during the lunge and capped at -2 while
             // striking.
-            velocity.y = Mathf.Max(velocity.y, lunging ? 0f : -2f);
+            velocity.y = Mathf.Max(velocity.y, lunging ? 0f : -NarutoStaticValues.airFallSpeed);
             motor.velocity = velocity;
         }
     }

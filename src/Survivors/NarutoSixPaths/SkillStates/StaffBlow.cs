@@ -102,10 +102,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             switch (step)
             {
-                case 0: return new float[] {1f, 1f};
-                case 1: return new float[] {1.5f};
-                case 2: return new float[] {1.1f, 1.6f};
-                default: return new float[] {2.6f};
+                case 0: return new float[] {NarutoStaticValues.thrustDamageCoefficient, NarutoStaticValues.thrustDamageCoefficient};
+                case 1: return new float[] {NarutoStaticValues.swingDamageCoefficient};
+                case 2: return new float[] {NarutoStaticValues.leapSwingDamageCoefficient, NarutoStaticValues.leapBlowDamageCoefficient};
+                default: return new float[] {NarutoStaticValues.armPunchDamageCoefficient};
             }
         }
         //Each combo step has its own animation.
@@ -140,14 +140,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             windowEnds = ends;
             // Three entries, matching starts, ends and windowDamage.
             windowCuts = new bool?[] {false, false, false};
-            windowDamage = new float[] {1.3f, 1.3f, 3.5f};
+            windowDamage = new float[] {NarutoStaticValues.armBlowDamageCoefficient, NarutoStaticValues.armBlowDamageCoefficient, NarutoStaticValues.finisherDamageCoefficient};
             procCoefficient = 1f;
             pushForce = 0f;
             Vector3 forward = characterDirection ? characterDirection.forward : transform.forward;
             forward.y = 0f;
             // Pushes along the flat facing at 800. A facing with no flat part falls back to world
             // forward.
-            bonusForce = (forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward) * 800f;
+            bonusForce = (forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward) * NarutoStaticValues.finisherForce;
             // Index 4 is the finisher slot, after the four StaffBlow steps; comboSteps[4] below
             // matches it.
             baseDuration = NarutoStaticValues.comboDurations[4];
