@@ -78,11 +78,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 return;
             }
             // Velocity is overwritten every tick, holding a constant 38 along the dive direction.
-            characterMotor.velocity = direction * 38f;
+            characterMotor.velocity = direction * NarutoStaticValues.diveSpeed;
             // Lands on ground contact after 0.33 s, just past the 0.28 s start. It also lands on
             // an enemy within contactRadius of the feet. The 2.5 s cap keeps the dive from running
             // forever.
-            if ((grounded && fixedAge > 0.33f) || Targets.EnemyNear(gameObject, GetTeam(), characterBody.footPosition, contactRadius) || fixedAge > 2.5f)
+            if ((grounded && fixedAge > 0.33f) || Targets.EnemyNear(gameObject, GetTeam(), characterBody.footPosition, contactRadius) || fixedAge > NarutoStaticValues.diveMaxDuration)
             {
                 Land();
             }
@@ -101,9 +101,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 teamIndex = GetTeam(),
                 attackerFiltering = AttackerFiltering.NeverHitSelf,
                 position = point,
-                radius = 5f,
+                radius = NarutoStaticValues.diveRadius,
                 falloffModel = BlastAttack.FalloffModel.None,
-                baseDamage = 3.3f * damageStat,
+                baseDamage = NarutoStaticValues.diveDamageCoefficient * damageStat,
                 baseForce = 800f,
                 bonusForce = Vector3.up * 400f,
                 crit = RollCrit(),
