@@ -15,7 +15,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         /// <summary>
         /// About 0.29 s of dashing at 62 units per second, near 18 units of travel.
         /// </summary>
-        private float dashDuration => 9f / 31f;
+        private float dashDuration => NarutoStaticValues.dashDistance / NarutoStaticValues.dashSpeed;
         private const float liftOff = 0.1f;
         private const float afterimageInterval = 0.05f;
 
@@ -47,7 +47,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                     attacker = gameObject,
                     inflictor = gameObject,
                     teamIndex = GetTeam(),
-                    damage = 1.5f * damageStat,
+                    damage = NarutoStaticValues.dashDamageCoefficient * damageStat,
                     procCoefficient = 1f,
                     hitEffectPrefab = NarutoAssets.hitSparkEffect,
                     pushAwayForce = 300f,
@@ -115,7 +115,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             {
                 characterMotor.moveDirection = Vector3.zero;
                 // Velocity is set every tick, overriding movement input for the whole dash.
-                characterMotor.velocity = direction * 62f;
+                characterMotor.velocity = direction * NarutoStaticValues.dashSpeed;
             }
             attack?.Fire();
             if (fixedAge >= dashDuration || TouchesWorld())
@@ -139,7 +139,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             // Looks one tick of travel ahead plus half a unit, so the dash stops before entering a
             // wall.
-            float ahead = 62f * Time.fixedDeltaTime + 0.5f;
+            float ahead = NarutoStaticValues.dashSpeed * Time.fixedDeltaTime + 0.5f;
             if (!Physics.SphereCast(characterBody.corePosition, 0.5f, direction, out RaycastHit hit,
                     ahead, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
             // Grounded on floor-like ground (normal y above 0.7) while not aiming down, the hit is
