@@ -60,7 +60,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         // Pointing IS aiming: the throws home to what the scope is on.
         GameObject Focus(Ray ray)
         {
-            HealthComponent hc = Components.Targets.UnderCrosshair(characterBody, ray, range, 5f);
+            HealthComponent hc = Components.Targets.UnderCrosshair(characterBody, ray, range, NarutoStaticValues.barrageFocusAngle);
             return hc ? hc.gameObject : null;
         }
 
@@ -138,7 +138,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             Vector3 aimPoint = focused ? focused.corePosition : Straight(spawn, ahead);
             // Flight runs at 55 units per second, clamped to 0.28–0.9 s. 22 units gives 0.4 s, 5
             // units gives 0.28 s, and 70 units gives 0.9 s.
-            float flyTime = Mathf.Clamp(Vector3.Distance(spawn, aimPoint) / 55f, 0.28f, 0.9f);
+            float flyTime = Mathf.Clamp(Vector3.Distance(spawn, aimPoint) / NarutoStaticValues.barrageSpeed, NarutoStaticValues.barrageFlightMin, NarutoStaticValues.barrageFlightMax);
             GameObject blade = NarutoAssets.BijuuShuriken(i);
             if (blade)
                 Components.HomingFlight.Begin(Instantiate(blade, spawn, Quaternion.identity),
@@ -163,7 +163,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 Vector3 offset = body.corePosition - from;
                 float sqr = offset.sqrMagnitude;
                 // Only bodies inside a 75° cone around the aimed direction qualify.
-                if (sqr >= bestSqr || Vector3.Angle(ahead, offset) > 75f) continue;
+                if (sqr >= bestSqr || Vector3.Angle(ahead, offset) > NarutoStaticValues.barrageAheadAngle) continue;
                 if (!FriendlyFireManager.ShouldDirectHitProceed(hc, team)) continue;
                 bestSqr = sqr;
                 best = body;
@@ -174,10 +174,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         // The wall wins the aim, so a blade never claims something behind it.
         static Vector3 Straight(Vector3 from, Vector3 ahead)
         {
-            if (Physics.Raycast(from, ahead, out RaycastHit hit, 40f, LayerIndex.world.mask,
+            if (Physics.Raycast(from, ahead, out RaycastHit hit, NarutoStaticValues.barrageStraight, LayerIndex.world.mask,
                     QueryTriggerInteraction.Ignore))
                 return hit.point;
-            return from + ahead * 40f;
+            return from + ahead * NarutoStaticValues.barrageStraight;
         }
 
         void Land(Strike strike)
