@@ -37,7 +37,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 Bonds.NarutoKizuna.OgiCast(characterBody);
                 characterBody.AddTimedBuff(NarutoBuffs.ashuraBuff, 2.9f);
             }
-            AshuraAvatar.Begin(gameObject, 1.2f, isAuthority);
+            AshuraAvatar.Begin(gameObject, NarutoStaticValues.ashuraChargeDuration, isAuthority);
             PlayCrossfade("Gesture, Override", "AshuraPose", "ThrowBomb.playbackRate", 1.4f, 0.1f);
             ChakraShell.Flare(gameObject, 2.5f);
             if (NarutoAssets.awakenEffect && characterBody)
@@ -56,7 +56,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             base.FixedUpdate();
             // Only the authority picks the landing and switches state; the result reaches others
             // through AshuraThrow's serialized fields.
-            if (!isAuthority || fixedAge < 1.2f) return;
+            if (!isAuthority || fixedAge < NarutoStaticValues.ashuraChargeDuration) return;
             Vector3 to = Landing(GetAimRay(), out CharacterBody target);
             outer.SetNextState(new AshuraThrow
             {
@@ -73,7 +73,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         private Vector3 Landing(Ray aim, out CharacterBody target)
         {
             TeamIndex team = GetTeam();
-            if (Util.CharacterRaycast(gameObject, aim, out RaycastHit hit, 150f,
+            if (Util.CharacterRaycast(gameObject, aim, out RaycastHit hit, NarutoStaticValues.ashuraRange,
                     LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
             {
                 HurtBox box = hit.collider ? hit.collider.GetComponent<HurtBox>() : null;
@@ -83,16 +83,16 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 target = struck && struck.alive && struck.body
                          && FriendlyFireManager.ShouldDirectHitProceed(struck, team)
                     ? struck.body
-                    : AshuraThrow.Nearest(hit.point, 25f, team, characterBody);
+                    : AshuraThrow.Nearest(hit.point, NarutoStaticValues.ashuraSeekRadius, team, characterBody);
                 return target ? target.corePosition : hit.point;
             }
             target = null;
             // Starting at -1 lets a hit at distance 0 still count; keeping only larger distances
             // leaves the farthest valid body along the cast.
             float far = -1f;
-            Vector3 at = aim.GetPoint(150f);
+            Vector3 at = aim.GetPoint(NarutoStaticValues.ashuraRange);
             const float radius = 3f;
-            foreach (RaycastHit pass in Physics.SphereCastAll(aim, radius, 150f,
+            foreach (RaycastHit pass in Physics.SphereCastAll(aim, radius, NarutoStaticValues.ashuraRange,
                          LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
                 HurtBox box = pass.collider.GetComponent<HurtBox>();
@@ -113,7 +113,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 searchOrigin = aim.origin,
                 searchDirection = aim.direction,
                 sortMode = BullseyeSearch.SortMode.Angle,
-                maxDistanceFilter = 150f,
+                maxDistanceFilter = NarutoStaticValues.ashuraRange,
                 maxAngleFilter = 15f
             };
             search.RefreshCandidates();
@@ -217,7 +217,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             // but only before the first burst; after that the shuriken fly on to the last point.
             if (!followed || !followed.healthComponent || !followed.healthComponent.alive)
             {
-                followed = struck == 0 ? Nearest(to, 25f, GetTeam(), characterBody) : null;
+                followed = struck == 0 ? Nearest(to, NarutoStaticValues.ashuraSeekRadius, GetTeam(), characterBody) : null;
                 following = followed;
                 foreach (GameObject fly in flying) HomingFlight.Turn(fly, followed);
             }
@@ -236,7 +236,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             Vector3 mouth = characterBody.corePosition + Vector3.up * 5f;
             // Flight time is distance over 140 units per second, held to 0.14..0.7 s; a 70 unit
             // throw takes 0.5 s.
-            flight = Mathf.Clamp(Vector3.Distance(mouth, to) / 140f, 0.14f, 0.7f);
+            flight = Mathf.Clamp(Vector3.Distance(mouth, to) / NarutoStaticValues.ashuraShurikenSpeed, 0.14f, 0.7f);
             // Crit is rolled once on the server, so both blasts share it.
             if (NetworkServer.active) crit = characterBody.RollCrit();
             PlayCrossfade("Gesture, Override", "Throw", "ThrowBomb.playbackRate", 0.6f, 0.05f);
@@ -251,10 +251,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             base.FixedUpdate();
             Follow();
-            while (thrown < 2 && fixedAge >= thrown * 0.18f) Fly(thrown++);
-            while (struck < 2 && fixedAge >= struck * 0.18f + flight) Strike(struck++);
+            while (thrown < 2 && fixedAge >= thrown * NarutoStaticValues.ashuraSecondAfter) Fly(thrown++);
+            while (struck < 2 && fixedAge >= struck * NarutoStaticValues.ashuraSecondAfter + flight) Strike(struck++);
             // The state ends 0.7 s after the second burst lands.
-            if (isAuthority && fixedAge >= 0.18f + flight + 0.7f) outer.SetNextStateToMain();
+            if (isAuthority && fixedAge >= NarutoStaticValues.ashuraSecondAfter + flight + NarutoStaticValues.ashuraLinger) outer.SetNextStateToMain();
         }
 
         // Releases one shuriken from the avatar, turned toward the
@@ -281,7 +281,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             // Power runs 0 to 1 here: radius 14 to 22, and base damage 6x to 22x the body's
             // damage.
-            float radius = Mathf.Lerp(14f, 22f, power);
+            float radius = Mathf.Lerp(NarutoStaticValues.ashuraRadiusMin, NarutoStaticValues.ashuraRadiusMax, power);
             ShakeEmitter.CreateSimpleShakeEmitter(to,
                 new Wave { amplitude = 5f, frequency = 18f, cycleOffset = 0f }, 0.6f, radius * 4f, true);
             // The burst goes out from the authority; the blast is the server's.
@@ -302,7 +302,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 position = to,
                 radius = radius,
                 falloffModel = BlastAttack.FalloffModel.None,
-                baseDamage = Mathf.Lerp(6f, 22f, power) * characterBody.damage,
+                baseDamage = Mathf.Lerp(NarutoStaticValues.ashuraDamageMin, NarutoStaticValues.ashuraDamageMax, power) * characterBody.damage,
                 baseForce = 2500f,
                 bonusForce = Vector3.down * 1500f,
                 crit = crit,
