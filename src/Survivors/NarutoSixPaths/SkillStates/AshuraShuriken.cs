@@ -396,7 +396,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             // Grab and Strike use it.
             if (isAuthority) point = Point(GetAimRay());
             if (NetworkServer.active) crit = characterBody.RollCrit();
-            ChakraArms.Begin(gameObject, point, 13f);
+            ChakraArms.Begin(gameObject, point, NarutoStaticValues.gripRadius);
             PlayCrossfade("Gesture, Override", "Throw", "ThrowBomb.playbackRate", 0.7f, 0.05f);
             StartAimMode(meetAt + 0.4f, false);
             ChakraShell.Flare(gameObject, meetAt + 0.3f);
@@ -408,8 +408,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         // the ground when the ground is close below it.
         private Vector3 Point(Ray aim)
         {
-            HealthComponent mark = Targets.UnderCrosshair(characterBody, aim, 60f, 6f);
-            Vector3 at = mark ? mark.body.corePosition : Targets.AimPoint(gameObject, aim, 60f);
+            HealthComponent mark = Targets.UnderCrosshair(characterBody, aim, NarutoStaticValues.gripRange, NarutoStaticValues.gripFocusAngle);
+            Vector3 at = mark ? mark.body.corePosition : Targets.AimPoint(gameObject, aim, NarutoStaticValues.gripRange);
             // Cast from half a unit above, so a point lying on the ground still finds it; ground
             // more than 4.5 units below is left alone.
             if (Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit,
@@ -420,7 +420,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (!grabbed && fixedAge >= 0.2f)
+            if (!grabbed && fixedAge >= NarutoStaticValues.gripReachTime)
             {
                 grabbed = true;
                 Grab();
@@ -453,14 +453,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 if (!health || !health.alive || ReferenceEquals(body, characterBody)) continue;
                 // Reach grows with the body's radius, so large bodies count once their edge is
                 // within 13 units.
-                float reach = 13f + body.radius;
+                float reach = NarutoStaticValues.gripRadius + body.radius;
                 if ((body.corePosition - point).sqrMagnitude > reach * reach) continue;
                 if (!FriendlyFireManager.ShouldDirectHitProceed(health, team)) continue;
                 taken.Add(body);
             }
             foreach (CharacterBody body in taken)
             {
-                body.AddTimedBuff(RoR2Content.Buffs.Entangle, 2.5f);
+                body.AddTimedBuff(RoR2Content.Buffs.Entangle, NarutoStaticValues.gripHoldTime);
                 if (body.isBoss || body.isChampion) continue;
                 Vector3 side = body.corePosition - point;
                 side.y = 0f;
@@ -501,9 +501,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 teamIndex = GetTeam(),
                 attackerFiltering = AttackerFiltering.NeverHitSelf,
                 position = point + Vector3.up,
-                radius = 7f,
+                radius = NarutoStaticValues.gripBlastRadius,
                 falloffModel = BlastAttack.FalloffModel.None,
-                baseDamage = 3.2f * characterBody.damage,
+                baseDamage = NarutoStaticValues.gripDamageCoefficient * characterBody.damage,
                 baseForce = 0f,
                 crit = crit,
                 damageType = type,
@@ -542,7 +542,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             base.OnEnter();
             // Faster attack speed shortens the whole throw; the release falls at 30% of it.
-            duration = 0.45f / attackSpeedStat;
+            duration = NarutoStaticValues.shurikenThrowDuration / attackSpeedStat;
             PlayCrossfade("Gesture, Override", "Throw", "ThrowBomb.playbackRate",
                 duration * 1.6f, 0.05f);
             StartAimMode(duration + 0.6f, false);
@@ -560,7 +560,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (!thrown && fixedAge >= duration * 0.3f) Throw();
+            if (!thrown && fixedAge >= duration * NarutoStaticValues.shurikenThrowAt) Throw();
             if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
         }
 
@@ -575,7 +575,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             Ray aim = GetAimRay();
             ProjectileManager.instance.FireProjectile(NarutoAssets.shurikenProjectile, aim.origin,
                 Util.QuaternionSafeLookRotation(aim.direction), gameObject, damageStat, 0f, RollCrit(),
-                DamageColorIndex.Default, null, 70f);
+                DamageColorIndex.Default, null, NarutoStaticValues.shurikenSpeed);
         }
 
         public override void OnExit()
