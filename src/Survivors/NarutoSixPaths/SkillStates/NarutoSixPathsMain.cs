@@ -122,13 +122,13 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             // Flight starts after jump is held 0.3 seconds, or at once while airborne and no
             // longer rising faster than 0.5; once flying, holding jump keeps it on.
             bool on = hasCharacterMotor && jump && !climbing
-                && (flying || jumpHeld >= 0.3f || (!characterMotor.isGrounded && characterMotor.velocity.y <= 0.5f));
+                && (flying || jumpHeld >= NarutoStaticValues.flightHoldTime || (!characterMotor.isGrounded && characterMotor.velocity.y <= 0.5f));
             SetFlight(on);
             if (!flying)
             {
                 return;
             }
-            float cruise = characterBody.moveSpeed * 1.66f;
+            float cruise = characterBody.moveSpeed * NarutoStaticValues.flightSpeedCoefficient;
             Vector3 wish = inputBank.moveVector;
             wish.y = 0f;
             Vector3 goal = Vector3.zero;
@@ -140,14 +140,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 // Moving against the aim flips the climb, so aiming up while backing
                 // away still rises.
                 bool mirrored = flat.sqrMagnitude > 0.0001f && Vector3.Dot(flat.normalized, wish) < -0.1f;
-                goal = wish * (cruise * (characterBody.isSprinting ? 1.33f : 1f));
+                goal = wish * (cruise * (characterBody.isSprinting ? NarutoStaticValues.flightSprintCoefficient : 1f));
                 // Vertical speed is the aim's vertical part times twice the cruise speed, so
                 // aiming fully up at cruise 10 rises at 20.
-                goal.y = aim.y * (mirrored ? -1f : 1f) * cruise * 2f;
+                goal.y = aim.y * (mirrored ? -1f : 1f) * cruise * NarutoStaticValues.flightClimbCoefficient;
             }
             // The velocity reaches its goal at seven times cruise per second, so from rest it hits
             // full cruise in about a seventh of a second.
-            flightVelocity = Vector3.MoveTowards(flightVelocity, goal, cruise * 7f * Time.fixedDeltaTime);
+            flightVelocity = Vector3.MoveTowards(flightVelocity, goal, cruise * NarutoStaticValues.flightAcceleration * Time.fixedDeltaTime);
             // Keep the motor from snapping him back onto the ground.
             characterMotor.Motor.ForceUnground();
             characterMotor.moveDirection = Vector3.zero;
@@ -228,7 +228,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         // The flight cruising speed the poses are judged against, never below one.
         float Cruise()
         {
-            return characterBody ? Mathf.Max(1f, characterBody.moveSpeed * 1.66f) : 1f;
+            return characterBody ? Mathf.Max(1f, characterBody.moveSpeed * NarutoStaticValues.flightSpeedCoefficient) : 1f;
         }
 
         void UpdateFlightPose()
@@ -240,7 +240,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             }
             // The threshold is 0.3 of cruise to leave the hover and 0.2 to return, so the pose
             // does not flicker near one value.
-            bool moving = Velocity().magnitude / Cruise() > (flightPose == hoverState || flightPose == null ? 0.3f : 0.2f);
+            bool moving = Velocity().magnitude / Cruise() > (flightPose == hoverState || flightPose == null ? NarutoStaticValues.flightMoveFrom : NarutoStaticValues.flightMoveStop);
             flightPose = !moving ? hoverState : characterBody && characterBody.isSprinting ? fastState : moveState;
         }
 
@@ -279,8 +279,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 // The lean eases in, only in the fast pose and while nothing else holds
                 // the body.
                 float target = BodyBusy() || flightPose != fastState
-                    ? 0f : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.1f, 0.65f, velocity.magnitude / Cruise()));
-                flightLean = Mathf.MoveTowards(flightLean, target, Time.fixedDeltaTime / 0.28f);
+                    ? 0f : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(NarutoStaticValues.flightLeanFrom, NarutoStaticValues.flightLeanFull, velocity.magnitude / Cruise()));
+                flightLean = Mathf.MoveTowards(flightLean, target, Time.fixedDeltaTime / NarutoStaticValues.flightLeanTime);
                 ModelTilt.Along(gameObject, velocity, flightLean);
                 // Hovering floats the model.
                 ModelTilt.Float(gameObject, flightPose == hoverState);
@@ -383,7 +383,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 if (jump && rising && FindWall(shinHeight, into, out wall))
                 {
                     // At least 9 upward, so a slow climb still clears the ledge.
-                    float launch = Mathf.Max(9f, ClimbSpeed());
+                    float launch = Mathf.Max(NarutoStaticValues.climbLedgeBoost, ClimbSpeed());
                     characterMotor.velocity = Vector3.up * launch + into * characterBody.moveSpeed * ledgeForwardCoefficient;
                 }
             }
@@ -428,7 +428,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
         {
             if (!characterBody)
             {
-                return moveSpeedStat * 1.25f;
+                return moveSpeedStat * NarutoStaticValues.climbSpeedCoefficient;
             }
             // Always at sprinting pace.
             float speed = characterBody.moveSpeed;
@@ -438,7 +438,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
                 // sprinting either way.
                 speed *= characterBody.sprintingSpeedMultiplier;
             }
-            return speed * 1.25f;
+            return speed * NarutoStaticValues.climbSpeedCoefficient;
         }
 
         void StopClimbing()
@@ -794,7 +794,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.SkillStates
             {
                 var chain = AirChain.Get(gameObject);
                 // Once per chain, aiming down turns the press into the hammer dive.
-                if (!chain.spent && AirChain.LookingDown(GetAimRay().direction, 35f))
+                if (!chain.spent && AirChain.LookingDown(GetAimRay().direction, NarutoStaticValues.airDiveAimAngle))
                 {
                     chain.spent = true;
                     EntityStateMachine body = EntityStateMachine.FindByCustomName(gameObject, "Body");
