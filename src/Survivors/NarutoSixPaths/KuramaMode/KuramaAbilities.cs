@@ -97,8 +97,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             }
             // After 0.605 s, any move input (stick beyond 0.1, since 0.1² = 0.01), skill or jump
             // cuts the roar short.
-            bool shake = roared && base.fixedAge >= 0.605f && (bool)inputBank && (inputBank.moveVector.sqrMagnitude > 0.01f || inputBank.skill1.down || inputBank.skill2.down || inputBank.skill3.down || inputBank.skill4.down || inputBank.jump.down);
-            if ((base.fixedAge >= 1.1f || shake) && isAuthority)
+            bool cancelled = roared && base.fixedAge >= 0.605f && (bool)inputBank && (inputBank.moveVector.sqrMagnitude > 0.01f || inputBank.skill1.down || inputBank.skill2.down || inputBank.skill3.down || inputBank.skill4.down || inputBank.jump.down);
+            if ((base.fixedAge >= 1.1f || cancelled) && isAuthority)
                 outer.SetNextStateToMain();
         }
         /// <summary>

@@ -111,8 +111,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                     Util.PlaySound(KuramaSounds.stomp, gameObject);
 
                 // A second press - or the hard cap - hands the run to the slam.
-                bool released = inputBank && inputBank.skill3.justPressed && fixedAge > 0.25f;
-                if (fixedAge >= 1.15f || released) outer.SetNextState(new KuramaSlam());
+                bool pressedAgain = inputBank && inputBank.skill3.justPressed && fixedAge > 0.25f;
+                if (fixedAge >= 1.15f || pressedAgain) outer.SetNextState(new KuramaSlam());
             }
         }
 

@@ -41,14 +41,14 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 if (!skinned.name.StartsWith("NarutoSixPathsKurama")) continue;
                 var mesh = new Mesh { name = "NarutoSixPathsKuramaClone" };
                 skinned.BakeMesh(mesh); // the current pose, leaving the shared mesh untouched
-                var billboard = new GameObject(skinned.name);
-                billboard.transform.SetParent(clone.transform, false);
-                billboard.transform.SetPositionAndRotation(skinned.transform.position + offset, skinned.transform.rotation);
+                var part = new GameObject(skinned.name);
+                part.transform.SetParent(clone.transform, false);
+                part.transform.SetPositionAndRotation(skinned.transform.position + offset, skinned.transform.rotation);
                 // The clone root sits at the origin with unit scale, so a world scale works as
                 // local scale.
-                billboard.transform.localScale = skinned.transform.lossyScale;
-                billboard.AddComponent<MeshFilter>().sharedMesh = mesh;
-                var meshRenderer = billboard.AddComponent<MeshRenderer>();
+                part.transform.localScale = skinned.transform.lossyScale;
+                part.AddComponent<MeshFilter>().sharedMesh = mesh;
+                var meshRenderer = part.AddComponent<MeshRenderer>();
                 // The materials are shared, so fading goes through property blocks rather than the
                 // materials.
                 meshRenderer.sharedMaterials = skinned.sharedMaterials;

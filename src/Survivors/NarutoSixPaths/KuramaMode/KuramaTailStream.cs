@@ -153,7 +153,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             // component.
             if (fwd.sqrMagnitude < 1e-4f) fwd = Vector3.ProjectOnPlane(transform.up, up);
             fwd.Normalize();
-            var horo = Vector3.Cross(up, fwd);
+            var sideways = Vector3.Cross(up, fwd);
             var axis = -fwd;
 
             // Speed is divided by swayAcross's value, so ridden is 0.5 at 9 units/s and 1 from 18
@@ -174,7 +174,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             lashAge += dt;
 
             // One lash at a time, a half-sine bump on the chosen tail.
-            float lashee = lashChain >= 0 && lashAge < lashTime
+            float lash = lashChain >= 0 && lashAge < lashTime
                 ? Mathf.Sin(lashAge / lashTime * Mathf.PI)
                 : 0f;
 
@@ -185,7 +185,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 float phase = phases[c];
                 // 1 at a standstill, down to 0.6 at full travel.
                 float motion = 1f - 0.4f * ridden; // it streams behind while its fox keeps moving, then settles back in
-                float strike = c == lashChain ? lashee : 0f;
+                float strike = c == lashChain ? lash : 0f;
 
                 // Example: tail 1 (side +1) opens 48 + 14 = 62 degrees at rest, 49.6 at full
                 // travel, plus up to 16 during a lash.
@@ -218,7 +218,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                         + Mathf.Lerp(i == 0 ? 12f : (i - 1) * 8f, i == 0 ? -6f : (i - 1) * 7f, combat);
                     // The stream direction is pitched about the flat sideways axis first, then
                     // opened about world up.
-                    var want = Quaternion.AngleAxis(segOpen, up) * (Quaternion.AngleAxis(segPitch, horo) * axis);
+                    var want = Quaternion.AngleAxis(segOpen, up) * (Quaternion.AngleAxis(segPitch, sideways) * axis);
                     var aimRotation = Quaternion.FromToRotation(aim.normalized, want);
                     // At weight 1 the segment ends up pointing exactly along want. Going root to
                     // tip means each aim uses the child positions already moved by the parent's
