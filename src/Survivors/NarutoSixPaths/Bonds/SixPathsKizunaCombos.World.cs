@@ -433,11 +433,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
                 }
                 // Cutting the grow-in short fixes the blade at full size now, so the recorded
                 // fullSize is the final scale and the component no longer fights Update.
-                GrowIn span = shuriken[f].GetComponent<GrowIn>();
-                if (span)
+                GrowIn grow = shuriken[f].GetComponent<GrowIn>();
+                if (grow)
                 {
-                    span.Finish();
-                    UnityEngine.Object.Destroy(span);
+                    grow.Finish();
+                    UnityEngine.Object.Destroy(grow);
                 }
                 fullSize[f] = shuriken[f].transform.localScale;
                 Flare(shuriken[f].transform.position, 2.2f * scale);
@@ -543,10 +543,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
                 {
                     continue;
                 }
-                Transform em = shuriken[f].transform;
+                Transform blade = shuriken[f].transform;
                 if (!loosed)
                 {
-                    em.position = Between(f == 0 ? rightHands : leftHands);
+                    blade.position = Between(f == 0 ? rightHands : leftHands);
                 }
                 else if (age < combo["impact"])
                 {
@@ -560,7 +560,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
                     // The gold blade swings out to the left and the dark one over the top, so
                     // their paths do not cross.
                     Vector3 out_dir = f == 0 ? -right * swingOut : Vector3.up * swingUp;
-                    em.position = Vector3.Lerp(loosedFrom[f], Heart, k) + out_dir * arch * scale * 0.6f;
+                    blade.position = Vector3.Lerp(loosedFrom[f], Heart, k) + out_dir * arch * scale * 0.6f;
                 }
                 else
                 {
@@ -569,11 +569,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
                     float angle = (f == 0 ? 0f : 180f) + 360f * grindTurns * (age - combo["impact"]);
                     // The orbit radius closes from grindFrom to grindTo, faster near the end
                     // because of t*t.
-                    Vector3 truing = Quaternion.AngleAxis(angle, Vector3.up) * right * Mathf.Lerp(grindFrom, grindTo, t * t);
-                    em.position = Heart + truing + Vector3.up * 0.6f * Mathf.Sin(angle * Mathf.Deg2Rad * 2f);
+                    Vector3 orbit = Quaternion.AngleAxis(angle, Vector3.up) * right * Mathf.Lerp(grindFrom, grindTo, t * t);
+                    blade.position = Heart + orbit + Vector3.up * 0.6f * Mathf.Sin(angle * Mathf.Deg2Rad * 2f);
                     if (fullSize[f] != Vector3.zero)
                     {
-                        em.localScale = fullSize[f] * Mathf.Lerp(1f, grindGrowth, t);
+                        blade.localScale = fullSize[f] * Mathf.Lerp(1f, grindGrowth, t);
                     }
                 }
             }

@@ -89,20 +89,20 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds {
       for (var i = 0; i < orbs.Length; i++) {
         var orb = orbs[i];
         if (!orb) continue;
-        var go = KizunaCombos.TruthOrbHit(combo, i);            // the moment this orb strikes
+        var hitAt = KizunaCombos.TruthOrbHit(combo, i);            // the moment this orb strikes
         var centre = target + Vector3.up;
         var place = KizunaCombos.TruthOrbPlace(combo, target, forward, i);
-        if (age < go) {
-          // Max(0.05) guards a hit cue equal to the orbs cue. For example, with orbs 1.0, go 1.5
+        if (age < hitAt) {
+          // Max(0.05) guards a hit cue equal to the orbs cue. For example, with orbs 1.0, hitAt 1.5
           // and age 1.25, t is 0.5, so the orb is 0.25 of the way there, accelerating in.
-          var t = Mathf.Clamp01((age - combo["orbs"]) / Mathf.Max(0.05f, go - combo["orbs"]));
+          var t = Mathf.Clamp01((age - combo["orbs"]) / Mathf.Max(0.05f, hitAt - combo["orbs"]));
           orb.transform.position = Vector3.Lerp(leftFrom[i], centre, t * t);
         } else {
-          var e = Mathf.SmoothStep(0f, 1f, (age - go) / Mathf.Max(0.05f, combo["forge"] - go));
-          var change = centre + forward * 2.5f + Vector3.up * 2f;
+          var e = Mathf.SmoothStep(0f, 1f, (age - hitAt) / Mathf.Max(0.05f, combo["forge"] - hitAt));
+          var control = centre + forward * 2.5f + Vector3.up * 2f;
           // The nested Lerps form a quadratic Bézier bent through a point 2.5 ahead of the centre
           // and 2 above it.
-          orb.transform.position = Vector3.Lerp(Vector3.Lerp(centre, change, e), Vector3.Lerp(change, place, e), e);
+          orb.transform.position = Vector3.Lerp(Vector3.Lerp(centre, control, e), Vector3.Lerp(control, place, e), e);
         }
       }
     }

@@ -37,9 +37,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds {
       if (Passed("orbs")) Take();
 
       // the rain, copy by copy from each mirror on the combo's schedule
-      var taps = KizunaCombos.HakuMirrorCount(combo);
+      var mirrors = KizunaCombos.HakuMirrorCount(combo);
       var copies = KizunaCombos.TruthCopies(combo);
-      while (taken && rained < taps * copies && fixedAge >= KizunaCombos.TruthRain(combo, rained % taps, rained / taps)) Rain(rained % taps, rained++ / taps);
+      while (taken && rained < mirrors * copies && fixedAge >= KizunaCombos.TruthRain(combo, rained % mirrors, rained / mirrors)) Rain(rained % mirrors, rained++ / mirrors);
       // A copy lands by time (start plus rainFlight), not by reaching its spot.
       foreach (var drop in drops) if (!drop.landed && fixedAge >= drop.start + combo["rainFlight"]) Land(drop);
 

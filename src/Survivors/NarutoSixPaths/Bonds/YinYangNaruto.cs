@@ -99,8 +99,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.Bonds
 
         void FormGold()
         {
-            float rate = combo["throw"] - combo["form"] + 0.3f;
-            PlayCrossfade("Gesture, Override", "AshuraPose", "ThrowBomb.playbackRate", rate, 0.1f);
+            float poseDuration = combo["throw"] - combo["form"] + 0.3f;
+            PlayCrossfade("Gesture, Override", "AshuraPose", "ThrowBomb.playbackRate", poseDuration, 0.1f);
 
             half[0] = Shuriken(NarutoAssets.giantShurikenGoldPrefab, OverHand(), heldSize, formTime);
             Flare(characterBody.corePosition, 1.2f);
