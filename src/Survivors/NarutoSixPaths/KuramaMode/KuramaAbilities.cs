@@ -33,7 +33,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             StormVoice.Say(gameObject, NarutoVoiceLines.KuramaAwaken, 1f, true);
             // Keeps upward speed but clears horizontal speed and any fall, so the entry plays in
             // place. A falling body (y < 0) stops; a rising one keeps its y.
-            if (isAuthority && (bool)characterMotor)
+            if (isAuthority && characterMotor)
                 characterMotor.velocity = new Vector3(0f, Mathf.Max(0f, characterMotor.velocity.y), 0f);
         }
         public override void FixedUpdate()
@@ -97,7 +97,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             }
             // After 0.605 s, any move input (stick beyond 0.1, since 0.1² = 0.01), skill or jump
             // cuts the roar short.
-            bool cancelled = roared && base.fixedAge >= 0.605f && (bool)inputBank && (inputBank.moveVector.sqrMagnitude > 0.01f || inputBank.skill1.down || inputBank.skill2.down || inputBank.skill3.down || inputBank.skill4.down || inputBank.jump.down);
+            bool cancelled = roared && base.fixedAge >= 0.605f && inputBank && (inputBank.moveVector.sqrMagnitude > 0.01f || inputBank.skill1.down || inputBank.skill2.down || inputBank.skill3.down || inputBank.skill4.down || inputBank.jump.down);
             if ((base.fixedAge >= 1.1f || cancelled) && isAuthority)
                 outer.SetNextStateToMain();
         }
