@@ -24,7 +24,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = 0.65f;
+            duration = KuramaStaticValues.enterDuration;
             FormController.ShowNow(gameObject, true);
             if (NetworkServer.active) FormController.ServerEnter(characterBody);
             PlayAnimation("FullBody, Override", "KurEnter", "Roll.playbackRate", duration);
@@ -55,7 +55,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         public override void OnEnter()
         {
             base.OnEnter();
-            PlayCrossfade("FullBody, Override", "KurRoar", "Roll.playbackRate", 1.1f, 0.1f);
+            PlayCrossfade("FullBody, Override", "KurRoar", "Roll.playbackRate", KuramaStaticValues.roarDuration, 0.1f);
             StormVoice.Say(gameObject, NarutoVoiceLines.KuramaRoar, 1f, true);
         }
         public override void FixedUpdate()
@@ -79,9 +79,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                         teamIndex = GetTeam(),
                         attackerFiltering = AttackerFiltering.NeverHitSelf,
                         position = characterBody.corePosition,
-                        radius = 16f,
+                        radius = KuramaStaticValues.roarRadius,
                         falloffModel = BlastAttack.FalloffModel.None,
-                        baseDamage = damageStat * 4f,
+                        baseDamage = damageStat * KuramaStaticValues.roarDamage,
                         crit = RollCrit(),
                         damageType = new DamageTypeCombo(DamageType.Stun1s, DamageTypeExtended.Generic, DamageSource.Special),
                         procCoefficient = 1f,
@@ -98,7 +98,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             // After 0.605 s, any move input (stick beyond 0.1, since 0.1² = 0.01), skill or jump
             // cuts the roar short.
             bool cancelled = roared && base.fixedAge >= 0.605f && inputBank && (inputBank.moveVector.sqrMagnitude > 0.01f || inputBank.skill1.down || inputBank.skill2.down || inputBank.skill3.down || inputBank.skill4.down || inputBank.jump.down);
-            if ((base.fixedAge >= 1.1f || cancelled) && isAuthority)
+            if ((base.fixedAge >= KuramaStaticValues.roarDuration || cancelled) && isAuthority)
                 outer.SetNextStateToMain();
         }
         /// <summary>
@@ -123,7 +123,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (base.fixedAge >= 0.35f && isAuthority) outer.SetNextStateToMain();
+            if (base.fixedAge >= KuramaStaticValues.exitDuration && isAuthority) outer.SetNextStateToMain();
         }
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
