@@ -18,7 +18,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.OnEnter();
             // The 0.3s crossfade matches the handoff in FixedUpdate.
-            PlayCrossfade("FullBody, Override", "KurChargeStart", "Roll.playbackRate", 0.3f, 0.06f);
+            PlayCrossfade("FullBody, Override", "KurChargeStart", "Roll.playbackRate", KuramaStaticValues.chargeStartDuration, 0.06f);
             NarutoSixPathsMod.Modules.StormVoice.Say(gameObject, NarutoVoiceLines.KuramaCharge, 1f, true);
             Util.PlaySound(NarutoSounds.dash, gameObject);
             // Bleed off most of the momentum going in.
@@ -37,7 +37,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 // zero.
                 if (aim.sqrMagnitude > 0.01f) characterDirection.forward = aim.normalized;
             }
-            if (fixedAge >= 0.3f && isAuthority) outer.SetNextState(new KuramaCharging());
+            if (fixedAge >= KuramaStaticValues.chargeStartDuration && isAuthority) outer.SetNextState(new KuramaCharging());
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
@@ -71,10 +71,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                     attacker = gameObject,
                     inflictor = gameObject,
                     teamIndex = GetTeam(),
-                    damage = 3.5f * damageStat,
+                    damage = KuramaStaticValues.chargeDamage * damageStat,
                     procCoefficient = 1f,
                     hitEffectPrefab = NarutoAssets.hitSparkEffect,
-                    forceVector = Vector3.up * 22f * 100f,
+                    forceVector = Vector3.up * KuramaStaticValues.chargeLaunch * 100f,
                     pushAwayForce = 1500f,
                     hitBoxGroup = FindHitBoxGroup("KuramaChargeGroup"),
                     isCrit = RollCrit(),
@@ -100,7 +100,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 if (characterMotor)
                 {
                     // Run at a multiple of his move speed, keeping the vertical velocity.
-                    float speed = characterBody.moveSpeed * 3.6f;
+                    float speed = characterBody.moveSpeed * KuramaStaticValues.chargeSpeedCoefficient;
                     // Horizontal velocity is overwritten every tick, so knockback can't push him
                     // off his heading; at move speed 7 he runs at 25.2.
                     characterMotor.velocity = new Vector3(heading.x * speed, characterMotor.velocity.y, heading.z * speed);
@@ -112,7 +112,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
 
                 // A second press - or the hard cap - hands the run to the slam.
                 bool pressedAgain = inputBank && inputBank.skill3.justPressed && fixedAge > 0.25f;
-                if (fixedAge >= 1.15f || pressedAgain) outer.SetNextState(new KuramaSlam());
+                if (fixedAge >= KuramaStaticValues.chargeDuration || pressedAgain) outer.SetNextState(new KuramaSlam());
             }
         }
 
@@ -136,7 +136,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.OnEnter();
             // 0.85s matches the exit time in FixedUpdate.
-            PlayCrossfade("FullBody, Override", "KurSlam", "Roll.playbackRate", 0.85f, 0.06f);
+            PlayCrossfade("FullBody, Override", "KurSlam", "Roll.playbackRate", KuramaStaticValues.slamDuration, 0.06f);
             NarutoSixPathsMod.Modules.StormVoice.Say(gameObject, NarutoVoiceLines.KuramaRoar, 0.8f, true);
             if (isAuthority && characterMotor)
                 characterMotor.velocity = new Vector3(characterMotor.velocity.x * 0.25f, characterMotor.velocity.y, characterMotor.velocity.z * 0.25f);
@@ -175,9 +175,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                         teamIndex = GetTeam(),
                         attackerFiltering = AttackerFiltering.NeverHitSelf,
                         position = p,
-                        radius = 10f,
+                        radius = KuramaStaticValues.slamRadius,
                         falloffModel = BlastAttack.FalloffModel.None,
-                        baseDamage = damageStat * 6f,
+                        baseDamage = damageStat * KuramaStaticValues.slamDamage,
                         crit = RollCrit(),
                         damageType = new DamageTypeCombo(DamageType.Stun1s, DamageTypeExtended.Generic, DamageSource.Utility),
                         procCoefficient = 1f,
@@ -196,7 +196,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 }
             }
 
-            if (fixedAge >= 0.85f && isAuthority) outer.SetNextStateToMain();
+            if (fixedAge >= KuramaStaticValues.slamDuration && isAuthority) outer.SetNextStateToMain();
         }
 
         /// <summary>
