@@ -80,15 +80,15 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             definition = new FormDefinition
             {
                 bodyName = survivor.bodyName, choice = choice, formBuff = formBuff, gaugeBuff = ogi.gaugeBuff, gaugeMax = ogi.gaugeMax,
-                enterThreshold = 25f, drainPerSecond = 5f, key = ogi.key,
+                enterThreshold = KuramaStaticValues.enterThreshold, drainPerSecond = KuramaStaticValues.drainPerSecond, key = ogi.key,
                 primary = claws, secondary = barrage, utility = charge, special = clones,
                 formRenderers = renderers, normalRenderers = NarutoSkins.all, skinRenderers = NarutoSkins.Worn, animatorParameter = "Kurama", modelScale = 1f,
-                cameraPosition = new Vector3(0f, 1.2f, -15f), cameraPivotOffset = 2.6f,
+                cameraPosition = new Vector3(0f, KuramaStaticValues.cameraHeight, KuramaStaticValues.cameraDepth), cameraPivotOffset = KuramaStaticValues.cameraPivot,
                 nameToken = "QUANENIA_NARUTOSIXPATHS_KURAMA_NAME", descriptionToken = "QUANENIA_NARUTOSIXPATHS_KURAMA_DESCRIPTION", icon = icon, color = c,
                 enterState = () => new KuramaEnter(), exitState = () => new KuramaExit(),
                 onServerEnter = b => KuramaTails.Reset(b), onServerExit = b => KuramaTails.Reset(b),
-                onServerRanDry = b => b.AddTimedBuff(exhaustedBuff, 8f),
-                onServerLeftover = (b, left) => Survivors.NarutoSixPaths.Components.Gudodama.Grant(b, Mathf.FloorToInt(left / 0.04f)),
+                onServerRanDry = b => b.AddTimedBuff(exhaustedBuff, KuramaStaticValues.exhaustedDuration),
+                onServerLeftover = (b, left) => Survivors.NarutoSixPaths.Components.Gudodama.Grant(b, Mathf.FloorToInt(left / KuramaStaticValues.leftoverPerPoint)),
                 onVisuals = KuramaLook.Show
             };
             FormController.Register(definition);
@@ -109,8 +109,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             // The null check on formBuff covers hooks firing before Init has created the buffs.
             if (!sender || !formBuff || !sender.HasBuff(formBuff)) return;
-            args.armorAdd += 60f;
-            args.moveSpeedMultAdd += 0.25f;
+            args.armorAdd += KuramaStaticValues.armor;
+            args.moveSpeedMultAdd += KuramaStaticValues.moveSpeedBonus;
             if (sender.HasBuff(chargingBuff)) args.moveSpeedReductionMultAdd += 3f;
             if (sender.HasBuff(barrageBuff)) args.moveSpeedReductionMultAdd += 1.5f;
             if (sender.HasBuff(clonesBuff)) args.moveSpeedRootCount++;
@@ -128,7 +128,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             if (!kurama.HasBuff(formBuff) || report.damageInfo == null || report.damageInfo.procCoefficient <= 0f) return;
             // Ball damage is excluded so the Bijuudama, which spends tails, cannot refill them.
             if (!NarutoDamage.IsKurama(report.damageInfo) || NarutoDamage.IsKuramaBall(report.damageInfo)) return;
-            KuramaTails.Add(kurama, 0.2f * report.damageInfo.procCoefficient);
+            KuramaTails.Add(kurama, KuramaStaticValues.tailPerHit * report.damageInfo.procCoefficient);
         }
 
         private static void CreateSkills(AssetBundle bundle, Func<string, string, Sprite> icon)
@@ -145,7 +145,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 skillName = "NarutoSixPathsKuramaShuriken", skillNameToken = pre + "SECONDARY_NAME", skillDescriptionToken = pre + "SECONDARY_DESCRIPTION",
                 skillIcon = icon("texNarutoSixPathsKuramaSecondaryIcon", "texNarutoSixPathsSecondaryIcon"),
                 activationState = new SerializableEntityStateType(typeof(KuramaShurikenThrow)), activationStateMachineName = "Weapon",
-                interruptPriority = InterruptPriority.Skill, baseRechargeInterval = 7f, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
+                interruptPriority = InterruptPriority.Skill, baseRechargeInterval = KuramaStaticValues.shurikenCooldown, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
                 fullRestockOnAssign = false, mustKeyPress = true, isCombatSkill = true, canceledFromSprinting = false, cancelSprintingOnActivation = false
             });
             charge = Skills.CreateSkillDef(new SkillDefInfo
@@ -153,7 +153,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 skillName = "NarutoSixPathsKuramaCharge", skillNameToken = pre + "UTILITY_NAME", skillDescriptionToken = pre + "UTILITY_DESCRIPTION",
                 skillIcon = icon("texNarutoSixPathsKuramaUtilityIcon", "texNarutoSixPathsUtilityIcon"),
                 activationState = new SerializableEntityStateType(typeof(KuramaChargeStart)), activationStateMachineName = "Body",
-                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = 8f, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
+                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = KuramaStaticValues.chargeCooldown, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
                 fullRestockOnAssign = false, mustKeyPress = true, isCombatSkill = true, canceledFromSprinting = false, cancelSprintingOnActivation = false, forceSprintDuringState = false
             });
             bijuudama = Skills.CreateSkillDef(new SkillDefInfo
@@ -161,7 +161,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 skillName = "NarutoSixPathsKuramaBijuudama", skillNameToken = pre + "SPECIAL_NAME", skillDescriptionToken = pre + "SPECIAL_DESCRIPTION",
                 skillIcon = icon("texNarutoSixPathsKuramaSpecialIcon", "texNarutoSixPathsSpecialIcon"),
                 activationState = new SerializableEntityStateType(typeof(KuramaBallGather)), activationStateMachineName = "Weapon",
-                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = 12f, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
+                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = KuramaStaticValues.bijuudamaCooldown, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
                 fullRestockOnAssign = false, mustKeyPress = true, isCombatSkill = true, canceledFromSprinting = false, cancelSprintingOnActivation = false
             });
             barrage = Skills.CreateSkillDef(new SkillDefInfo
@@ -169,7 +169,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 skillName = "NarutoSixPathsKuramaBarrage", skillNameToken = pre + "BARRAGE_NAME", skillDescriptionToken = pre + "BARRAGE_DESCRIPTION",
                 skillIcon = icon("texNarutoSixPathsKuramaBarrageIcon", "texNarutoSixPathsSecondaryIcon"),
                 activationState = new SerializableEntityStateType(typeof(KuramaBarrage)), activationStateMachineName = "Weapon",
-                interruptPriority = InterruptPriority.Skill, baseRechargeInterval = 6f, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
+                interruptPriority = InterruptPriority.Skill, baseRechargeInterval = KuramaStaticValues.barrageCooldown, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
                 fullRestockOnAssign = false, mustKeyPress = true, isCombatSkill = true, canceledFromSprinting = false, cancelSprintingOnActivation = false
             });
             pounce = Skills.CreateSkillDef(new SkillDefInfo
@@ -177,7 +177,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 skillName = "NarutoSixPathsKuramaPounce", skillNameToken = pre + "POUNCE_NAME", skillDescriptionToken = pre + "POUNCE_DESCRIPTION",
                 skillIcon = icon("texNarutoSixPathsKuramaPounceIcon", "texNarutoSixPathsUtilityIcon"),
                 activationState = new SerializableEntityStateType(typeof(KuramaPounce)), activationStateMachineName = "Body",
-                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = 7f, baseMaxStock = 2, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
+                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = KuramaStaticValues.pounceCooldown, baseMaxStock = KuramaStaticValues.pounceCharges, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
                 fullRestockOnAssign = false, mustKeyPress = true, isCombatSkill = true, canceledFromSprinting = false, cancelSprintingOnActivation = false, forceSprintDuringState = false
             });
             clones = Skills.CreateSkillDef(new SkillDefInfo
@@ -185,7 +185,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 skillName = "NarutoSixPathsKuramaClones", skillNameToken = pre + "CLONES_NAME", skillDescriptionToken = pre + "CLONES_DESCRIPTION",
                 skillIcon = icon("texNarutoSixPathsKuramaClonesIcon", "texNarutoSixPathsSpecialIcon"),
                 activationState = new SerializableEntityStateType(typeof(KuramaClones)), activationStateMachineName = "Weapon",
-                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = 12f, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
+                interruptPriority = InterruptPriority.PrioritySkill, baseRechargeInterval = KuramaStaticValues.clonesCooldown, baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1,
                 fullRestockOnAssign = false, mustKeyPress = true, isCombatSkill = true, canceledFromSprinting = false, cancelSprintingOnActivation = false
             });
             foreach (var skill in new[] { claws, shuriken, charge, bijuudama, barrage, pounce, clones }) Content.AddSkillDef(skill);
@@ -200,8 +200,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
 
         private static void CreateProjectiles(AssetBundle bundle)
         {
-            shurikenProjectile = NarutoAssets.CreateThrown("NarutoSixPathsKuramaShurikenProjectile", "NarutoSixPathsGiantShurikenGold", 2.2f,
-                ThrownJutsu.Kind.KuramaShuriken, 85f, 95f, DamageTypeCombo.GenericSecondary);
+            shurikenProjectile = NarutoAssets.CreateThrown("NarutoSixPathsKuramaShurikenProjectile", "NarutoSixPathsGiantShurikenGold", KuramaStaticValues.shurikenScale,
+                ThrownJutsu.Kind.KuramaShuriken, KuramaStaticValues.shurikenSpeed, KuramaStaticValues.shurikenRange, DamageTypeCombo.GenericSecondary);
             // BallProjectile returns null if ballPrefab is missing, so this line must come first.
             ballPrefab = BallPrefab(bundle);
             ballProjectile = BallProjectile("NarutoSixPathsKuramaBallProjectile", 3.2f, true);
@@ -248,7 +248,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             ProjectileSimple simple = p.GetComponent<ProjectileSimple>();
             // Speed 75 for about 2.37 s gives roughly 177 units of travel. With gravity off it
             // flies straight.
-            if (simple) { simple.desiredForwardSpeed = 75f; simple.lifetime = 2.3666668f; simple.updateAfterFiring = false; }
+            if (simple) { simple.desiredForwardSpeed = KuramaStaticValues.ballSpeed; simple.lifetime = 2.3666668f; simple.updateAfterFiring = false; }
             Rigidbody rb = p.GetComponent<Rigidbody>();
             if (rb) rb.useGravity = false;
             ProjectileDamage damage = p.GetComponent<ProjectileDamage>();
