@@ -17,8 +17,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.OnEnter();
             // 1.45s is the whole state; the crossfade and exit use the same value.
-            StartAimMode(1.45f, false);
-            PlayCrossfade("FullBody, Override", "KurAirBall", "Roll.playbackRate", 1.45f, 0.06f);
+            StartAimMode(KuramaStaticValues.airBallDuration, false);
+            PlayCrossfade("FullBody, Override", "KurAirBall", "Roll.playbackRate", KuramaStaticValues.airBallDuration, 0.06f);
             NarutoSixPathsMod.Modules.StormVoice.Say(gameObject, NarutoVoiceLines.KuramaBijuudama, 1f, true);
             Util.PlaySound(NarutoSounds.bijuudamaForm, gameObject);
             if (isAuthority && characterMotor)
@@ -27,7 +27,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 Vector3 v = characterMotor.velocity;
                 // Keeps 40% of horizontal speed and lifts to at least 12 upward, keeping a faster
                 // climb.
-                characterMotor.velocity = new Vector3(v.x * 0.4f, Mathf.Max(v.y, 12f), v.z * 0.4f);
+                characterMotor.velocity = new Vector3(v.x * 0.4f, Mathf.Max(v.y, KuramaStaticValues.airBallSpring), v.z * 0.4f);
             }
         }
 
@@ -42,7 +42,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 NarutoSixPathsMod.Modules.StormVoice.Say(gameObject, NarutoVoiceLines.KuramaRoar, 0.6f, false);
                 if (isAuthority) Fire();
             }
-            if (fixedAge >= 1.45f && isAuthority) outer.SetNextStateToMain();
+            if (fixedAge >= KuramaStaticValues.airBallDuration && isAuthority) outer.SetNextStateToMain();
         }
 
         private void Fire()
@@ -52,7 +52,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             Vector3 origin = mouth ? mouth.position : characterBody.corePosition + Vector3.up * 3f;
             Ray aim = GetAimRay();
             Vector3 targetPoint;
-            if (Physics.Raycast(aim, out RaycastHit hit, 90f, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aim, out RaycastHit hit, KuramaStaticValues.airBallReach, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore))
             {
                 targetPoint = hit.point;
             }
@@ -67,9 +67,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             Vector3 dir = (targetPoint - origin).normalized;
             int tails = KuramaContent.tailsBuff ? characterBody.GetBuffCount(KuramaContent.tailsBuff) : 0;
             // Fixed at 80% charge: 28.8× damage, each tail adding 20%, so 3 tails give 46.08×.
-            float dmg = Mathf.Lerp(16f, 32f, 0.8f) * (1f + tails * 0.2f);
+            float dmg = Mathf.Lerp(KuramaStaticValues.ballDamageMin, KuramaStaticValues.ballDamageMax, KuramaStaticValues.airBallCharge) * (1f + tails * KuramaStaticValues.tailDamageBonus);
             // 18.6 force at 80% charge, plus 5% per tail.
-            float force = Mathf.Lerp(13f, 20f, 0.8f) * (1f + tails * 0.05f);
+            float force = Mathf.Lerp(KuramaStaticValues.ballRadiusMin, KuramaStaticValues.ballRadiusMax, KuramaStaticValues.airBallCharge) * (1f + tails * KuramaStaticValues.tailRadiusBonus);
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo
             {
                 projectilePrefab = KuramaContent.ballProjectile,
@@ -110,7 +110,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 if (isAuthority) outer.SetNextState(new KuramaAirBall());
                 return;
             }
-            PlayCrossfade("FullBody, Override", "KurBallCharge", "Roll.playbackRate", 0.5f, 0.08f);
+            PlayCrossfade("FullBody, Override", "KurBallCharge", "Roll.playbackRate", KuramaStaticValues.ballGatherDuration, 0.08f);
             NarutoSixPathsMod.Modules.StormVoice.Say(gameObject, NarutoVoiceLines.KuramaBijuudama, 1f, true);
             Util.PlaySound(NarutoSounds.bijuudamaForm, gameObject);
             // Server-side buff for the hold; OnExit removes it on every exit path.
@@ -122,7 +122,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 // Local visual pinned to the mouth, starting at 0.6 scale.
                 ball = Object.Instantiate(KuramaContent.ballPrefab, mouth.position, Quaternion.identity);
                 ball.AddComponent<FollowAbove>().Set(mouth, 0f);
-                ball.transform.localScale = Vector3.one * 0.6f;
+                ball.transform.localScale = Vector3.one * KuramaStaticValues.ballSizeMin;
             }
         }
 
@@ -134,18 +134,18 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
 
             // Charge stays 0 until 0.25s and is full at 2.45s; an early release at 0.5s gives
             // about 0.11.
-            charge = Mathf.Clamp01((fixedAge - 0.25f) / 2.2f);
+            charge = Mathf.Clamp01((fixedAge - 0.25f) / KuramaStaticValues.ballMaxCharge);
 
             if (ball)
             {
                 // Visual pulse of ±6% at 18 rad/s, on top of the 0.6 to 3.2 growth.
                 float pulse = 1f + 0.06f * Mathf.Sin(Time.time * 18f);
                 // Pulsing orb that grows with the charge.
-                ball.transform.localScale = Vector3.one * Mathf.Lerp(0.6f, 3.2f, charge) * pulse;
+                ball.transform.localScale = Vector3.one * Mathf.Lerp(KuramaStaticValues.ballSizeMin, KuramaStaticValues.ballSizeMax, charge) * pulse;
             }
 
             // The hold loop starts after the 0.5s wind-up.
-            if (!holding && fixedAge >= 0.5f)
+            if (!holding && fixedAge >= KuramaStaticValues.ballGatherDuration)
             {
                 holding = true;
                 PlayCrossfade("FullBody, Override", "KurBallHold", "Roll.playbackRate", 0.5f, 0.1f);
@@ -156,7 +156,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             bool released = !IsKeyDownAuthority();
             // The earliest release is 0.5s; at 2.7s it fires anyway, about 0.25s after full
             // charge.
-            if (fixedAge >= 0.5f && (released || fixedAge >= 2.7f))
+            if (fixedAge >= KuramaStaticValues.ballGatherDuration && (released || fixedAge >= 2.7f))
             {
                 outer.SetNextState(new KuramaBallFire { charge = charge });
             }
@@ -187,7 +187,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.OnEnter();
             // Fixed 0.75s that does not scale with attack speed.
-            duration = 0.75f;
+            duration = KuramaStaticValues.ballFireDuration;
             StartAimMode(duration + 0.5f, false);
             PlayCrossfade("FullBody, Override", "KurBallFire", "Roll.playbackRate", duration, 0.05f);
         }
@@ -196,7 +196,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.FixedUpdate();
             // Fires 0.165s in.
-            if (!fired && fixedAge >= duration * 0.22f)
+            if (!fired && fixedAge >= duration * KuramaStaticValues.ballFireAt)
             {
                 fired = true;
                 Util.PlaySound(KuramaSounds.ballThrow, gameObject);
@@ -212,12 +212,12 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             Transform mouth = FindModelChild("KuramaMouth");
             Vector3 origin = mouth ? mouth.position : characterBody.corePosition + Vector3.up * 3f;
             Ray aim = GetAimRay();
-            Vector3 aimPoint = Physics.Raycast(aim, out RaycastHit hit, 140f, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore) ? hit.point : aim.GetPoint(140f);
+            Vector3 aimPoint = Physics.Raycast(aim, out RaycastHit hit, KuramaStaticValues.ballRange, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore) ? hit.point : aim.GetPoint(KuramaStaticValues.ballRange);
             Vector3 dir = (aimPoint - origin).normalized;
             int tails = KuramaContent.tailsBuff ? characterBody.GetBuffCount(KuramaContent.tailsBuff) : 0;
             // Charge 0 gives 16×, 0.5 gives 24× and 1 gives 32×, each tail adding 20%.
-            float dmg = Mathf.Lerp(16f, 32f, charge) * (1f + tails * 0.2f);
-            float force = Mathf.Lerp(13f, 20f, charge) * (1f + tails * 0.05f);
+            float dmg = Mathf.Lerp(KuramaStaticValues.ballDamageMin, KuramaStaticValues.ballDamageMax, charge) * (1f + tails * KuramaStaticValues.tailDamageBonus);
+            float force = Mathf.Lerp(KuramaStaticValues.ballRadiusMin, KuramaStaticValues.ballRadiusMax, charge) * (1f + tails * KuramaStaticValues.tailRadiusBonus);
 
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo
             {
