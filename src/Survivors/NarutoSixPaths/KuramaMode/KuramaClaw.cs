@@ -70,7 +70,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                         damage = KuramaStaticValues.clawDamage[Step][i] * damageStat,
                         procCoefficient = 1f,
                         hitEffectPrefab = NarutoAssets.hitSparkEffect,
-                        pushAwayForce = 1200f,
+                        pushAwayForce = KuramaStaticValues.clawPushForce,
                         forceVector = Vector3.up * 400f,
                         hitBoxGroup = FindHitBoxGroup(sweep ? "KuramaSweepGroup" : "KuramaClawGroup"),
                         isCrit = crit,
@@ -95,7 +95,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                     Vector3 fwd = Forward();
                     // Ungrounding first stops ground snapping from cancelling the upward hop.
                     characterMotor.Motor.ForceUnground(0.1f);
-                    characterMotor.velocity = Vector3.up * 15f + fwd * 6f;
+                    characterMotor.velocity = Vector3.up * KuramaStaticValues.finisherLeapUp + fwd * KuramaStaticValues.finisherLeapForward;
                 }
             }
         }
@@ -159,7 +159,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             }
 
             // The finisher's ball goes out partway through the swing....
-            if (Step == 3 && !ballFired && fixedAge >= duration * 0.28f)
+            if (Step == 3 && !ballFired && fixedAge >= duration * KuramaStaticValues.finisherFireAt)
             {
                 ballFired = true;
                 FireBall();
@@ -206,8 +206,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             Ray aim = GetAimRay();
             // Defaults to the ground 9 units ahead; a hit under the aim within 40 units replaces
             // it only when aiming steeply down.
-            Vector3 from = characterBody.footPosition + Forward() * 9f;
-            if (Physics.Raycast(from + Vector3.up * 4f, Vector3.down, out RaycastHit g, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) from = g.point;
+            Vector3 from = characterBody.footPosition + Forward() * KuramaStaticValues.finisherAhead;
+            if (Physics.Raycast(from + Vector3.up * 4f, Vector3.down, out RaycastHit g, KuramaStaticValues.finisherMaxDrop, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) from = g.point;
             if (Physics.Raycast(aim, out RaycastHit p, 40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && aim.direction.y < -0.3f) from = p.point;
             Vector3 dir = (from - origin).normalized;
             // Speed is set so the ball arrives in about 0.22s, floored at 20: a 22-unit throw
@@ -218,10 +218,10 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 position = origin,
                 rotation = Util.QuaternionSafeLookRotation(dir),
                 owner = gameObject,
-                damage = damageStat * 9f,
-                force = 11f,
+                damage = damageStat * KuramaStaticValues.finisherDamage,
+                force = KuramaStaticValues.finisherRadius,
                 crit = crit,
-                speedOverride = Mathf.Max(20f, Vector3.Distance(origin, from) / 0.22f),
+                speedOverride = Mathf.Max(20f, Vector3.Distance(origin, from) / KuramaStaticValues.finisherBallFlight),
                 useSpeedOverride = true,
             });
         }
