@@ -20,7 +20,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.OnEnter();
             // 1.05s at attack speed 1, 0.525s at 2.
-            duration = 1.05f / attackSpeedStat;
+            duration = KuramaStaticValues.shurikenThrowDuration / attackSpeedStat;
             StartAimMode(duration + 0.6f, false);
             PlayCrossfade("FullBody, Override", "KurThrow", "Roll.playbackRate", duration, 0.08f);
             NarutoSixPathsMod.Modules.StormVoice.SayInTurn(gameObject, NarutoVoiceLines.KuramaJutsu, "shuriken", true);
@@ -33,7 +33,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 // Local prop only, held 2.5 units above the hand; Throw uses the same offset so
                 // the projectile leaves where the prop was.
                 held = Object.Instantiate(NarutoAssets.giantShurikenGoldPrefab, hand.position + Vector3.up * 2.5f, Quaternion.identity);
-                held.transform.localScale *= 2.2f;
+                held.transform.localScale *= KuramaStaticValues.shurikenScale;
                 held.AddComponent<FollowAbove>().Set(hand, 2.5f);
             }
         }
@@ -42,7 +42,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         {
             base.FixedUpdate();
             // Release comes at 32% of the throw.
-            if (!thrown && fixedAge >= duration * 0.32f)
+            if (!thrown && fixedAge >= duration * KuramaStaticValues.shurikenThrowAt)
             {
                 thrown = true;
                 if (held) Object.Destroy(held);
@@ -61,7 +61,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             Ray aim = GetAimRay();
             // Aims at what the crosshair hits within 95 units, else a point 95 along the ray, so
             // the shot from the hand converges on the crosshair.
-            Vector3 aimPoint = Physics.Raycast(aim, out RaycastHit hit, 95f, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore) ? hit.point : aim.GetPoint(95f);
+            Vector3 aimPoint = Physics.Raycast(aim, out RaycastHit hit, KuramaStaticValues.shurikenRange, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore) ? hit.point : aim.GetPoint(KuramaStaticValues.shurikenRange);
             Vector3 dir = (aimPoint - origin).normalized;
             ProjectileManager.instance.FireProjectile(KuramaContent.shurikenProjectile, origin, Util.QuaternionSafeLookRotation(dir), gameObject, damageStat, 0f, RollCrit());
         }
