@@ -67,8 +67,8 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             var direction = (target - origin).normalized;
             // Random yaw of up to 3° each way and pitch of up to 1.5°, about the aim's horizontal
             // axis.
-            direction = Quaternion.AngleAxis(Random.Range(-3f, 3f), Vector3.up) *
-                        Quaternion.AngleAxis(Random.Range(-3f, 3f) * 0.5f, Vector3.Cross(Vector3.up, direction)) *
+            direction = Quaternion.AngleAxis(Random.Range(-KuramaStaticValues.barrageSpread, KuramaStaticValues.barrageSpread), Vector3.up) *
+                        Quaternion.AngleAxis(Random.Range(-KuramaStaticValues.barrageSpread, KuramaStaticValues.barrageSpread) * 0.5f, Vector3.Cross(Vector3.up, direction)) *
                         direction;
 
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo

@@ -377,7 +377,7 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
         private void Claw(bool heavy)
         {
             // 5 m ahead of the feet and 1 m up.
-            var origin = characterBody.footPosition + heading * 5f + Vector3.up;
+            var origin = characterBody.footPosition + heading * KuramaStaticValues.pounceReach + Vector3.up;
             Util.PlaySound(heavy ? KuramaSounds.stomp : KuramaSounds.swing, gameObject);
             if (NarutoAssets.hammerBurstEffect)
                 EffectManager.SpawnEffect(NarutoAssets.hammerBurstEffect,
