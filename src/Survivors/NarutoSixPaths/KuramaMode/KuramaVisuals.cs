@@ -156,11 +156,11 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
             if (!NetworkServer.active || !body || amount <= 0f) return;
             var tails = Of(body);
             // At nine stocks any further amount is dropped, not banked.
-            if (tails.lit >= 9) return;
+            if (tails.lit >= KuramaStaticValues.maxTails) return;
             tails.progress += amount;
             // Fractions carry over. From 0.7, adding 0.5 lights one stock and leaves 0.2. Reaching
             // nine mid-loop keeps the leftover until Reset. Each stock plays the tails sound.
-            while (tails.progress >= 1f && tails.lit < 9)
+            while (tails.progress >= 1f && tails.lit < KuramaStaticValues.maxTails)
             {
                 tails.progress -= 1f;
                 tails.lit += 1;
@@ -282,9 +282,9 @@ namespace NarutoSixPathsMod.Survivors.NarutoSixPaths.KuramaMode
                 if (!mat) continue;
                 //Property block only, so the shared material stays untouched.
                 renderer.GetPropertyBlock(block);
-                if (mat.HasProperty("_FresnelBoost")) block.SetFloat("_FresnelBoost", 1.5f * boost);
+                if (mat.HasProperty("_FresnelBoost")) block.SetFloat("_FresnelBoost", KuramaVisuals.rimBoost * boost);
                 // Emission grows more slowly: nine stocks give 0.3 × 1.72 = 0.516.
-                if (mat.HasProperty("_EmPower")) block.SetFloat("_EmPower", 0.3f * (1f + stocks * 0.08f + flare * 0.8f));
+                if (mat.HasProperty("_EmPower")) block.SetFloat("_EmPower", KuramaVisuals.glow * (1f + stocks * 0.08f + flare * 0.8f));
                 renderer.SetPropertyBlock(block);
             }
         }
